@@ -944,35 +944,35 @@ namespace TaldeLio
 			JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG,filename,"DLLsExist","Entry");
 
 			// make sure DLLs exist where they should
-			fullyQualifiedDLLPath = metasysDLLlocation + "\\MetasysSystemSecureDataAccess.dll";
+			fullyQualifiedDLLPath = metasysDLLlocation + "/MetasysSystemSecureDataAccess.dll";
 			if (!File.Exists(fullyQualifiedDLLPath))
 			{
 				JALBERIOLogger.LogEntry(Global.NORMAL_ERROR,filename,"DLLsExist","Required DLL (" + fullyQualifiedDLLPath + ") was not found. Please confirm that the JALBERIO Metasys Secure Access DLLs are installed, and that the agent configuration specifies the correct Metasys DLL Location");
 				returnCode++;
 			}
 
-			fullyQualifiedDLLPath = metasysDLLlocation + "\\.NET App\\Interop.MetasysSystemSecureDataAccess.dll";
+			fullyQualifiedDLLPath = metasysDLLlocation + "/.NET App/Interop.MetasysSystemSecureDataAccess.dll";
 			if (!File.Exists(fullyQualifiedDLLPath))
 			{
 				JALBERIOLogger.LogEntry(Global.NORMAL_ERROR,filename,"DLLsExist","Required DLL (" + fullyQualifiedDLLPath + ") was not found. Please confirm that the JALBERIO Metasys Secure Access DLLs are installed, and that the agent configuration specifies the correct Metasys DLL Location");
 				returnCode++;
 			}
 
-			fullyQualifiedDLLPath = metasysDLLlocation + "\\.NET App\\Interop.MSHeaderHandler.dll";
+			fullyQualifiedDLLPath = metasysDLLlocation + "/.NET App/Interop.MSHeaderHandler.dll";
 			if (!File.Exists(fullyQualifiedDLLPath))
 			{
 				JALBERIOLogger.LogEntry(Global.NORMAL_ERROR,filename,"DLLsExist","Required DLL (" + fullyQualifiedDLLPath + ") was not found. Please confirm that the JALBERIO Metasys Secure Access DLLs are installed, and that the agent configuration specifies the correct Metasys DLL Location");
 				returnCode++;
 			}
 
-			fullyQualifiedDLLPath = metasysDLLlocation + "\\.NET App\\Interop.MSSOAPLib30.dll";
+			fullyQualifiedDLLPath = metasysDLLlocation + "/.NET App/Interop.MSSOAPLib30.dll";
 			if (!File.Exists(fullyQualifiedDLLPath))
 			{
 				JALBERIOLogger.LogEntry(Global.NORMAL_ERROR,filename,"DLLsExist","Required DLL (" + fullyQualifiedDLLPath + ") was not found. Please confirm that the JALBERIO Metasys Secure Access DLLs are installed, and that the agent configuration specifies the correct Metasys DLL Location");
 				returnCode++;
 			}
 
-			fullyQualifiedDLLPath = metasysDLLlocation + "\\.NET App\\Interop.MSXML2.dll";
+			fullyQualifiedDLLPath = metasysDLLlocation + "/.NET App/Interop.MSXML2.dll";
 			if (!File.Exists(fullyQualifiedDLLPath))
 			{
 				JALBERIOLogger.LogEntry(Global.NORMAL_ERROR,filename,"DLLsExist","Required DLL (" + fullyQualifiedDLLPath + ") was not found. Please confirm that the JALBERIO Metasys Secure Access DLLs are installed, and that the agent configuration specifies the correct Metasys DLL Location");
@@ -1020,8 +1020,8 @@ namespace TaldeLio
             bool fileExists = false;
             bool fileExists2 = false;
 
-            String fqmappingFile = agentBinDir + "\\" + GetmetasysMappingFileBase() + "_" + GetinstanceName() + "." + GetmetasysMappingFileExtension();
-            String fqmappingFile2 = agentBinDir + "\\" + GetmetasysMappingFileBase() + "." + GetmetasysMappingFileExtension();
+            String fqmappingFile = agentBinDir + "/" + GetmetasysMappingFileBase() + "_" + GetinstanceName() + "." + GetmetasysMappingFileExtension();
+            String fqmappingFile2 = agentBinDir + "/" + GetmetasysMappingFileBase() + "." + GetmetasysMappingFileExtension();
             JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "DetermineDiscoveryMethod", "fqmappingFile=<" + fqmappingFile + ">");
 
             if (File.Exists(fqmappingFile))

@@ -731,7 +731,7 @@ public static String[] DiscoverMetasys(string discoverytype, string agentBinDir,
     String agtbin = agentBinDir;
     string discoveryTxtFileBase = JALBERIOUtils.GetdiscoveryTxtFileBase();
     string instanceName = JALBERIOUtils.GetinstanceName();
-    discoveryTxtFile = agtbin + "\\" + discoveryTxtFileBase + "_" + instanceName + ".txt";
+    discoveryTxtFile = agtbin + "/" + discoveryTxtFileBase + "_" + instanceName + ".txt";
     JALBERIOLogger.LogEntry(MAX_FOLDERS, trcKey, trcClass, "fqdiscoveryFile=<"+discoveryTxtFile+">");
     if (discoverytype == "use existing")
     {
@@ -1312,7 +1312,7 @@ public static string[] DiscoverMetasysUsingFile(string discoverytype, string age
 
     // open discovery file if exists and get metasysDevices from that ... "use existing"
     String discoveryTxtFile = null;
-    discoveryTxtFile = agentBinDir + "\\" + JALBERIOUtils.GetdiscoveryTxtFileBase() + "_" + JALBERIOUtils.GetinstanceName() + ".txt";
+    discoveryTxtFile = agentBinDir + "/" + JALBERIOUtils.GetdiscoveryTxtFileBase() + "_" + JALBERIOUtils.GetinstanceName() + ".txt";
     JALBERIOLogger.LogEntry(MAX_FOLDERS, filename, "DiscoverMetasysUsingFile", "fqdiscoveryFile=<" + discoveryTxtFile + ">");
     if (discoverytype == "use existing")
     {
@@ -1369,7 +1369,7 @@ public static string[] DiscoverMetasysUsingFile(string discoverytype, string age
 
     // get the metasysMappingFile
     string metasysMappingFile = null;
-    metasysMappingFile = agentBinDir + "\\" + JALBERIOUtils.GetmetasysMappingFileBase() + "_" + JALBERIOUtils.GetinstanceName() + "." + JALBERIOUtils.GetmetasysMappingFileExtension();
+    metasysMappingFile = agentBinDir + "/" + JALBERIOUtils.GetmetasysMappingFileBase() + "_" + JALBERIOUtils.GetinstanceName() + "." + JALBERIOUtils.GetmetasysMappingFileExtension();
     JALBERIOLogger.LogEntry(MAX_FOLDERS, filename, "DiscoverMetasysUsingFile", "fqmappingFile=<" + metasysMappingFile + ">");
     if (System.IO.File.Exists(metasysMappingFile) == true)
     {
@@ -1735,7 +1735,7 @@ static void CreateDeviceXML()
 
     // create device.xml - delete first
     string deviceXMLFile = null;
-    deviceXMLFile = JALBERIOUtils.GetagentBinDir() + "\\" + JALBERIOUtils.GetdeviceXMLFileBase() + "_" + JALBERIOUtils.GetinstanceName() + ".xml";
+    deviceXMLFile = JALBERIOUtils.GetagentBinDir() + "/" + JALBERIOUtils.GetdeviceXMLFileBase() + "_" + JALBERIOUtils.GetinstanceName() + ".xml";
     if (System.IO.File.Exists(deviceXMLFile))
     {
         JALBERIOLogger.LogEntry(MAX_FOLDERS, filename, "CreateDeviceXML", "Deleting an existing deviceXML file =<" + deviceXMLFile + ">");

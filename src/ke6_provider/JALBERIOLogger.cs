@@ -6,8 +6,8 @@ namespace TaldeLio
 {
     public class JALBERIOLogger
     {
-        static string LoggerPropertyFile = "\\ke6_provider.property";
-        static string LogFileBase = "\\ke6_provider_";
+        static string LoggerPropertyFile = "/ke6_provider.property";
+        static string LogFileBase = "/ke6_provider_";
         static CCLogger messageLogger = null;
         static string messageFileHandler = "jciagentLogger";
         const String itmhomeDefault = "C:\\IBM\\ITM\\TMAITM6";
@@ -87,10 +87,10 @@ namespace TaldeLio
             /* get the PID of this provider process, so we can use it in logfile name */
             System.Diagnostics.Process currentProcess = System.Diagnostics.Process.GetCurrentProcess();
             Int32 pid = currentProcess.Id;
-            String actualMessageLogFile = agentBinDir + "\\logs\\" + LogFileBase + "_" + ke6_instanceName + "_" + context + "_" + pid + ".log";
+            String actualMessageLogFile = agentBinDir + "/logs/" + LogFileBase + "_" + ke6_instanceName + "_" + context + "_" + pid + ".log";
 
             /* Actually change the name of the Message log file to something more suiable */
-            IntPtr objPtr = CCLogger.CCgGetObject("jciagentFileHandler", "ccg_filehandler");
+            IntPtr objPtr = CCLogger.CCgGetObject(messageFileHandler, "ccg_filehandler");
             CCLogger.CCgSetObjProp(objPtr, "fileName", actualMessageLogFile);
 
             /* Write a message to the logs to allow the log file to be created, before we attempt to manipulate it */
@@ -113,7 +113,7 @@ namespace TaldeLio
                 LogEntry(3000, filename, methodName, "Exit. No files deleted. deleteOldLogFilesMinutes = 0 indicating not to delete log files");
             else
             {
-                String[] fileNames = System.IO.Directory.GetFiles(agentBinDir + "\\logs", "ke6_provider*");
+                String[] fileNames = System.IO.Directory.GetFiles(agentBinDir + "/logs", "ke6_provider*");
 
                 // for each found file
                 for (Int32 i = 0; i < fileNames.Length; i++)

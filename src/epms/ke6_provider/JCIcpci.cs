@@ -361,7 +361,7 @@ namespace TaldeLio
             string[] temp = args.Name.Split(new Char[] { ',' });
             string assemblyName = temp[0];
             string MetasysRootDir = Environment.GetEnvironmentVariable("KE6_METASYS_DLL_LOCATION");
-            fullPath = MetasysRootDir + "\\.NET App\\" + assemblyName + ".dll";            
+            fullPath = MetasysRootDir + "/.NET App/" + assemblyName + ".dll";            
             try
             {
                 theAssemblyToProcess = Assembly.LoadFrom(fullPath);
@@ -414,6 +414,73 @@ namespace TaldeLio
                 JALBERIOLogger.LogEntry(LOG_STATE.ERROR, filename, "ParentProcessAlive", "Parent process name = <" + pname + "> is no longer active/alive.");
             JALBERIOLogger.LogEntry(LOG_STATE.DEBUG, filename, "ParentProcessAlive", "Exit w/ return code=<" + parentAlive + ">");
             return parentAlive;
+        }
+
+        public unsafe static void Main(string[] args)
+        {
+            string[] attrGroups = { ChillerDiscovery, ChillerSummary, ChillerAnalog, ChillerBinary, PDUDiscovery, PDUSummary, PDUAnalog, PDUBinary,
+                                    CRACDiscovery, CRACSummary, CRACAnalog, CRACBinary, UPSDiscovery, UPSSummary, UPSAnalog, UPSBinary,
+                                    GENDiscovery, GENSummary, GENAnalog, GENBinary, SensorDiscovery, SensorAnalog, OtherDiscovery, OtherAnalog, OtherBinary };
+            int[] attrHandles = { CHILLER_DISCOVERY_HANDLE, CHILLER_SUMMARY_HANDLE, CHILLER_ANALOG_DEVICE_HANDLE, CHILLER_BINARY_DEVICE_HANDLE,
+                                  PDU_DISCOVERY_HANDLE, PDU_SUMMARY_HANDLE, PDU_ANALOG_DEVICE_HANDLE, PDU_BINARY_DEVICE_HANDLE,
+                                  CRAC_DISCOVERY_HANDLE, CRAC_SUMMARY_HANDLE, CRAC_ANALOG_DEVICE_HANDLE, CRAC_BINARY_DEVICE_HANDLE,
+                                  UPS_DISCOVERY_HANDLE, UPS_SUMMARY_HANDLE, UPS_ANALOG_DEVICE_HANDLE, UPS_BINARY_DEVICE_HANDLE,
+                                  GENERATOR_DISCOVERY_HANDLE, GEN_SUMMARY_HANDLE, GEN_ANALOG_DEVICE_HANDLE, GEN_BINARY_DEVICE_HANDLE,
+                                  SENSOR_DISCOVERY_HANDLE, SENSOR_ANALOG_DEVICE_HANDLE, OTHER_DISCOVERY_HANDLE, OTHER_ANALOG_DEVICE_HANDLE, OTHER_BINARY_DEVICE_HANDLE };
+
+            AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(currentDomain_AssemblyResolve);
+            JALBERIOLogger.LogInit("cpci");
+            JALBERIOUtils.Init();
+            JALBERIOUtils.processEnvironmentVariables();
+            JALBERIOUtils.ProcessEnvironmentFile();
+            JALBERIOLogger.DeleteOldLogFiles(JALBERIOUtils.GetagentBinDir());
+
+            int retVal = cpdll_OpenConnection();
+            JALBERIOLogger.LogEntry(LOG_STATE.DEBUG, filename, "Main", "cpdll_OpenConnection return code=<" + retVal + ">");
+            // the agent hands back the address of the handle with each request, so it must not move
+            int* handles = (int*)Marshal.AllocHGlobal(attrHandles.Length * sizeof(int));
+            for (int i = 0; i < attrGroups.Length; i++)
+            {
+                handles[i] = attrHandles[i];
+                retVal = cpdll_RegisterAttrGroup(attrGroups[i], 1, &handles[i]);
+                JALBERIOLogger.LogEntry(LOG_STATE.DEBUG, filename, "Main", "cpdll_RegisterAttrGroup(" + attrGroups[i] + ") return code=<" + retVal + ">");
+            }
+            cpdll_RegistrationComplete();
+
+            DiscoverMonitoredEnv();
+            Thread asynchThread = new Thread(delegate() { collectAsynch(null); });
+            asynchThread.IsBackground = true;
+            asynchThread.Start();
+
+            while (!bStop)
+            {
+                IntPtr reqPtr;
+                if (cpdll_WaitForRequest(&reqPtr) != CP_OK)
+                {
+                    JALBERIOLogger.LogEntry(LOG_STATE.ERROR, filename, "Main", "cpdll_WaitForRequest failed");
+                    if (!ParentProcessAlive())
+                        bStop = true;
+                    else
+                        Thread.Sleep(JALBERIOUtils.Sleep_5sec);
+                    continue;
+                }
+                Request req = (Request)Marshal.PtrToStructure(reqPtr, typeof(Request));
+                if (req.reqType == CP_SHUTDOWN)
+                    bStop = true;
+                else if (req.reqType == CP_COLLECTDATA)
+                {
+                    string attrgrp = attrGroups[Array.IndexOf(attrHandles, *req.handle)];
+                    if (*req.handle == SENSOR_ANALOG_DEVICE_HANDLE)
+                        attrgrp = "sensor_analog_device";
+                    else if (attrgrp.EndsWith("_Analog_Devices"))
+                        attrgrp = "analog_device";
+                    else if (attrgrp.EndsWith("_Binary_Devices"))
+                        attrgrp = "binary_device";
+                    CollectAndSendData(attrgrp, req.subnode, req.id);
+                }
+                cpdll_FreeRequest(reqPtr);
+            }
+            CloseCPCIConnection();
         }
 
         #region staticVars

@@ -96,7 +96,7 @@ namespace TaldeLio
 						}
 						// Invoke the webservice method with reflection
 						MSXML2.IXMLDOMNodeList xnodes = (MSXML2.IXMLDOMNodeList)type.InvokeMember("GetCurrentTime",
-							BindingFlags.Public | BindingFlags.InvokeMethod,
+							BindingFlags.Public | BindingFlags.Instance | BindingFlags.InvokeMethod,
 							null,
 							TimeSoapClient,
 							null);
@@ -246,7 +246,7 @@ namespace TaldeLio
 					}
 					type = soapClient.GetType();
 					result = (int)type.InvokeMember("GetObjectList",
-											BindingFlags.Public | BindingFlags.InvokeMethod,
+											BindingFlags.Public | BindingFlags.Instance | BindingFlags.InvokeMethod,
 											null,
 											soapClient,
 											args,
@@ -490,7 +490,7 @@ namespace TaldeLio
 					}
 					type = soapClient.GetType();
 					result = (int)type.InvokeMember("GetDeviceList",
-									BindingFlags.Public | BindingFlags.InvokeMethod,
+									BindingFlags.Public | BindingFlags.Instance | BindingFlags.InvokeMethod,
 									null,
 									soapClient,
 									args,
@@ -652,7 +652,7 @@ namespace TaldeLio
 					}
 					type = soapClient.GetType();
 					result = (int)type.InvokeMember("GetCommandList",
-									BindingFlags.Public | BindingFlags.InvokeMethod,
+									BindingFlags.Public | BindingFlags.Instance | BindingFlags.InvokeMethod,
 									null,
 									soapClient,
 									args,
@@ -778,7 +778,7 @@ namespace TaldeLio
 					type = soapClient.GetType();
 
 					result = (int)type.InvokeMember("WriteProperty",
-										BindingFlags.Public | BindingFlags.InvokeMethod,
+										BindingFlags.Public | BindingFlags.Instance | BindingFlags.InvokeMethod,
 										null,
 										soapClient,
 										args,
@@ -900,7 +900,7 @@ namespace TaldeLio
 					}
 					type = soapClient.GetType();
 					result = (int)type.InvokeMember("SendCommand",
-									BindingFlags.Public | BindingFlags.InvokeMethod,
+									BindingFlags.Public | BindingFlags.Instance | BindingFlags.InvokeMethod,
 									null,
 									soapClient,
 									args,
@@ -1041,7 +1041,7 @@ namespace TaldeLio
 					type = soapClient.GetType();
 
 					result = (int)type.InvokeMember("ReadProperty",
-										BindingFlags.Public | BindingFlags.InvokeMethod,
+										BindingFlags.Public | BindingFlags.Instance | BindingFlags.InvokeMethod,
 										null,
 										soapClient,
 										args,
@@ -1204,7 +1204,7 @@ namespace TaldeLio
 					type = soapClient.GetType();
 
 					result = (int)type.InvokeMember("ReadProperty",
-										BindingFlags.Public | BindingFlags.InvokeMethod,
+										BindingFlags.Public | BindingFlags.Instance | BindingFlags.InvokeMethod,
 										null,
 										soapClient,
 										args,
@@ -1378,7 +1378,7 @@ namespace TaldeLio
 					}
 					type = soapClient.GetType();
 					result = type.InvokeMember("GetPropertyList",
-									BindingFlags.Public | BindingFlags.InvokeMethod,
+									BindingFlags.Public | BindingFlags.Instance | BindingFlags.InvokeMethod,
 									null,
 									soapClient,
 									args,
@@ -1699,7 +1699,7 @@ namespace TaldeLio
 					}
 					type = soapClient.GetType();
 					result = (int)type.InvokeMember("ReadPropertyMultiple",
-									BindingFlags.Public | BindingFlags.InvokeMethod,
+									BindingFlags.Public | BindingFlags.Instance | BindingFlags.InvokeMethod,
 									null,
 									soapClient,
 									args,
