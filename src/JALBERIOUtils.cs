@@ -264,6 +264,8 @@ namespace TaldeLio
 
 			while ((sline = sr.ReadLine()) != null)
 			{
+				try
+				{
 				JALBERIOLogger.LogEntry(Global.LOW_DEBUG,filename,"ProcessEnvironmentFile","file (" + EnvFileName + ") line = " + sline );
 				if (sline.Length==0 || sline[0]=='*' || sline[0]=='#' || sline[0]==' ')
 					continue;
@@ -388,6 +390,11 @@ namespace TaldeLio
 				{
 					metasysDescription = splitLine[1];
 					JALBERIOLogger.LogEntry(Global.MEDIUM_HIGH_DEBUG, filename, "ProcessEnvironmentFile", "metasysDescription is now set to <" + metasysDescription + ">");
+				}
+				}
+				catch (FormatException fe)
+				{
+					JALBERIOLogger.LogEntry(Global.NORMAL_ERROR,filename,"ProcessEnvironmentFile","file (" + EnvFileName + ") line = " + sline + " does not hold a number. The line is ignored: " + fe.Message);
 				}
 
 			}
@@ -738,7 +745,7 @@ namespace TaldeLio
 							propStringList = JALBERIODiscovery.Device[j].property;
 						else
 						{
-							if(propStringList.IndexOf(JALBERIODiscovery.Device[j].property)==-1)
+							if(Array.IndexOf(propStringList.Split(outputSeperatorChar),JALBERIODiscovery.Device[j].property)==-1)
 								propStringList = propStringList + outputSeperatorChar + JALBERIODiscovery.Device[j].property;
 						}
 						atLeastOneDeviceFoundForThisAttrGrp = true;

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Xml.Linq;
 using Xunit;
 
 namespace TaldeLio.Tests
@@ -33,16 +34,20 @@ namespace TaldeLio.Tests
         [Fact]
         public void Discovery_WritesTheObjectsUnderTheRootFolderAndTheDeviceXml()
         {
-            Agent agent = new Agent().Run("shutdown\n");
+            Agent agent = new Agent();
+            agent.Write("site.txt", Agent.Site.Replace("|Supply air|", "|Supply \"air\" & <fan>|"));
+
+            agent.Run("shutdown\n");
 
             string[] discovered = File.ReadAllLines(agent.FilePath(Discovery));
             Assert.Equal(10, discovered.Length);
-            Assert.Contains(Agent.Root + ".CRAC.CRAC_A.SupplyTemp;SupplyTemp;AV;Supply air;deg F", discovered);
+            Assert.Contains(Agent.Root + ".CRAC.CRAC_A.SupplyTemp;SupplyTemp;AV;Supply \"air\" & <fan>;deg F", discovered);
             Assert.Contains(Agent.Root + ".CRAC.CRAC_A.Fan;Fan;BV;Fan status; ", discovered);
             string[] devices = File.ReadAllLines(agent.FilePath("ke6_fullyqualified_devices_" + Agent.Instance + ".xml"));
             Assert.Equal(16, devices.Length);
             Assert.Contains(devices, d => d.StartsWith("<device device_type=\"derived\"") && d.Contains(" subnode=\"CRAC_A\"")
                 && d.Contains(" fqattrname=\"CRAC_Summary.supply_air_temperature\" reference=\"" + Agent.Root + ".CRAC.CRAC_A.SupplyTemp\""));
+            Assert.Contains(devices, d => XElement.Parse(d).Attribute("metasysDescription").Value == "Supply \"air\" & <fan>");
         }
 
         [Fact]
@@ -93,9 +98,10 @@ namespace TaldeLio.Tests
                 "CRAC.CRAC_A,NAE1/Building.AHU_1.Valve\n" +
                 "CRAC.CRAC_A.Gone,NAE1/Building.AHU_1.Gone\n" +
                 "CRAC.CRAC_A.Valve,Building.AHU_1.Valve\n" +
-                "CRAC.CRAC_A.ReturnTemp,NAE1/Building.AHU_1.SAT\n");
+                "CRAC.CRAC_A.ReturnTemp,NAE1/Building.AHU_1.SAT\n" +
+                "CRAC.CRAC_A.Fan\n");
 
-            agent.Run("shutdown\n");
+            agent.Run("CRAC_nodes\nshutdown\n");
 
             string[] discovered = File.ReadAllLines(agent.FilePath(Discovery));
             Assert.Equal(2, discovered.Length);
@@ -105,6 +111,8 @@ namespace TaldeLio.Tests
             Assert.Contains("<NAE1/Building.AHU_1.Gone> however no Metasys object matches that name", agent.Log);
             Assert.Contains("<Building.AHU_1.Valve> is malformed. The expected format is device_reference/reference", agent.Log);
             Assert.Contains("<NAE1/Building.AHU_1.SAT> has been mapped to 2 Tivoli objects", agent.Log);
+            Assert.Contains("line[7] is not formated correctly", agent.Log);
+            Assert.Contains("end: CRAC_nodes , 1 rows", agent.Output);
         }
 
         [Fact]
@@ -189,9 +197,12 @@ namespace TaldeLio.Tests
         [Fact]
         public void RawRequests_GiveOneRowPerAnalogOrBinaryObject()
         {
-            Agent agent = new Agent().Run("CRAC_Analog_Devices CRAC_A\nCRAC_Binary_Devices CRAC_A\nshutdown\n");
+            Agent agent = new Agent();
+            agent.Write("site.txt", Agent.Site + Agent.Root + ".CRAC.CRAC_A.DewPoint|AV|DewPoint|Dew point|deg F||\n");
 
-            Assert.Contains("row: SupplyTemp | Supply air | 180 | deg C\nrow: ReturnTemp | Return air | 240 | deg C\nrow: Humidity | Return humidity | 450 | %\nend: CRAC_Analog_Devices CRAC_A, 3 rows", agent.Output);
+            agent.Run("CRAC_Analog_Devices CRAC_A\nCRAC_Binary_Devices CRAC_A\nshutdown\n");
+
+            Assert.Contains("row: SupplyTemp | Supply air | 180 | deg C\nrow: ReturnTemp | Return air | 240 | deg C\nrow: Humidity | Return humidity | 450 | %\nrow: DewPoint | Dew point | N/A | deg F\nend: CRAC_Analog_Devices CRAC_A, 4 rows", agent.Output);
             Assert.Contains("row: Fan | Fan status | On\nend: CRAC_Binary_Devices CRAC_A, 1 rows", agent.Output);
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using Xunit;
 
 namespace TaldeLio.Tests
@@ -9,7 +10,7 @@ namespace TaldeLio.Tests
     {
         const string Site = "localhost", User = "tivoli", Password = "secret";
         const string CRAC_B = Agent.Root + ".CRAC.CRAC_B", Supply = Agent.Root + ".CRAC.CRAC_A.SupplyTemp";
-        static readonly Agent agent = new Agent();
+        static readonly Agent agent = new Agent("webServiceRetryInterval=0");
         static MSSOAPLib30.SoapClient30 client;
 
         static PublicCallTests()
@@ -62,6 +63,22 @@ namespace TaldeLio.Tests
             string names = Printed(() => JALBERIOWebServices.PrintPropertyList("OneLinePerProperty", client, Site, User, Password, new[] { CRAC_B + ".Humidity" }));
             Assert.Contains(CRAC_B + ".Humidity;Object Type\n", names);
             Assert.Contains(CRAC_B + ".Humidity;Present Value\n", names);
+            Assert.Equal("Object Type;Name\nObject Type;Name;Description;Units;Present Value\n",
+                Printed(() => JALBERIOWebServices.PrintPropertyList("OneLinePerRef", client, Site, User, Password, new[] { CRAC_B, CRAC_B + ".Humidity" })));
+        }
+
+        [Fact]
+        public void Reads_AfterALostSession_SignInAgainAndKeepWhatTheRetryRead()
+        {
+            // a client whose session the site director no longer knows, as after a reset of the Metasys device
+            MSSOAPLib30.SoapClient30 lost = new MSSOAPLib30.SoapClient30Class();
+            lost.MSSoapInit("http://" + Site + "/MetasysIII/WS/BasicServices.asmx?WSDL", "BasicServices", "BasicServicesSoap", "");
+            FieldInfo connection = typeof(JALBERIOWebServices).GetField("soapClient", BindingFlags.NonPublic | BindingFlags.Static);
+
+            connection.SetValue(null, lost);
+            Assert.Equal("Return air", JALBERIOWebServices.getProperty(lost, Site, User, Password, Agent.Root + ".CRAC.CRAC_A.ReturnTemp", "Description"));
+            connection.SetValue(null, lost);
+            Assert.Equal(new[] { CRAC_B + ".Humidity" }, JALBERIOWebServices.getObjectList(lost, Site, User, Password, CRAC_B));
         }
 
         [Fact]

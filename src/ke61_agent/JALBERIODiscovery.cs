@@ -330,6 +330,7 @@ public class JALBERIODiscovery
 
 
                 }   //while (reader.Read())
+                reader.Close();
             }   //for (int n = 0; n < fqSchemaFilespec.Length; n++)
 
 
@@ -712,7 +713,7 @@ public static String[] DiscoverMetasys(string discoverytype, string agentBinDir,
     string trcClass = "DiscoverMetasys";
 
 
-    JALBERIOLogger.LogEntry(trcLvl, trcKey, trcClass, "Entry w/ discoverytype=<" + discoverytype + ">  agentBinDir=<" + agentBinDir+">  deviceReferenceList[0]=<"+deviceReferenceList[0]+">");
+    JALBERIOLogger.LogEntry(trcLvl, trcKey, trcClass, "Entry w/ discoverytype=<" + discoverytype + ">  agentBinDir=<" + agentBinDir+">  deviceReferenceList[0]=<"+(null == deviceReferenceList ? null : deviceReferenceList[0])+">");
 
 
     bool recurse = true;
@@ -790,8 +791,8 @@ public static String[] DiscoverMetasys(string discoverytype, string agentBinDir,
 
     if(null == deviceReferenceList || null == deviceReferenceList[0])
     {
-        soapClient = JALBERIOWebServices.SetupConnection(siteDirector, user, pass, deviceReferenceList[0], "GetDeviceList", false);
-        devList = JALBERIOWebServices.getDeviceList(soapClient, siteDirector, user, pass, deviceReferenceList[0]);
+        soapClient = JALBERIOWebServices.SetupConnection(siteDirector, user, pass, null, "GetDeviceList", false);
+        devList = JALBERIOWebServices.getDeviceList(soapClient, siteDirector, user, pass, null);
     }
     else
     {
@@ -1045,7 +1046,7 @@ public static String[] DiscoverMetasys(string discoverytype, string agentBinDir,
         }
 
 
-        System.IO.StreamWriter discoveryTxtFileWriter = new System.IO.StreamWriter(discoveryTxtFile, true);
+        System.IO.StreamWriter discoveryTxtFileWriter = new System.IO.StreamWriter(discoveryTxtFile, false);
         int f2 = 0;
         for (int i = 0; i < 2500 && null != filteredList[i]; i++)
         {
@@ -1515,7 +1516,7 @@ public static string[] DiscoverMetasysUsingFile(string discoverytype, string age
 
 
     // The mapped objects were found, so store their info in discoveryTxtFile
-    System.IO.StreamWriter discoveryTxtFileWriter = new System.IO.StreamWriter(discoveryTxtFile, true);
+    System.IO.StreamWriter discoveryTxtFileWriter = new System.IO.StreamWriter(discoveryTxtFile, false);
     int outListCount = 0;
     for (int i = 0; i < outList.Length && null != outList[i]; i++)
     {
@@ -1569,6 +1570,8 @@ private static void ProcessMappingFile()
 
 
     char delim = JALBERIOUtils.GetmetasysMappingFileDelimiter();
+    try
+    {
     while ((metasysMappingFileLine = metasysMappingFileReader.ReadLine()) != null)
     {
         JALBERIOLogger.LogEntry(MAX_FOLDERS, filename, "ProcessMappingFile", "file <"+metasysMappingFile+"> line = <"+metasysMappingFileLine+">");
@@ -1579,6 +1582,11 @@ private static void ProcessMappingFile()
         }
 
         string[] arr = metasysMappingFileLine.Split(delim);
+        if (arr.Length < 2)
+        {
+            JALBERIOLogger.LogEntry(6000, filename, "ProcessMappingFile", "file <" + metasysMappingFile + "> line = <" + metasysMappingFileLine + "> is not formated correctly. No delimiter of <" + delim + "> was found. Ignoring this line.");
+            continue;
+        }
 
         string tivName = arr[0].TrimEnd(' ').TrimStart(' ');
         if (tivName.IndexOf("/") == -1 && false == JALBERIOUtils.GetuseFileBasedDiscovery())
@@ -1631,7 +1639,11 @@ private static void ProcessMappingFile()
             JALBERIOLogger.LogEntry(6000, filename, "ProcessMappingFile", "The Metasys mapping file specifies the Tivoli reference name of <" + tivName + "> however no object that was discovered matches that name. Please confirm that the agent is configured to communicate with the same Metasys device as the mapping file is associated with.");
 
     }   //while ((metasysMappingFileLine = metasysMappingFileReader.ReadLine()) != null)
-    metasysMappingFileReader.Close();
+    }
+    finally
+    {
+        metasysMappingFileReader.Close();
+    }
 
     for (int i = 0; i < Device.Length && Device[i] != null; i++)
     {
@@ -1764,17 +1776,17 @@ static void CreateDeviceXML()
     {
         string devPrint = "<device device_type=\"" + Device[index].device_type + "\"";
         devPrint += " index=\"" + index + "\"";
-        devPrint += " metasysName=\"" + Device[index].metasysName + "\"";
-        devPrint += " metasysDescription=\"" + Device[index].metasysDescription + "\"";
-        devPrint += " metasysUnits=\"" + Device[index].metasysUnits + "\"";
-        devPrint += " subnode=\"" + Device[index].subnode + "\"";
-        devPrint += " metasysShortname=\"" + Device[index].metasysShortname + "\"";
+        devPrint += " metasysName=\"" + System.Security.SecurityElement.Escape(Device[index].metasysName) + "\"";
+        devPrint += " metasysDescription=\"" + System.Security.SecurityElement.Escape(Device[index].metasysDescription) + "\"";
+        devPrint += " metasysUnits=\"" + System.Security.SecurityElement.Escape(Device[index].metasysUnits) + "\"";
+        devPrint += " subnode=\"" + System.Security.SecurityElement.Escape(Device[index].subnode) + "\"";
+        devPrint += " metasysShortname=\"" + System.Security.SecurityElement.Escape(Device[index].metasysShortname) + "\"";
         devPrint += " metasysObjectType=\"" + Device[index].metasysObjectType + "\"";
         devPrint += " attrgrp=\"" + Device[index].attrgrp + "\"";
         devPrint += " attrname=\"" + Device[index].attrname + "\"";
         devPrint += " fqattrname=\"" + Device[index].fqattrname + "\"";
-        devPrint += " reference=\"" + Device[index].reference + "\"";
-        devPrint += " mappedReference=\"" + Device[index].mappedReference + "\"";
+        devPrint += " reference=\"" + System.Security.SecurityElement.Escape(Device[index].reference) + "\"";
+        devPrint += " mappedReference=\"" + System.Security.SecurityElement.Escape(Device[index].mappedReference) + "\"";
         devPrint += " property=\"" + Device[index].property + "\"";
         devPrint += " sequence=\"" + Device[index].sequence + "\"";
         devPrint += " />";

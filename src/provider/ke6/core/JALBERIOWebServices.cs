@@ -46,7 +46,7 @@ namespace TaldeLio
 			//
 			// invoke the RetrieveCurrentSiteTime call to get the "current" time from the site
 			// director. We only invoke this if 3 minutes has elapsed since the agent started,
-			// or the last time we checked. During the intervening time, we return the cached
+			// or the last time we got it. During the intervening time, we return the cached
 			// site time to reduce network load.
 			//
 			if (currTime.CompareTo(timeToResync) > 0)
@@ -80,6 +80,7 @@ namespace TaldeLio
 						catch (Exception e)
 						{
 							JALBERIOLogger.LogEntry(6000, filename, "getCurrentSiteTime", "TimeSoapClient.GetType failed with " + e);
+							TimeSoapClient = null;
 							continue;
 						}
 						break;
@@ -100,20 +101,21 @@ namespace TaldeLio
 							null,
 							TimeSoapClient,
 							null);
-						JALBERIOLogger.LogEntry(1000, filename, "getCurrentSiteTime", "JALBERIO API: GetCurrentTime returned:<" + currentSiteTime + ">");
 						currentSiteTime = xnodes[1].text;
+						JALBERIOLogger.LogEntry(1000, filename, "getCurrentSiteTime", "JALBERIO API: GetCurrentTime returned:<" + currentSiteTime + ">");
 
 					}
 					catch (Exception e)
 					{
 						JALBERIOLogger.LogEntry(6000, filename, "getCurrentSiteTime", "InvokeMember failed with " + e);
-						currentSiteTime = "0";
+						currentSiteTime = "";
 						continue;
 					}
 					break;
 				}
 				JALBERIOLogger.LogEntry(1000, filename, "getCurrentSiteTime", "Current time on server is : " + currentSiteTime);
-				timeToResync = currTime.AddMinutes(3);
+				if (currentSiteTime != "")
+					timeToResync = currTime.AddMinutes(3);
 				cached = false;
 			}
 			else
@@ -231,6 +233,7 @@ namespace TaldeLio
 			{
 				try
 				{
+					connectionFailed = false;
 					if (i > 0)
 					{
 						Thread.Sleep(JALBERIOUtils.GetwebServiceRetryInterval() * 1000);
@@ -475,6 +478,7 @@ namespace TaldeLio
 			{
 				try
 				{
+					connectionFailed = false;
 					if (i > 0)
 					{
 						Thread.Sleep(JALBERIOUtils.GetwebServiceRetryInterval() * 1000);
@@ -637,6 +641,7 @@ namespace TaldeLio
 			{
 				try
 				{
+					connectionFailed = false;
 					if (i > 0)
 					{
 						Thread.Sleep(JALBERIOUtils.GetwebServiceRetryInterval() * 1000);
@@ -762,6 +767,7 @@ namespace TaldeLio
 			{
 				try
 				{
+					connectionFailed = false;
 					if (i > 0)
 					{
 						Thread.Sleep(JALBERIOUtils.GetwebServiceRetryInterval() * 1000);
@@ -885,6 +891,7 @@ namespace TaldeLio
 			{
 				try
 				{
+					connectionFailed = false;
 					if (i > 0)
 					{
 						Thread.Sleep(JALBERIOUtils.GetwebServiceRetryInterval() * 1000);
@@ -947,6 +954,7 @@ namespace TaldeLio
 			{
 				priority = (string)args[3];
 				status = (string)args[4];
+				returnParams = (string[])args[5];
 
 				JALBERIOLogger.LogEntry(3000, filename, "sendCommand", "priority : <" + priority + ">");
 				JALBERIOLogger.LogEntry(3000, filename, "sendCommand", "status : <" + status + ">");
@@ -1188,6 +1196,7 @@ namespace TaldeLio
 			{
 				try
 				{
+					connectionFailed = false;
 					if (i > 0)
 					{
 						Thread.Sleep(JALBERIOUtils.GetwebServiceRetryInterval() * 1000);
@@ -1323,7 +1332,10 @@ namespace TaldeLio
 								concatenatedValueLine = concatenatedValueLine + JALBERIOUtils.GetoutputSeperatorChar();
 						}
 					if (singleLineOutput && !concatenatedValueLineRowMode)
-						Console.WriteLine("Here:" + concatenatedValueLine);
+					{
+						Console.WriteLine(concatenatedValueLine);
+						concatenatedValueLine = null;
+					}
 
 					if (concatenatedValueLineRowMode)
 						concatenatedValueLine = concatenatedValueLine + JALBERIOUtils.GetoutputSeperatorChar();
@@ -1363,6 +1375,7 @@ namespace TaldeLio
 			{
 				try
 				{
+					connectionFailed = false;
 					if (i > 0)
 					{
 						Thread.Sleep(JALBERIOUtils.GetwebServiceRetryInterval() * 1000);
@@ -1684,6 +1697,7 @@ namespace TaldeLio
 			{
 				try
 				{
+					connectionFailed = false;
 					if (i > 0)
 					{
 						Thread.Sleep(JALBERIOUtils.GetwebServiceRetryInterval() * 1000);
@@ -1897,7 +1911,7 @@ namespace TaldeLio
 			JALBERIOLogger.LogEntry(1000, filename, "ConvertUnits", "Collected Present Value=<" + ValueList[x] + ">");
 
 			//Convert f to c
-			if (ValueList[i] == JALBERIOUtils.GetMetasysFahrenheitUnit())
+			if (ValueList[i] == JALBERIOUtils.GetMetasysFahrenheitUnit() && ValueList[x] != "")
 			{
 				PV = (double)Convert.ToDouble(ValueList[x]);
 				PV = (PV - 32) / 1.8;
@@ -1907,7 +1921,7 @@ namespace TaldeLio
 			}
 
 			//Convert PF to percent
-			if (ValueList[y].IndexOf("PF_") == 0 && ValueList[i] == "")
+			if (ValueList[y].IndexOf("PF_") == 0 && ValueList[i] == "" && ValueList[x] != "")
 			{
 				newPV = (double)Convert.ToDouble(ValueList[x]);
 				newPV = newPV * 100;
@@ -2112,6 +2126,8 @@ namespace TaldeLio
 					"contains the correct Metasys IP Address/hostname, Metasys User Name, and Metasys Password. " +
 					"After correcting the problem, restart the agent.");
 					JALBERIOLogger.LogEntry(1000, filename, "SetupConnection", "jalberioSecurity.LoginUser failed with " + e);
+					rc = -1;
+					retStatus = e.Message;
 				}
 
 
