@@ -39,10 +39,6 @@ public class JALBERIODiscovery
     public static int ReadDeviceXMLFile(string itmdir, string JALBERIODeviceDefinitionFile)
     {
 
-        int trcLvl = 3000;
-        string trcKey = filename;
-        string trcClass = "ReadDeviceXMLFile";
-
         String deviceName = null;
         String unitName = null;
         String attrLabel = null;
@@ -55,18 +51,18 @@ public class JALBERIODiscovery
         string attrgrp = null;
         string refobjtype = null;
 
-        JALBERIOLogger.LogEntry(trcLvl, trcKey, trcClass, "Entry w/ file=<"+itmdir+"\\"+JALBERIODeviceDefinitionFile+">");
+        JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "ReadDeviceXMLFile", "Entry w/ file=<"+itmdir+"\\"+JALBERIODeviceDefinitionFile+">");
         string[] fqSchemaFilespec = Directory.GetFiles(itmdir, JALBERIODeviceDefinitionFile);
         if (fqSchemaFilespec.Length == 0)
         {
-            JALBERIOLogger.LogEntry(6000, filename, "ReadDeviceXMLFile", "Device XML file found: NONE" );
-            JALBERIOLogger.LogEntry(3000, filename, "ReadDeviceXMLFile", "Exit: return -1");
+            JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "ReadDeviceXMLFile", "Device XML file found: NONE" );
+            JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "ReadDeviceXMLFile", "Exit: return -1");
             return -1;
         }
         else
         {
             for (int i = 0; i < fqSchemaFilespec.Length; i++)
-                JALBERIOLogger.LogEntry(MAX_FOLDERS, filename, "ReadDeviceXMLFile", "Device XML file found: " + fqSchemaFilespec[i]);
+                JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "ReadDeviceXMLFile", "Device XML file found: " + fqSchemaFilespec[i]);
 
             int iDevDef = -1;
             int iUnitDef = -1;
@@ -74,7 +70,7 @@ public class JALBERIODiscovery
 
             for (int n = 0; n < fqSchemaFilespec.Length; n++)
             {
-                JALBERIOLogger.LogEntry(2000, filename, "ReadDeviceXMLFile", "Processing: " + fqSchemaFilespec[n]);
+                JALBERIOLogger.LogEntry(Global.LOW_LOW_DEBUG, filename, "ReadDeviceXMLFile", "Processing: " + fqSchemaFilespec[n]);
 
                 XmlTextReader reader = new XmlTextReader(fqSchemaFilespec[n]);
                 reader.XmlResolver = null;
@@ -95,13 +91,13 @@ public class JALBERIODiscovery
                         }
                         if (reader.Name == "device_desc" && deviceName == null)
                         {
-                            JALBERIOLogger.LogEntry(6000, filename, "ReadDeviceXMLFile", "<" + reader.Name + "> element required attribute <device> is missing");
+                            JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "ReadDeviceXMLFile", "<" + reader.Name + "> element required attribute <device> is missing");
                             deviceName = "NOT_SPECIFIED";
                         }
 
                         if (deviceName != null)
                         {
-                            JALBERIOLogger.LogEntry(2000, filename, "ReadDeviceXMLFile", "device=<" + deviceName + ">");
+                            JALBERIOLogger.LogEntry(Global.LOW_LOW_DEBUG, filename, "ReadDeviceXMLFile", "device=<" + deviceName + ">");
 
 
                             // from <device> create new entry in DeviceMetadata[0]
@@ -123,7 +119,7 @@ public class JALBERIODiscovery
                             if (attrLabel != null)
                             {
 
-                                JALBERIOLogger.LogEntry(2000, filename, "ReadDeviceXMLFile", "label=<" + attrLabel + ">  type=<" + attrType + ">  maxlen=<" + attrMaxLen + ">  scale=<" + attrScale + ">");
+                                JALBERIOLogger.LogEntry(Global.LOW_LOW_DEBUG, filename, "ReadDeviceXMLFile", "label=<" + attrLabel + ">  type=<" + attrType + ">  maxlen=<" + attrMaxLen + ">  scale=<" + attrScale + ">");
 
                                 // from <property> elements within <propertyDefs> and <device> scope
                                 DeviceMetadata[iDevDef].attrName     [iAttrDef] = attrLabel;
@@ -134,24 +130,24 @@ public class JALBERIODiscovery
 
                                 if (attrType == null)
                                 {
-                                    JALBERIOLogger.LogEntry(6000, filename, "ReadDeviceXMLFile", "<" + reader.Name + "> element of device=<" + DeviceMetadata[iDevDef].deviceName + ">  label=<" + attrLabel + ">  required attribute <type> is missing");
+                                    JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "ReadDeviceXMLFile", "<" + reader.Name + "> element of device=<" + DeviceMetadata[iDevDef].deviceName + ">  label=<" + attrLabel + ">  required attribute <type> is missing");
                                 }
                                 else if (attrType != "string" && attrType != "numeric")
                                 {
-                                    JALBERIOLogger.LogEntry(6000, filename, "ReadDeviceXMLFile", "<" + reader.Name + "> element of device=<" + DeviceMetadata[iDevDef].deviceName + ">  label=<" + attrLabel + ">  required attribute <type> is invalid value of <" +attrType+"> must be either string or numeric");
+                                    JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "ReadDeviceXMLFile", "<" + reader.Name + "> element of device=<" + DeviceMetadata[iDevDef].deviceName + ">  label=<" + attrLabel + ">  required attribute <type> is invalid value of <" +attrType+"> must be either string or numeric");
                                 }
                                 if (attrType == "string" && attrMaxLen == null)
                                 {
-                                    JALBERIOLogger.LogEntry(6000, filename, "ReadDeviceXMLFile", "<" + reader.Name + "> element of device=<" + DeviceMetadata[iDevDef].deviceName + ">  label=<" + attrLabel + ">  required attribute (for type=string) <maximum_length> is missing");
+                                    JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "ReadDeviceXMLFile", "<" + reader.Name + "> element of device=<" + DeviceMetadata[iDevDef].deviceName + ">  label=<" + attrLabel + ">  required attribute (for type=string) <maximum_length> is missing");
                                 }
                                 if (attrType == "numeric" && attrScale == null)
                                 {
-                                    JALBERIOLogger.LogEntry(6000, filename, "ReadDeviceXMLFile", "<" + reader.Name + "> element of device=<" + DeviceMetadata[iDevDef].deviceName + ">  label=<" + attrLabel + ">  required attribute (for type=numeric) <scale> is missing");
+                                    JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "ReadDeviceXMLFile", "<" + reader.Name + "> element of device=<" + DeviceMetadata[iDevDef].deviceName + ">  label=<" + attrLabel + ">  required attribute (for type=numeric) <scale> is missing");
                                 }
                             }
                             else if (reader.Name == "property")
                             {
-                                JALBERIOLogger.LogEntry(6000, filename, "ReadDeviceXMLFile", "<" + reader.Name + "> element of device=<" + DeviceMetadata[iDevDef].deviceName + "> required attribute <label> is missing");
+                                JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "ReadDeviceXMLFile", "<" + reader.Name + "> element of device=<" + DeviceMetadata[iDevDef].deviceName + "> required attribute <label> is missing");
                             }
 
                         }   //else [if (deviceName != null)]
@@ -170,7 +166,7 @@ public class JALBERIODiscovery
                         }
                         if (reader.Name == "unit_desc" && unitName == null)
                         {
-                            JALBERIOLogger.LogEntry(6000, filename, "ReadDeviceXMLFile", "<" + reader.Name + "> element required attribute <unit> is missing");
+                            JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "ReadDeviceXMLFile", "<" + reader.Name + "> element required attribute <unit> is missing");
                             unitName = "NOT_SPECIFIED";
                         }
                         if (unitName != null)
@@ -178,7 +174,7 @@ public class JALBERIODiscovery
                             pattern = reader.GetAttribute("pattern");
                             attrgrp = reader.GetAttribute("attrgrp");
 
-                            JALBERIOLogger.LogEntry(2000, filename, "ReadDeviceXMLFile", "unit=<" + unitName + ">>  pattern = <" + pattern + ">  attrgrp = <" + attrgrp + ">");
+                            JALBERIOLogger.LogEntry(Global.LOW_LOW_DEBUG, filename, "ReadDeviceXMLFile", "unit=<" + unitName + ">>  pattern = <" + pattern + ">  attrgrp = <" + attrgrp + ">");
 
 
                             // from <unit> create new entry in UnitMetadata[0]
@@ -193,11 +189,11 @@ public class JALBERIODiscovery
 
                             if (attrgrp == null)
                             {
-                                JALBERIOLogger.LogEntry(6000, filename, "ReadDeviceXMLFile", "<" + reader.Name + "> element unit=<" + unitName + ">  required attribute <attrgrp> is missing");
+                                JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "ReadDeviceXMLFile", "<" + reader.Name + "> element unit=<" + unitName + ">  required attribute <attrgrp> is missing");
                             }
                             if (pattern == null)
                             {
-                                JALBERIOLogger.LogEntry(6000, filename, "ReadDeviceXMLFile", "<" + reader.Name + "> element unit=<" + unitName + ">  required attribute <pattern> is missing");
+                                JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "ReadDeviceXMLFile", "<" + reader.Name + "> element unit=<" + unitName + ">  required attribute <pattern> is missing");
                             }
 
                         }
@@ -214,7 +210,7 @@ public class JALBERIODiscovery
 
                             if (attrLabel != null)
                             {
-                                JALBERIOLogger.LogEntry(2000, filename, "ReadDeviceXMLFile", "label=<" + attrLabel + ">  type=<" + attrType + ">  maxlen=<" + attrMaxLen + ">  scale=<" + attrScale + ">  refname=<" + attrRef + ">  metric=<" + attrMetric + ">");
+                                JALBERIOLogger.LogEntry(Global.LOW_LOW_DEBUG, filename, "ReadDeviceXMLFile", "label=<" + attrLabel + ">  type=<" + attrType + ">  maxlen=<" + attrMaxLen + ">  scale=<" + attrScale + ">  refname=<" + attrRef + ">  metric=<" + attrMetric + ">");
 
                                 // from <property> elements within <unit>
                                 UnitMetadata[iUnitDef].attrName       [iAttrDef] = attrLabel;
@@ -229,33 +225,33 @@ public class JALBERIODiscovery
 
                                 if (attrType == null)
                                 {
-                                    JALBERIOLogger.LogEntry(6000, filename, "ReadDeviceXMLFile", "<" + reader.Name + "> element of unit=<" + UnitMetadata[iUnitDef].unitName + ">  label=<" + attrLabel + ">  required attribute <type> is missing");
+                                    JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "ReadDeviceXMLFile", "<" + reader.Name + "> element of unit=<" + UnitMetadata[iUnitDef].unitName + ">  label=<" + attrLabel + ">  required attribute <type> is missing");
                                 }
                                 if (attrType == "string"  && attrMaxLen == null)
                                 {
-                                    JALBERIOLogger.LogEntry(6000, filename, "ReadDeviceXMLFile", "<" + reader.Name + "> element of unit=<" + UnitMetadata[iUnitDef].unitName + ">  label=<" + attrLabel + ">  required attribute (for type=string) <maximum_length> is missing");
+                                    JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "ReadDeviceXMLFile", "<" + reader.Name + "> element of unit=<" + UnitMetadata[iUnitDef].unitName + ">  label=<" + attrLabel + ">  required attribute (for type=string) <maximum_length> is missing");
                                 }
                                 if (attrType == "numeric" && attrScale == null)
                                 {
-                                    JALBERIOLogger.LogEntry(6000, filename, "ReadDeviceXMLFile", "<" + reader.Name + "> element of unit=<" + UnitMetadata[iUnitDef].unitName + ">  label=<" + attrLabel + ">  required attribute (for type=numeric) <scale> is missing");
+                                    JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "ReadDeviceXMLFile", "<" + reader.Name + "> element of unit=<" + UnitMetadata[iUnitDef].unitName + ">  label=<" + attrLabel + ">  required attribute (for type=numeric) <scale> is missing");
                                 }
                                 if (attrRef == null)
                                 {
-                                    JALBERIOLogger.LogEntry(6000, filename, "ReadDeviceXMLFile", "<" + reader.Name + "> element of unit=<" + UnitMetadata[iUnitDef].unitName + ">  label=<" + attrLabel + ">  required attribute <refname> is missing");
+                                    JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "ReadDeviceXMLFile", "<" + reader.Name + "> element of unit=<" + UnitMetadata[iUnitDef].unitName + ">  label=<" + attrLabel + ">  required attribute <refname> is missing");
                                 }
                                 if (attrMetric == null)
                                 {
-                                    JALBERIOLogger.LogEntry(6000, filename, "ReadDeviceXMLFile", "<" + reader.Name + "> element of unit=<" + UnitMetadata[iUnitDef].unitName + ">  label=<" + attrLabel + ">  required attribute <metric> is missing");
+                                    JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "ReadDeviceXMLFile", "<" + reader.Name + "> element of unit=<" + UnitMetadata[iUnitDef].unitName + ">  label=<" + attrLabel + ">  required attribute <metric> is missing");
                                 }
                                 if (refobjtype == null)
                                 {
-                                    JALBERIOLogger.LogEntry(6000, filename, "ReadDeviceXMLFile", "<" + reader.Name + "> element of unit=<" + UnitMetadata[iUnitDef].unitName + ">  label=<" + attrLabel + ">  required attribute <refobjtype> is missing");
+                                    JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "ReadDeviceXMLFile", "<" + reader.Name + "> element of unit=<" + UnitMetadata[iUnitDef].unitName + ">  label=<" + attrLabel + ">  required attribute <refobjtype> is missing");
                                 }
                             }
 
                             else if (reader.Name == "property")
                             {
-                                JALBERIOLogger.LogEntry(6000, filename, "ReadDeviceXMLFile", "<" + reader.Name + "> element of unit=<" + UnitMetadata[iUnitDef].unitName + "> required attribute <label> is missing");
+                                JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "ReadDeviceXMLFile", "<" + reader.Name + "> element of unit=<" + UnitMetadata[iUnitDef].unitName + "> required attribute <label> is missing");
                             }
 
                         }   //else [if (unitName != null)]
@@ -282,9 +278,9 @@ public class JALBERIODiscovery
                             continue;
                         }
                         if (reader.Name == "objtype" && deviceName == null)
-                            JALBERIOLogger.LogEntry(6000, filename, "ReadDeviceXMLFile", "<" + reader.Name + "> element required attribute <name> is missing");
+                            JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "ReadDeviceXMLFile", "<" + reader.Name + "> element required attribute <name> is missing");
                         if (reader.Name == "objtype" && attrType == null)
-                            JALBERIOLogger.LogEntry(6000, filename, "ReadDeviceXMLFile", "<" + reader.Name + "> element required attribute <objcode> is missing");
+                            JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "ReadDeviceXMLFile", "<" + reader.Name + "> element required attribute <objcode> is missing");
                         if (deviceName != null)
                         {
                             DeviceTypeMetadata[iAttrDef] = new DeviceTypeMeta();
@@ -313,11 +309,11 @@ public class JALBERIODiscovery
                             continue;
                         }
                         if (reader.Name == "subnode_desc" && deviceName == null)
-                            JALBERIOLogger.LogEntry(6000, filename, "ReadDeviceXMLFile", "<" + reader.Name + "> element required attribute <subnodename> is missing");
+                            JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "ReadDeviceXMLFile", "<" + reader.Name + "> element required attribute <subnodename> is missing");
                         if (reader.Name == "subnode_desc" && attrType == null)
-                            JALBERIOLogger.LogEntry(6000, filename, "ReadDeviceXMLFile", "<" + reader.Name + "> element required attribute <subnodetype> is missing");
+                            JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "ReadDeviceXMLFile", "<" + reader.Name + "> element required attribute <subnodetype> is missing");
                         if (reader.Name == "subnode_desc" && pattern == null)
-                            JALBERIOLogger.LogEntry(6000, filename, "ReadDeviceXMLFile", "<" + reader.Name + "> element required attribute <pattern> is missing");
+                            JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "ReadDeviceXMLFile", "<" + reader.Name + "> element required attribute <pattern> is missing");
                         if (deviceName != null)
                         {
                             SubnodeMetadata[iAttrDef] = new SubnodeMeta();
@@ -346,15 +342,15 @@ public class JALBERIODiscovery
 
 
             if(null == DeviceMetadata[0])
-                JALBERIOLogger.LogEntry(3000, filename, "ReadDeviceXMLFile", "XML: DeviceMetadata[0] = NULL");
+                JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "ReadDeviceXMLFile", "XML: DeviceMetadata[0] = NULL");
             else if(null == DeviceMetadata[0].deviceName)
-                JALBERIOLogger.LogEntry(3000, filename, "ReadDeviceXMLFile", "XML: DeviceMetadata[0].deviceName = NULL");
+                JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "ReadDeviceXMLFile", "XML: DeviceMetadata[0].deviceName = NULL");
             for (int i = 0; DeviceMetadata[i] != null && DeviceMetadata[i].deviceName != null; i++)
             {
-                JALBERIOLogger.LogEntry(2000, filename, "ReadDeviceXMLFile", "XML device name: DeviceMetadata[" + i + "] = <" + DeviceMetadata[i].deviceName + ">");
+                JALBERIOLogger.LogEntry(Global.LOW_LOW_DEBUG, filename, "ReadDeviceXMLFile", "XML device name: DeviceMetadata[" + i + "] = <" + DeviceMetadata[i].deviceName + ">");
                 for (int i4 = 0; DeviceMetadata[i].attrName[i4] != null; i4++)
                 {
-                    JALBERIOLogger.LogEntry(2000, filename, "ReadDeviceXMLFile",
+                    JALBERIOLogger.LogEntry(Global.LOW_LOW_DEBUG, filename, "ReadDeviceXMLFile",
                         "XML attrName=<" + DeviceMetadata[i].attrName[i4] +
                         ">  type=<" + DeviceMetadata[i].dataType[i4] +
                         ">  maxlen=<" + DeviceMetadata[i].maximumLength[i4] +
@@ -363,17 +359,17 @@ public class JALBERIODiscovery
             }
 
             if(null == UnitMetadata[0])
-                JALBERIOLogger.LogEntry(3000, filename, "ReadDeviceXMLFile", "XML: UnitMetadata[0] = NULL");
+                JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "ReadDeviceXMLFile", "XML: UnitMetadata[0] = NULL");
             else if(null == UnitMetadata[0].unitName)
-                JALBERIOLogger.LogEntry(3000, filename, "ReadDeviceXMLFile", "XML: UnitMetadata[0].unitName = NULL");
+                JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "ReadDeviceXMLFile", "XML: UnitMetadata[0].unitName = NULL");
 
             for (int i = 0; UnitMetadata[i] != null && UnitMetadata[i].unitName != null; i++)
             {
-                JALBERIOLogger.LogEntry(2000, filename, "ReadDeviceXMLFile", "XML unit name: UnitMetadata[" + i + "] = <" + UnitMetadata[i].unitName + ">  pattern=<" + UnitMetadata[i].pattern+">  attrgrp=<"+UnitMetadata[i].attrgrp+"> totalAttrs=<"+UnitMetadata[i].totalAttrs+">");
+                JALBERIOLogger.LogEntry(Global.LOW_LOW_DEBUG, filename, "ReadDeviceXMLFile", "XML unit name: UnitMetadata[" + i + "] = <" + UnitMetadata[i].unitName + ">  pattern=<" + UnitMetadata[i].pattern+">  attrgrp=<"+UnitMetadata[i].attrgrp+"> totalAttrs=<"+UnitMetadata[i].totalAttrs+">");
 
                 for (int i4 = 0; UnitMetadata[i].attrName[i4] != null; i4++)
                 {
-                    JALBERIOLogger.LogEntry(2000, filename, "ReadDeviceXMLFile",
+                    JALBERIOLogger.LogEntry(Global.LOW_LOW_DEBUG, filename, "ReadDeviceXMLFile",
                         "XML attrName=<" + UnitMetadata[i].attrName[i4] +
                         ">  type=<" + UnitMetadata[i].dataType[i4] +
                         ">  maxlen=<" + UnitMetadata[i].maximumLength[i4] +
@@ -386,23 +382,23 @@ public class JALBERIODiscovery
             }
 
             if(null == DeviceTypeMetadata[0])
-                JALBERIOLogger.LogEntry(3000, filename, "ReadDeviceXMLFile", "XML: DeviceTypeMetadata[0] = NULL");
+                JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "ReadDeviceXMLFile", "XML: DeviceTypeMetadata[0] = NULL");
             else if(null == DeviceTypeMetadata[0].name)
-                JALBERIOLogger.LogEntry(3000, filename, "ReadDeviceXMLFile", "XML: DeviceTypeMetadata[0].name = NULL");
+                JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "ReadDeviceXMLFile", "XML: DeviceTypeMetadata[0].name = NULL");
 
             for (int i = 0; DeviceTypeMetadata[i] != null && DeviceTypeMetadata[i].name != null; i++)
             {
-                JALBERIOLogger.LogEntry(2000, filename, "ReadDeviceXMLFile", "XML device type name: DeviceTypeMetadata[" + i + "] = <" + DeviceTypeMetadata[i].name +">  objtype=<"+DeviceTypeMetadata[i].objcode+">");
+                JALBERIOLogger.LogEntry(Global.LOW_LOW_DEBUG, filename, "ReadDeviceXMLFile", "XML device type name: DeviceTypeMetadata[" + i + "] = <" + DeviceTypeMetadata[i].name +">  objtype=<"+DeviceTypeMetadata[i].objcode+">");
 
             }
 
             for (int i = 0; SubnodeMetadata[i] != null && SubnodeMetadata[i].subnodeName != null; i++)
             {
-                JALBERIOLogger.LogEntry(2000, filename, "ReadDeviceXMLFile", "XML subnode name: SubnodeMetadata[" + i + "] = <" + SubnodeMetadata[i].subnodeName + ">  pattern=<" + SubnodeMetadata[i].pattern+">  type=<"+SubnodeMetadata[i].subnodeType+">");
+                JALBERIOLogger.LogEntry(Global.LOW_LOW_DEBUG, filename, "ReadDeviceXMLFile", "XML subnode name: SubnodeMetadata[" + i + "] = <" + SubnodeMetadata[i].subnodeName + ">  pattern=<" + SubnodeMetadata[i].pattern+">  type=<"+SubnodeMetadata[i].subnodeType+">");
 
             }
 
-            JALBERIOLogger.LogEntry(3000, filename, "ReadDeviceXMLFile", "Exit");
+            JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "ReadDeviceXMLFile", "Exit");
             return 0;
 
         }   //else [if (fqSchemaFilespec.Length == 0)]
@@ -412,7 +408,7 @@ public class JALBERIODiscovery
 
 public static void CreateMasterDeviceReference(String[] metasysDevices)
 {
-    JALBERIOLogger.LogEntry(3000, filename, "CreateMasterDeviceReference", "Entry w/ useFileBasedDiscovery=<"+JALBERIOUtils.GetuseFileBasedDiscovery()+">");
+    JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "CreateMasterDeviceReference", "Entry w/ useFileBasedDiscovery=<"+JALBERIOUtils.GetuseFileBasedDiscovery()+">");
 
     int devCount = 0;
     int fsubcount = 0;
@@ -434,7 +430,7 @@ public static void CreateMasterDeviceReference(String[] metasysDevices)
 
         if(Device[devCount].metasysObjectType == "Folder")
         {
-            JALBERIOLogger.LogEntry(MAX_FOLDERS, filename, "CreateMasterDeviceReference", "Device[" + devCount + "].metasysName=<"+Device[devCount].metasysName+"> is a Folder, so skip the subnode processing");
+            JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "CreateMasterDeviceReference", "Device[" + devCount + "].metasysName=<"+Device[devCount].metasysName+"> is a Folder, so skip the subnode processing");
             devCount++;
             continue;
         }
@@ -443,7 +439,7 @@ public static void CreateMasterDeviceReference(String[] metasysDevices)
         string[] s = Device[devCount].reference.Split('/');
         if (JALBERIOUtils.GetuseFileBasedDiscovery() == false && s.Length < 2)
         {
-            JALBERIOLogger.LogEntry(6000, filename, "CreateMasterDeviceReference", "format of reference item <" + Device[devCount].reference + "> is incorrect (no / delimiter found)");
+            JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "CreateMasterDeviceReference", "format of reference item <" + Device[devCount].reference + "> is incorrect (no / delimiter found)");
             folderName = "N/A";
         }
         else
@@ -451,12 +447,12 @@ public static void CreateMasterDeviceReference(String[] metasysDevices)
             string[] folderArr;
             if (JALBERIOUtils.GetuseFileBasedDiscovery() == true && s.Length < 2)
             {
-                JALBERIOLogger.LogEntry(MAX_FOLDERS, filename, "CreateMasterDeviceReference", "Host/Device=<not specified>  Folder=<" + s[0] + ">");
+                JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "CreateMasterDeviceReference", "Host/Device=<not specified>  Folder=<" + s[0] + ">");
                 folderArr = s[0].Split('.');
             }
             else
             {
-                JALBERIOLogger.LogEntry(MAX_FOLDERS, filename, "CreateMasterDeviceReference", "Host/Device=<" + s[0] + ">  Folder=<" + s[1] + ">");
+                JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "CreateMasterDeviceReference", "Host/Device=<" + s[0] + ">  Folder=<" + s[1] + ">");
                 folderArr = s[1].Split('.');
             }
             if (folderArr.Length > 2)
@@ -464,10 +460,10 @@ public static void CreateMasterDeviceReference(String[] metasysDevices)
                 folderName = folderArr[(folderArr.Length - 2)]; // Folder name portion of itmEnergyV.Meter_PF
 
                 // We've discovered there are mismatches in agent configs we have deployed in the field so that the folder names in the itm_metasysmapping.txt, added in Gen 3, don't match the directory they came from. They must match, so we are comparing both and if they don't match, we'll log a warning and use the directory name, since the agent configuration conditions in the guides will maintain its accuracy moving forward.
-                JALBERIOLogger.LogEntry(MAX_FOLDERS, filename, "CreateMasterDeviceReference", "Searching for a Device[].reference that starts with JALBERIOUtils.metasysFolders[]");
+                JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "CreateMasterDeviceReference", "Searching for a Device[].reference that starts with JALBERIOUtils.metasysFolders[]");
                 for(int j = 0; null != JALBERIOUtils.metasysFolders[j]; j++)
                 {
-                    JALBERIOLogger.LogEntry(MAX_FOLDERS, filename, "CreateMasterDeviceReference", "JALBERIOUtils.metasysFolders["+j+"]=<" +JALBERIOUtils.metasysFolders[j]+">");
+                    JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "CreateMasterDeviceReference", "JALBERIOUtils.metasysFolders["+j+"]=<" +JALBERIOUtils.metasysFolders[j]+">");
 
                     string[] arr1 = JALBERIOUtils.metasysFolders[j].Split(JALBERIOUtils.GetoutputSeperatorChar());
                     string metasysFolder = arr1[0]+JALBERIOUtils.GetmetasysNameDelimiter();
@@ -477,7 +473,7 @@ public static void CreateMasterDeviceReference(String[] metasysDevices)
                     {
                         if(metasysFolderName != folderName)
                         {
-                            JALBERIOLogger.LogEntry(MAX_FOLDERS, filename, "CreateMasterDeviceReference", "Overriding folderName of <"+folderName+">  to be <"+metasysFolderName+"> because Metasys folder was renamed (Metasys object Name doesn't match Reference Item)");
+                            JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "CreateMasterDeviceReference", "Overriding folderName of <"+folderName+">  to be <"+metasysFolderName+"> because Metasys folder was renamed (Metasys object Name doesn't match Reference Item)");
                             folderName = metasysFolderName;
                         }
                         break;
@@ -488,7 +484,7 @@ public static void CreateMasterDeviceReference(String[] metasysDevices)
             {
                 folderName = "none";
             }
-            JALBERIOLogger.LogEntry(MAX_FOLDERS, filename, "CreateMasterDeviceReference", "folderName=<" + folderName + ">");
+            JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "CreateMasterDeviceReference", "folderName=<" + folderName + ">");
         }
 
 
@@ -506,7 +502,7 @@ public static void CreateMasterDeviceReference(String[] metasysDevices)
         }
         if (folderName != objName && bObjNameUsed == false)
         {
-            JALBERIOLogger.LogEntry(6000, filename, "CreateMasterDeviceReference", "The Metasys folder name <" + folderName + "> contains character(s) which are not allowed by ITM, so this folder will be represented as <" + objName + "> within Tivoli");
+            JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "CreateMasterDeviceReference", "The Metasys folder name <" + folderName + "> contains character(s) which are not allowed by ITM, so this folder will be represented as <" + objName + "> within Tivoli");
         }
 
         Device[devCount].subnode              = objName;
@@ -515,7 +511,7 @@ public static void CreateMasterDeviceReference(String[] metasysDevices)
         
         if (null == objName)
         {
-            JALBERIOLogger.LogEntry(6000, filename, "CreateMasterDeviceReference", "Metasys Object Name=<" + Device[devCount].metasysName + "> does not contain the (.) delimiter, so cannot discern subnode portion of name from device portion, using reference.");
+            JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "CreateMasterDeviceReference", "Metasys Object Name=<" + Device[devCount].metasysName + "> does not contain the (.) delimiter, so cannot discern subnode portion of name from device portion, using reference.");
             string[] arr2 = Device[devCount].reference.Split('.');
             if (arr2.Length > 1)
             {
@@ -526,7 +522,7 @@ public static void CreateMasterDeviceReference(String[] metasysDevices)
 
         if (objName == null || objName == "none")
         {
-            JALBERIOLogger.LogEntry(MAX_FOLDERS, filename, "CreateMasterDeviceReference", "subnodeName=<"+objName+"> thus no entry in the Subnode array will be made for this device.");
+            JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "CreateMasterDeviceReference", "subnodeName=<"+objName+"> thus no entry in the Subnode array will be made for this device.");
             devCount++;
             continue;
         }
@@ -536,13 +532,13 @@ public static void CreateMasterDeviceReference(String[] metasysDevices)
 
         // create an entry in the Subnode array for each subnode name that is found within the device name
         if (SubnodeMetadata[0] == null)
-            JALBERIOLogger.LogEntry(MAX_FOLDERS, filename, "CreateMasterDeviceReference", "No subnodes found in jalberio_devices.xml");
+            JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "CreateMasterDeviceReference", "No subnodes found in jalberio_devices.xml");
         for (int j = 0; SubnodeMetadata[j] != null; j++)
         {
            try
            {
 
-            JALBERIOLogger.LogEntry(MAX_FOLDERS, filename, "CreateMasterDeviceReference", "Searching for match to pattern <" + SubnodeMetadata[j].pattern+">  compare field=<"+compareField+"> Device["+devCount+"].metasysName=<"+Device[devCount].metasysName+">  reference=<"+Device[devCount].reference+">");
+            JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "CreateMasterDeviceReference", "Searching for match to pattern <" + SubnodeMetadata[j].pattern+">  compare field=<"+compareField+"> Device["+devCount+"].metasysName=<"+Device[devCount].metasysName+">  reference=<"+Device[devCount].reference+">");
 
             Regex regexExp = new Regex(SubnodeMetadata[j].pattern);
             Match matches = null;
@@ -557,7 +553,7 @@ public static void CreateMasterDeviceReference(String[] metasysDevices)
                 matches = regexExp.Match(Device[devCount].metasysName);
             if (matches.Success)
             {
-                JALBERIOLogger.LogEntry(MAX_FOLDERS, filename, "CreateMasterDeviceReference", "Match found: pattern <" + SubnodeMetadata[j].pattern + ">  in Device[" + devCount + "].metasysName=<" + Device[devCount].metasysName + ">");
+                JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "CreateMasterDeviceReference", "Match found: pattern <" + SubnodeMetadata[j].pattern + ">  in Device[" + devCount + "].metasysName=<" + Device[devCount].metasysName + ">");
 
                 for (fsubcount = 0; Subnode[fsubcount] != null; fsubcount++)
                     if (Subnode[fsubcount].name == objName)
@@ -577,7 +573,7 @@ public static void CreateMasterDeviceReference(String[] metasysDevices)
                     Subnode[fsubcount].msn = productcode.ToUpper() + ":" + Subnode[fsubcount].name + ":" + Subnode[fsubcount].code;
                     Subnode[fsubcount].attrgrp = Subnode[fsubcount].type + "_nodes"; // BlkPtAdm_nodes  e.g. priority_nodes || Always_Scoped_Metasys_Devices
 
-                    JALBERIOLogger.LogEntry(MAX_FOLDERS, filename, "CreateMasterDeviceReference", "added Subnode[" + fsubcount + "].name=<" + Subnode[fsubcount].name + "> due to Device[" + devCount + "].metasysName=<" + Device[devCount].metasysName + ">  reference=<"+Device[devCount].reference+">");
+                    JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "CreateMasterDeviceReference", "added Subnode[" + fsubcount + "].name=<" + Subnode[fsubcount].name + "> due to Device[" + devCount + "].metasysName=<" + Device[devCount].metasysName + ">  reference=<"+Device[devCount].reference+">");
                     fsubcount++;
                 }
                 break;
@@ -587,12 +583,12 @@ public static void CreateMasterDeviceReference(String[] metasysDevices)
            }
            catch (ArgumentException e)
            {
-            JALBERIOLogger.LogEntry(6000, filename, "CreateMasterDeviceReference", "Invalid regular expression <" + SubnodeMetadata[j].pattern + "> for Subnode <" + SubnodeMetadata[j].subnodeName + ">");
-            JALBERIOLogger.LogEntry(6000, filename, "CreateMasterDeviceReference", "Failed with " + e);
+            JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "CreateMasterDeviceReference", "Invalid regular expression <" + SubnodeMetadata[j].pattern + "> for Subnode <" + SubnodeMetadata[j].subnodeName + ">");
+            JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "CreateMasterDeviceReference", "Failed with " + e);
            }
            catch (Exception e)
            {
-             JALBERIOLogger.LogEntry(6000, filename, "CreateMasterDeviceReference", "Failed with " + e);
+             JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "CreateMasterDeviceReference", "Failed with " + e);
            }
 
 
@@ -605,22 +601,22 @@ public static void CreateMasterDeviceReference(String[] metasysDevices)
 
 
     if(null == Device[0])
-        JALBERIOLogger.LogEntry(6000, filename, "CreateMasterDeviceReference", "No devices found.");
+        JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "CreateMasterDeviceReference", "No devices found.");
     else
     {
         // For debugging purposes, scan the list and print the devices that were added
         for (int i = 0; Device[i] != null; i++)
         {
-            JALBERIOLogger.LogEntry(2000, filename, "CreateMasterDeviceReference", "Device[" + i + "].metasysName=<" + Device[i].metasysName + ">  metasysObjectType=<" + Device[i].metasysObjectType + ">  metasysShortname=<" + Device[i].metasysShortname + ">  property=<" + Device[i].property + ">  reference=<" + Device[i].reference + ">  subnode=<" + Device[i].subnode + ">  attrgrp=<" + Device[i].attrgrp + ">  attrname=<" + Device[i].attrname + ">  fqattrname=<" + Device[i].fqattrname + ">  sequence=<" + Device[i].sequence + ">");
+            JALBERIOLogger.LogEntry(Global.LOW_LOW_DEBUG, filename, "CreateMasterDeviceReference", "Device[" + i + "].metasysName=<" + Device[i].metasysName + ">  metasysObjectType=<" + Device[i].metasysObjectType + ">  metasysShortname=<" + Device[i].metasysShortname + ">  property=<" + Device[i].property + ">  reference=<" + Device[i].reference + ">  subnode=<" + Device[i].subnode + ">  attrgrp=<" + Device[i].attrgrp + ">  attrname=<" + Device[i].attrname + ">  fqattrname=<" + Device[i].fqattrname + ">  sequence=<" + Device[i].sequence + ">");
         }
     }
     if(null == Subnode[0])
-        JALBERIOLogger.LogEntry(6000, filename, "CreateMasterDeviceReference", "No subnodes found.");
+        JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "CreateMasterDeviceReference", "No subnodes found.");
     else
     {
         for (int i = 0; Subnode[i] != null; i++)
         {
-            JALBERIOLogger.LogEntry(2000, filename, "CreateMasterDeviceReference", "Subnode[" + i + "].name = <" + Subnode[i].name + "> type=<" + Subnode[i].type + ">  code=<" + Subnode[i].code + ">");
+            JALBERIOLogger.LogEntry(Global.LOW_LOW_DEBUG, filename, "CreateMasterDeviceReference", "Subnode[" + i + "].name = <" + Subnode[i].name + "> type=<" + Subnode[i].type + ">  code=<" + Subnode[i].code + ">");
         }
     }
 
@@ -629,18 +625,18 @@ public static void CreateMasterDeviceReference(String[] metasysDevices)
 
 
     // Now look at the populated Device/Subnode arrays to derive items, such as static Folders like "2nd_Floor"
-    JALBERIOLogger.LogEntry(2000, filename, "CreateMasterDeviceReference", "Start VIRTUAL device discovery");
+    JALBERIOLogger.LogEntry(Global.LOW_LOW_DEBUG, filename, "CreateMasterDeviceReference", "Start VIRTUAL device discovery");
     for (int j = 0; Subnode[j] != null; j++)
     {
         for (int j2 = 0; UnitMetadata[j2] != null && null != UnitMetadata[j2].unitName; j2++)
         {
-            JALBERIOLogger.LogEntry(2000, filename, "CreateMasterDeviceReference", "Searching for matches of Subnode[" + j + "].type=<" + Subnode[j].type + "> name=<"+Subnode[j].name+">");
+            JALBERIOLogger.LogEntry(Global.LOW_LOW_DEBUG, filename, "CreateMasterDeviceReference", "Searching for matches of Subnode[" + j + "].type=<" + Subnode[j].type + "> name=<"+Subnode[j].name+">");
 
             if (UnitMetadata[j2].unitName == Subnode[j].type)
             {
                 for (int j3 = 0; Device[j3] != null && j3 < derivedStart; j3++)
                 {
-                    JALBERIOLogger.LogEntry(2000, filename, "CreateMasterDeviceReference", "Checking Device[" + j3 + "].subnode=<" + Device[j3].subnode + ">  compared to Subnode[" + j + "].name=<" + Subnode[j].name + ">");
+                    JALBERIOLogger.LogEntry(Global.LOW_LOW_DEBUG, filename, "CreateMasterDeviceReference", "Checking Device[" + j3 + "].subnode=<" + Device[j3].subnode + ">  compared to Subnode[" + j + "].name=<" + Subnode[j].name + ">");
 
                     if (Device[j3].subnode == Subnode[j].name)
                     {
@@ -671,7 +667,7 @@ public static void CreateMasterDeviceReference(String[] metasysDevices)
                                 }
                                 else
                                 {
-                                    JALBERIOLogger.LogEntry(6000, filename, "CreateMasterDeviceReference", "In Metasys folder <"+Device[j3].subnode+"> Device <"+Device[j3].metasysShortname+"> has an object type of <"+Device[j3].metasysObjectType+"> but the summary attribute group requires an object type compatible with <"+UnitMetadata[j2].deriveFromObjectType[j4]+">  therefore this object will not be associated with the summary attribute group");
+                                    JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "CreateMasterDeviceReference", "In Metasys folder <"+Device[j3].subnode+"> Device <"+Device[j3].metasysShortname+"> has an object type of <"+Device[j3].metasysObjectType+"> but the summary attribute group requires an object type compatible with <"+UnitMetadata[j2].deriveFromObjectType[j4]+">  therefore this object will not be associated with the summary attribute group");
                                 }
                             }   //if (Device[j3].metasysShortname == UnitMetadata[j2].deriveFromRef[j4])
 
@@ -687,7 +683,7 @@ public static void CreateMasterDeviceReference(String[] metasysDevices)
 
     for (int i = derivedStart; Device[i] != null; i++)
     {
-        JALBERIOLogger.LogEntry(2000, filename, "CreateMasterDeviceReference", "Device[" + i + "].metasysName=<" + Device[i].metasysName + ">  metasysObjectType=<" + Device[i].metasysObjectType + ">  metasysShortname=<" + Device[i].metasysShortname + ">  property=<" + Device[i].property + ">  reference=<" + Device[i].reference + ">  subnode=<" + Device[i].subnode + ">  attrgrp=<" + Device[i].attrgrp + ">  attrname=<" + Device[i].attrname + ">  fqattrname=<" + Device[i].fqattrname + ">  sequence=<" + Device[i].sequence + ">");
+        JALBERIOLogger.LogEntry(Global.LOW_LOW_DEBUG, filename, "CreateMasterDeviceReference", "Device[" + i + "].metasysName=<" + Device[i].metasysName + ">  metasysObjectType=<" + Device[i].metasysObjectType + ">  metasysShortname=<" + Device[i].metasysShortname + ">  property=<" + Device[i].property + ">  reference=<" + Device[i].reference + ">  subnode=<" + Device[i].subnode + ">  attrgrp=<" + Device[i].attrgrp + ">  attrname=<" + Device[i].attrname + ">  fqattrname=<" + Device[i].fqattrname + ">  sequence=<" + Device[i].sequence + ">");
     }
 
    
@@ -697,10 +693,10 @@ public static void CreateMasterDeviceReference(String[] metasysDevices)
 
     int devIndex = 0;
     for (devIndex = 0; Device[devIndex] != null; devIndex++);
-    JALBERIOLogger.LogEntry(4000, filename, "CreateMasterDeviceReference", "Total raw and derived devices being monitored = <" + devIndex + ">");
+    JALBERIOLogger.LogEntry((int)JALBERIOAgentLoggingLevel.INFO, filename, "CreateMasterDeviceReference", "Total raw and derived devices being monitored = <" + devIndex + ">");
 
 
-    JALBERIOLogger.LogEntry(3000, filename, "CreateMasterDeviceReference", "Exit");
+    JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "CreateMasterDeviceReference", "Exit");
     return;
 
 }   //CreateMasterDeviceReference
@@ -708,12 +704,7 @@ public static void CreateMasterDeviceReference(String[] metasysDevices)
 
 public static String[] DiscoverMetasys(string discoverytype, string agentBinDir, string siteDirector, string user, string pass, string[] deviceReferenceList)
 {
-    int trcLvl = 3000;
-    string trcKey = filename;
-    string trcClass = "DiscoverMetasys";
-
-
-    JALBERIOLogger.LogEntry(trcLvl, trcKey, trcClass, "Entry w/ discoverytype=<" + discoverytype + ">  agentBinDir=<" + agentBinDir+">  deviceReferenceList[0]=<"+(null == deviceReferenceList ? null : deviceReferenceList[0])+">");
+    JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "DiscoverMetasys", "Entry w/ discoverytype=<" + discoverytype + ">  agentBinDir=<" + agentBinDir+">  deviceReferenceList[0]=<"+(null == deviceReferenceList ? null : deviceReferenceList[0])+">");
 
 
     bool recurse = true;
@@ -733,7 +724,7 @@ public static String[] DiscoverMetasys(string discoverytype, string agentBinDir,
     string discoveryTxtFileBase = JALBERIOUtils.GetdiscoveryTxtFileBase();
     string instanceName = JALBERIOUtils.GetinstanceName();
     discoveryTxtFile = agtbin + "/" + discoveryTxtFileBase + "_" + instanceName + ".txt";
-    JALBERIOLogger.LogEntry(MAX_FOLDERS, trcKey, trcClass, "fqdiscoveryFile=<"+discoveryTxtFile+">");
+    JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "DiscoverMetasys", "fqdiscoveryFile=<"+discoveryTxtFile+">");
     if (discoverytype == "use existing")
     {
         if (System.IO.File.Exists(discoveryTxtFile) == true)
@@ -747,14 +738,14 @@ public static String[] DiscoverMetasys(string discoverytype, string agentBinDir,
             discoveryTxtFileReader.Close();
             for (i = 0; i < metasysDevices_fromTxt.Length && metasysDevices_fromTxt[i] != null; i++)
             {
-               JALBERIOLogger.LogEntry(2000, filename, "DiscoverMetasys", "From file <" + discoveryTxtFile + "> line[" + i + "]=<" + metasysDevices_fromTxt[i] + ">");
+               JALBERIOLogger.LogEntry(Global.LOW_LOW_DEBUG, filename, "DiscoverMetasys", "From file <" + discoveryTxtFile + "> line[" + i + "]=<" + metasysDevices_fromTxt[i] + ">");
             }
-            JALBERIOLogger.LogEntry(trcLvl, trcKey, trcClass, "Exit. used existing discovery file <" + discoveryTxtFile + ">");
+            JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "DiscoverMetasys", "Exit. used existing discovery file <" + discoveryTxtFile + ">");
             return metasysDevices_fromTxt;
         }
         else
         {
-            JALBERIOLogger.LogEntry(2000, filename, "DiscoverMetasys", "Discovery file <" + discoveryTxtFile + "> not found.");
+            JALBERIOLogger.LogEntry(Global.LOW_LOW_DEBUG, filename, "DiscoverMetasys", "Discovery file <" + discoveryTxtFile + "> not found.");
         }
     }
 
@@ -764,7 +755,7 @@ public static String[] DiscoverMetasys(string discoverytype, string agentBinDir,
     // recreate the discovery file
     if (System.IO.File.Exists(discoveryTxtFile) == true)
     {
-        JALBERIOLogger.LogEntry(2000, filename, "DiscoverMetasys", "Deleting and recreating discovery file <" + discoveryTxtFile + ">.");
+        JALBERIOLogger.LogEntry(Global.LOW_LOW_DEBUG, filename, "DiscoverMetasys", "Deleting and recreating discovery file <" + discoveryTxtFile + ">.");
         int deleteAttempts = 0;
         bool deleteSuccess = false;
         while (false == deleteSuccess & deleteAttempts < maxFileDeleteRetries)
@@ -776,8 +767,8 @@ public static String[] DiscoverMetasys(string discoverytype, string agentBinDir,
             }
             catch (Exception e)
             {
-                JALBERIOLogger.LogEntry(6000, filename, "DiscoverMetasys", "Failed to delete file <" + discoveryTxtFile + "> on retry <" + deleteAttempts + "> of <" + maxFileDeleteRetries+">");
-                JALBERIOLogger.LogEntry(MAX_FOLDERS, filename, "DiscoverMetasys", "File.Delete(" + discoveryTxtFile + ") returned exception: " + e);
+                JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "DiscoverMetasys", "Failed to delete file <" + discoveryTxtFile + "> on retry <" + deleteAttempts + "> of <" + maxFileDeleteRetries+">");
+                JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "DiscoverMetasys", "File.Delete(" + discoveryTxtFile + ") returned exception: " + e);
                 deleteSuccess = false;
                 deleteAttempts++;
                 System.Threading.Thread.Sleep(1000);
@@ -785,7 +776,7 @@ public static String[] DiscoverMetasys(string discoverytype, string agentBinDir,
         }
     }
     else
-        JALBERIOLogger.LogEntry(2000, filename, "DiscoverMetasys", "Creating discovery file <" + discoveryTxtFile + ">.");
+        JALBERIOLogger.LogEntry(Global.LOW_LOW_DEBUG, filename, "DiscoverMetasys", "Creating discovery file <" + discoveryTxtFile + ">.");
 
 
 
@@ -800,7 +791,7 @@ public static String[] DiscoverMetasys(string discoverytype, string agentBinDir,
         for (refListLength = 0; refListLength < deviceReferenceList.Length; refListLength++)
             if (null == deviceReferenceList[refListLength] || deviceReferenceList[refListLength] == "")
                 break;
-        JALBERIOLogger.LogEntry(MAX_FOLDERS, filename, "DiscoverMetasys", "refListLength=<"+refListLength+">");
+        JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "DiscoverMetasys", "refListLength=<"+refListLength+">");
         if (refListLength > 0)
         {
             devList = new String[refListLength];
@@ -810,8 +801,8 @@ public static String[] DiscoverMetasys(string discoverytype, string agentBinDir,
     }
     if(null == devList || null == devList[0] || devList[0] == "")
     {
-        JALBERIOLogger.LogEntry(6000, filename, "DiscoverMetasys", "The Metasys system <" + JALBERIOUtils.GetsiteDirector() + "> contains no Metasys devices that can be monitored. Please check the Metasys configuration and restart the agent.");
-        JALBERIOLogger.LogEntry(6000, filename, "DiscoverMetasys", "Terminating provider.");
+        JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "DiscoverMetasys", "The Metasys system <" + JALBERIOUtils.GetsiteDirector() + "> contains no Metasys devices that can be monitored. Please check the Metasys configuration and restart the agent.");
+        JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "DiscoverMetasys", "Terminating provider.");
         System.Environment.Exit(0);
     }
     
@@ -821,7 +812,7 @@ public static String[] DiscoverMetasys(string discoverytype, string agentBinDir,
 
     for (int q = 0; q < devList.Length; q++)
     {
-        JALBERIOLogger.LogEntry(trcLvl, trcKey, trcClass, "devList[" + q + "]=<" + devList[q] + ">");
+        JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "DiscoverMetasys", "devList[" + q + "]=<" + devList[q] + ">");
     }
 
 
@@ -837,12 +828,12 @@ public static String[] DiscoverMetasys(string discoverytype, string agentBinDir,
 
             if(parts[1] != "device")
             {
-                JALBERIOLogger.LogEntry(trcLvl, trcKey, trcClass, "devList[" + i + "]=<" + devList[i] + "> is NOT an NAE, so the agent will not search it for <"+JALBERIOUtils.GetrootFolder()+">");
+                JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "DiscoverMetasys", "devList[" + i + "]=<" + devList[i] + "> is NOT an NAE, so the agent will not search it for <"+JALBERIOUtils.GetrootFolder()+">");
             }
             else
             {
                 parts[0] = parts[0] + "/" + JALBERIOUtils.GetrootFolder();
-                JALBERIOLogger.LogEntry(trcLvl, trcKey, trcClass, "devList[" + i + "]=<" + parts[0] + ">");
+                JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "DiscoverMetasys", "devList[" + i + "]=<" + parts[0] + ">");
                 soapClient = JALBERIOWebServices.SetupConnection(siteDirector, user, pass, parts[0], "ReadProperty", false);
                 JALBERIOWebServices.deviceIndex = 0;
                 JALBERIOWebServices.displayPropertyRecurse(soapClient, siteDirector, user, pass, parts[0], "Object Type", recurse, metasysDevices_fromTxt);
@@ -865,8 +856,8 @@ public static String[] DiscoverMetasys(string discoverytype, string agentBinDir,
 
         if (false == folderFound)
         {
-            JALBERIOLogger.LogEntry(6000, filename, "DiscoverMetasys", "The agent is configured to discover the Metasys folder <" + JALBERIOUtils.GetrootFolder() + "> and objects beneath it but that folder does not exist on any devices available on <" + JALBERIOUtils.GetsiteDirector() + ">. Correct the the agent configuration or the Metasys configuration, then restart the agent.");
-            JALBERIOLogger.LogEntry(6000, filename, "DiscoverMetasys", "Terminating provider.");
+            JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "DiscoverMetasys", "The agent is configured to discover the Metasys folder <" + JALBERIOUtils.GetrootFolder() + "> and objects beneath it but that folder does not exist on any devices available on <" + JALBERIOUtils.GetsiteDirector() + ">. Correct the the agent configuration or the Metasys configuration, then restart the agent.");
+            JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "DiscoverMetasys", "Terminating provider.");
             System.Environment.Exit(0);
         }
 
@@ -892,19 +883,19 @@ public static String[] DiscoverMetasys(string discoverytype, string agentBinDir,
                 {
                     if (arr.Length < 2)
                     {
-                        JALBERIOLogger.LogEntry(6000, filename, "DiscoverMetasys", "<" + s2 + "> has no device type");
+                        JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "DiscoverMetasys", "<" + s2 + "> has no device type");
                     }
                     else if (arr2.Length < 2)
                     {
-                        JALBERIOLogger.LogEntry(6000, filename, "DiscoverMetasys", "<" + s3 + "> has no device name");
+                        JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "DiscoverMetasys", "<" + s3 + "> has no device name");
                     }
                     else if (arr3.Length < 2)
                     {
-                        JALBERIOLogger.LogEntry(6000, filename, "DiscoverMetasys", "<" + arr3[0] + "> has no device name");
+                        JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "DiscoverMetasys", "<" + arr3[0] + "> has no device name");
                     }
                     else if (arr4.Length < 2)
                     {
-                        JALBERIOLogger.LogEntry(6000, filename, "DiscoverMetasys", "<" + arr4[0] + "> has no device name");
+                        JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "DiscoverMetasys", "<" + arr4[0] + "> has no device name");
                     }
                     else
                     {
@@ -915,7 +906,7 @@ public static String[] DiscoverMetasys(string discoverytype, string agentBinDir,
                             arr4[1] = " ";
 
                         metasysDevices[f1] = arr[0] + JALBERIOUtils.GetoutputSeperatorChar() + arr2[1] + JALBERIOUtils.GetoutputSeperatorChar() + arr[1] + JALBERIOUtils.GetoutputSeperatorChar() + arr3[1] + JALBERIOUtils.GetoutputSeperatorChar() + arr4[1];
-                        JALBERIOLogger.LogEntry(MAX_FOLDERS, filename, "DiscoverMetasys", "outList[" + f1 + "]=<" + metasysDevices[f1] + ">");
+                        JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "DiscoverMetasys", "outList[" + f1 + "]=<" + metasysDevices[f1] + ">");
 
                         f1++;
                         break;
@@ -929,7 +920,7 @@ public static String[] DiscoverMetasys(string discoverytype, string agentBinDir,
 
         for (int i = 0; i < 2500 && null != metasysDevices[i]; i++)
         {
-            JALBERIOLogger.LogEntry(3000, filename, "DiscoverMetasys", "outList[" + i + "]=<" + metasysDevices[i] + ">");
+            JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "DiscoverMetasys", "outList[" + i + "]=<" + metasysDevices[i] + ">");
         }
 
         // Populate new file with new device list
@@ -1037,12 +1028,12 @@ public static String[] DiscoverMetasys(string discoverytype, string agentBinDir,
 
         for (int i = 0; i < 2500 && null != filteredList[i]; i++)
         {
-            JALBERIOLogger.LogEntry(3000, filename, "DiscoverMetasys", "outListFiltered[" + i + "]=<" + filteredList[i] + ">");
+            JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "DiscoverMetasys", "outListFiltered[" + i + "]=<" + filteredList[i] + ">");
         }
 
         for (int i = 0; i < MAX_FOLDERS && null != JALBERIOUtils.metasysFolders[i]; i++)
         {
-            JALBERIOLogger.LogEntry(3000, filename, "DiscoverMetasys", "JALBERIOUtils.metasysFolders[" + i + "]=<" + JALBERIOUtils.metasysFolders[i] + ">");
+            JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "DiscoverMetasys", "JALBERIOUtils.metasysFolders[" + i + "]=<" + JALBERIOUtils.metasysFolders[i] + ">");
         }
 
 
@@ -1055,7 +1046,7 @@ public static String[] DiscoverMetasys(string discoverytype, string agentBinDir,
         }
 
         discoveryTxtFileWriter.Close();
-        JALBERIOLogger.LogEntry(trcLvl, trcKey, trcClass, "Exit. Found <" + f2 + "> devices");
+        JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "DiscoverMetasys", "Exit. Found <" + f2 + "> devices");
         return filteredList;
 
     }
@@ -1204,11 +1195,11 @@ public static string[] CollectDiscoveryAttributeGroup(string attrgrp)
     string[] reservedArr = new string[MAX_SUBNODES]; // has to know about the array size above
     int count = 0;
 
-    JALBERIOLogger.LogEntry(3000, filename, "CollectDiscoveryAttributeGroup", "Entry w/ attrgrp=<" + attrgrp + ">");
+    JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "CollectDiscoveryAttributeGroup", "Entry w/ attrgrp=<" + attrgrp + ">");
 
     for (int i = 0; Subnode[i] != null; i++)
     {
-        JALBERIOLogger.LogEntry(MAX_FOLDERS, filename, "CollectDiscoveryAttributeGroup", "Checking Subnode["+i+"].name = <" + Subnode[i].name + ">  attrgrp=<"+Subnode[i].attrgrp+">");
+        JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "CollectDiscoveryAttributeGroup", "Checking Subnode["+i+"].name = <" + Subnode[i].name + ">  attrgrp=<"+Subnode[i].attrgrp+">");
         if (Subnode[i].attrgrp == attrgrp)
         {
             string reservedStr = "Reserved"  + JALBERIOUtils.GetoutputSeperatorChar() +
@@ -1217,7 +1208,7 @@ public static string[] CollectDiscoveryAttributeGroup(string attrgrp)
                                  Subnode[i].name + JALBERIOUtils.GetoutputSeperatorChar() +
                                  Subnode[i].version + JALBERIOUtils.GetoutputSeperatorChar() +
                                  Subnode[i].name;
-            JALBERIOLogger.LogEntry(3000, filename, "CollectDiscoveryAttributeGroup", "output=<"+reservedStr+">");
+            JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "CollectDiscoveryAttributeGroup", "output=<"+reservedStr+">");
             reservedArr[count] = reservedStr;
             count++;
         }
@@ -1229,7 +1220,7 @@ public static string[] CollectDiscoveryAttributeGroup(string attrgrp)
     for (int i = 0; i < newCount; i++)
         reservedReserved[i] = reservedArr[i];
 
-    JALBERIOLogger.LogEntry(3000, filename, "CollectDiscoveryAttributeGroup", "Exit w/ attrgrp=<" + attrgrp + ">");
+    JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "CollectDiscoveryAttributeGroup", "Exit w/ attrgrp=<" + attrgrp + ">");
     return reservedReserved;
 
 }
@@ -1240,7 +1231,7 @@ public static string MakeTEPCompatibleName(string array, string origName, string
 {
     char[] tepIllegalChar = { '!', '$', '}', '{', ':', ';', ',', '|', '@', '#', '%', '^', '&', '*', '(', ')', '+', '=', '\\', '[', ']', '"', '?', '~', '\'', ' ' };
 
-    JALBERIOLogger.LogEntry(3000, filename, "MakeTEPCompatibleName", "Entry w/ origName=<" + origName + ">");
+    JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "MakeTEPCompatibleName", "Entry w/ origName=<" + origName + ">");
     char[] names = origName.ToCharArray();
 
     for (int i = 0; i < names.Length; i++)
@@ -1263,17 +1254,17 @@ public static string MakeTEPCompatibleName(string array, string origName, string
     }
     else
     {
-        JALBERIOLogger.LogEntry(6000, filename, "MakeTEPCompatibleName", "Incorrect input, array=<" + array + ">");
+        JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "MakeTEPCompatibleName", "Incorrect input, array=<" + array + ">");
     }
 
-    JALBERIOLogger.LogEntry(3000, filename, "MakeTEPCompatibleName", "Exit w/  newName= <" + newName + ">");            
+    JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "MakeTEPCompatibleName", "Exit w/  newName= <" + newName + ">");            
     return newName;
 }
 
 private static bool duplicateDeviceName(string name, string referenceItem)
 {
 
-    JALBERIOLogger.LogEntry(3000, filename, "duplicateDeviceName", "Entry w/ name=<" + name + ">");
+    JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "duplicateDeviceName", "Entry w/ name=<" + name + ">");
     bool dupFound = false;
 
     int index = referenceItem.LastIndexOf(".");
@@ -1288,7 +1279,7 @@ private static bool duplicateDeviceName(string name, string referenceItem)
         }
     }
 
-    JALBERIOLogger.LogEntry(3000, filename, "duplicateDeviceName", "Exit w/ dupFound=<"+dupFound+">" );
+    JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "duplicateDeviceName", "Exit w/ dupFound=<"+dupFound+">" );
     return dupFound;
 
 }
@@ -1298,7 +1289,7 @@ private static bool duplicateDeviceName(string name, string referenceItem)
 
 public static string[] DiscoverMetasysUsingFile(string discoverytype, string agentBinDir, string siteDirector, string user, string pass)
 {
-    JALBERIOLogger.LogEntry(3000, filename, "DiscoverMetasysUsingFile", "Entry w/ agentBinDir=<" + agentBinDir+">");
+    JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "DiscoverMetasysUsingFile", "Entry w/ agentBinDir=<" + agentBinDir+">");
 
 
 
@@ -1314,7 +1305,7 @@ public static string[] DiscoverMetasysUsingFile(string discoverytype, string age
     // open discovery file if exists and get metasysDevices from that ... "use existing"
     String discoveryTxtFile = null;
     discoveryTxtFile = agentBinDir + "/" + JALBERIOUtils.GetdiscoveryTxtFileBase() + "_" + JALBERIOUtils.GetinstanceName() + ".txt";
-    JALBERIOLogger.LogEntry(MAX_FOLDERS, filename, "DiscoverMetasysUsingFile", "fqdiscoveryFile=<" + discoveryTxtFile + ">");
+    JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "DiscoverMetasysUsingFile", "fqdiscoveryFile=<" + discoveryTxtFile + ">");
     if (discoverytype == "use existing")
     {
         if (System.IO.File.Exists(discoveryTxtFile))
@@ -1328,14 +1319,14 @@ public static string[] DiscoverMetasysUsingFile(string discoverytype, string age
             discoveryTxtFileReader.Close();
             for (i = 0; i < metasysDevices.Length && metasysDevices[i] != null; i++)
             {
-               JALBERIOLogger.LogEntry(2000, filename, "DiscoverMetasysUsingFile", "From file <" + discoveryTxtFile + "> line[" + i + "]=<" + metasysDevices[i] + ">");
+               JALBERIOLogger.LogEntry(Global.LOW_LOW_DEBUG, filename, "DiscoverMetasysUsingFile", "From file <" + discoveryTxtFile + "> line[" + i + "]=<" + metasysDevices[i] + ">");
             }
-            JALBERIOLogger.LogEntry(3000, filename, "DiscoverMetasysUsingFile", "Exit. used existing discovery file <" + discoveryTxtFile + ">");
+            JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "DiscoverMetasysUsingFile", "Exit. used existing discovery file <" + discoveryTxtFile + ">");
             return metasysDevices;
         }
         else
         {
-            JALBERIOLogger.LogEntry(2000, filename, "DiscoverMetasysUsingFile", "Discovery file <" + discoveryTxtFile + "> not found.");
+            JALBERIOLogger.LogEntry(Global.LOW_LOW_DEBUG, filename, "DiscoverMetasysUsingFile", "Discovery file <" + discoveryTxtFile + "> not found.");
         }
     }
 
@@ -1343,7 +1334,7 @@ public static string[] DiscoverMetasysUsingFile(string discoverytype, string age
     // recreate the discovery file
     if (System.IO.File.Exists(discoveryTxtFile) == true)
     {
-        JALBERIOLogger.LogEntry(2000, filename, "DiscoverMetasysUsingFile", "Deleting and recreating discovery file <" + discoveryTxtFile + ">.");
+        JALBERIOLogger.LogEntry(Global.LOW_LOW_DEBUG, filename, "DiscoverMetasysUsingFile", "Deleting and recreating discovery file <" + discoveryTxtFile + ">.");
         int deleteAttempts = 0;
         bool deleteSuccess = false;
         while (false == deleteSuccess & deleteAttempts < maxFileDeleteRetries)
@@ -1355,8 +1346,8 @@ public static string[] DiscoverMetasysUsingFile(string discoverytype, string age
             }
             catch (Exception e)
             {
-                JALBERIOLogger.LogEntry(6000, filename, "DiscoverMetasysUsingFile", "Failed to delete file <" + discoveryTxtFile + "> on retry <" + deleteAttempts + "> of <" + maxFileDeleteRetries + ">");
-                JALBERIOLogger.LogEntry(MAX_FOLDERS, filename, "DiscoverMetasysUsingFile", "File.Delete(" + discoveryTxtFile + ") returned exception: " + e);
+                JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "DiscoverMetasysUsingFile", "Failed to delete file <" + discoveryTxtFile + "> on retry <" + deleteAttempts + "> of <" + maxFileDeleteRetries + ">");
+                JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "DiscoverMetasysUsingFile", "File.Delete(" + discoveryTxtFile + ") returned exception: " + e);
                 deleteSuccess = false;
                 deleteAttempts++;
                 System.Threading.Thread.Sleep(1000);
@@ -1364,14 +1355,14 @@ public static string[] DiscoverMetasysUsingFile(string discoverytype, string age
         }
     }
     else
-        JALBERIOLogger.LogEntry(2000, filename, "DiscoverMetasysUsingFile", "Creating discovery file <" + discoveryTxtFile + ">.");
+        JALBERIOLogger.LogEntry(Global.LOW_LOW_DEBUG, filename, "DiscoverMetasysUsingFile", "Creating discovery file <" + discoveryTxtFile + ">.");
 
 
 
     // get the metasysMappingFile
     string metasysMappingFile = null;
     metasysMappingFile = agentBinDir + "/" + JALBERIOUtils.GetmetasysMappingFileBase() + "_" + JALBERIOUtils.GetinstanceName() + "." + JALBERIOUtils.GetmetasysMappingFileExtension();
-    JALBERIOLogger.LogEntry(MAX_FOLDERS, filename, "DiscoverMetasysUsingFile", "fqmappingFile=<" + metasysMappingFile + ">");
+    JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "DiscoverMetasysUsingFile", "fqmappingFile=<" + metasysMappingFile + ">");
     if (System.IO.File.Exists(metasysMappingFile) == true)
     {
         string metasysMappingFileLine = null;
@@ -1394,17 +1385,17 @@ public static string[] DiscoverMetasysUsingFile(string discoverytype, string age
                 string[] arr0 = arr[0].Split('.');
                 if (arr0[0] != "Chiller" && arr0[0] != "CRAC" && arr0[0] != "PDU" && arr0[0] != "Generator" && arr0[0] != "UPS" && arr0[0] != "Sensor" && arr0[0] != "Other")
                 {
-                    JALBERIOLogger.LogEntry(6000, filename, "DiscoverMetasysUsingFile", "Mapping file <" + metasysMappingFile + "> line[" + lineCount + "]: <" + arr[0] + "> is malformed. The expected format is <device_type>.<device_name>.<object_name>, where device_type is Chiller, CRAC, PDU, Generator, Sensor, UPS, or Other. <" + arr0[0] + "> is not a valid type. Ignoring this line in the mapping file.");
+                    JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "DiscoverMetasysUsingFile", "Mapping file <" + metasysMappingFile + "> line[" + lineCount + "]: <" + arr[0] + "> is malformed. The expected format is <device_type>.<device_name>.<object_name>, where device_type is Chiller, CRAC, PDU, Generator, Sensor, UPS, or Other. <" + arr0[0] + "> is not a valid type. Ignoring this line in the mapping file.");
                     proceed = false;
                 }
                 if(arr0.Length != 3)
                 {
-                    JALBERIOLogger.LogEntry(6000, filename, "DiscoverMetasysUsingFile", "Mapping file <" + metasysMappingFile + "> line[" + lineCount + "]: <" + arr[0] + "> is malformed. The expected format is <device_type>.<device_name>.<object_name>, for example CRAC.CRAC_A.PF_TOTAL. Ignoring this object.");
+                    JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "DiscoverMetasysUsingFile", "Mapping file <" + metasysMappingFile + "> line[" + lineCount + "]: <" + arr[0] + "> is malformed. The expected format is <device_type>.<device_name>.<object_name>, for example CRAC.CRAC_A.PF_TOTAL. Ignoring this object.");
                     proceed = false;
                 }
                 if (arr[0].IndexOf("/") != -1)
                 {
-                    JALBERIOLogger.LogEntry(6000, filename, "DiscoverMetasysUsingFile", "Mapping file <" + metasysMappingFile + "> line[" + lineCount + "]: <" + arr[0] + "> contains an invalid forward slash. The expected format is <device_type>.<device_name>.<object_name>, for example CRAC.CRAC_A.PF_TOTAL. <device_type> must be a specific string, and <device_name> and <object_name> are user-defined, but some characters, like forward slash, are not allowed. Ignoring this object.");
+                    JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "DiscoverMetasysUsingFile", "Mapping file <" + metasysMappingFile + "> line[" + lineCount + "]: <" + arr[0] + "> contains an invalid forward slash. The expected format is <device_type>.<device_name>.<object_name>, for example CRAC.CRAC_A.PF_TOTAL. <device_type> must be a specific string, and <device_name> and <object_name> are user-defined, but some characters, like forward slash, are not allowed. Ignoring this object.");
                     proceed = false;
                 }
 
@@ -1413,7 +1404,7 @@ public static string[] DiscoverMetasysUsingFile(string discoverytype, string age
                 {
                     if(tmpReadTxt[j] == arr[1])
                     {
-                        JALBERIOLogger.LogEntry(5000, filename, "DiscoverMetasysUsingFile", "Mapping file <" + metasysMappingFile + "> line[" + lineCount + "]: the same Metasys object, <" + tmpReadTxt[j] + "> has been mapped to 2 Tivoli objects, <" + tmpReadMap[j] + "> and <" + arr[0] + ">. This may cause the Name field in the Detailed Device attribute group to be incorrect for one or both of these objects. Please correct this and restart the agent.");
+                        JALBERIOLogger.LogEntry(Global.LOW_ERROR, filename, "DiscoverMetasysUsingFile", "Mapping file <" + metasysMappingFile + "> line[" + lineCount + "]: the same Metasys object, <" + tmpReadTxt[j] + "> has been mapped to 2 Tivoli objects, <" + tmpReadMap[j] + "> and <" + arr[0] + ">. This may cause the Name field in the Detailed Device attribute group to be incorrect for one or both of these objects. Please correct this and restart the agent.");
                         break;
                     }
                 }
@@ -1429,7 +1420,7 @@ public static string[] DiscoverMetasysUsingFile(string discoverytype, string age
             }
             else
             {
-                JALBERIOLogger.LogEntry(6000, filename, "DiscoverMetasysUsingFile", "fqmappingFile=<" + metasysMappingFile + "> line[" + lineCount + "] is not formated correctly. No delimiter of <" + JALBERIOUtils.GetmetasysMappingFileDelimiter() + "> was found. Line=<" + metasysMappingFileLine + ">");
+                JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "DiscoverMetasysUsingFile", "fqmappingFile=<" + metasysMappingFile + "> line[" + lineCount + "] is not formated correctly. No delimiter of <" + JALBERIOUtils.GetmetasysMappingFileDelimiter() + "> was found. Line=<" + metasysMappingFileLine + ">");
             }
             lineCount++;
 
@@ -1438,13 +1429,13 @@ public static string[] DiscoverMetasysUsingFile(string discoverytype, string age
 
         for (i = 0; i < tmpReadMap.Length && tmpReadMap[i] != null; i++)
         {
-           JALBERIOLogger.LogEntry(2000, filename, "DiscoverMetasysUsingFile", "From file <" + metasysMappingFile + "> tivoliDeviceName[" + i + "]=<" + tmpReadMap[i] + ">  metasysDeviceName[" + i + "]=<" + tmpReadTxt[i] + ">");
+           JALBERIOLogger.LogEntry(Global.LOW_LOW_DEBUG, filename, "DiscoverMetasysUsingFile", "From file <" + metasysMappingFile + "> tivoliDeviceName[" + i + "]=<" + tmpReadMap[i] + ">  metasysDeviceName[" + i + "]=<" + tmpReadTxt[i] + ">");
         }
 
     }
     else
     {
-        JALBERIOLogger.LogEntry(2000, filename, "DiscoverMetasysUsingFile", "Mapping file <" + metasysMappingFile + "> not found.");
+        JALBERIOLogger.LogEntry(Global.LOW_LOW_DEBUG, filename, "DiscoverMetasysUsingFile", "Mapping file <" + metasysMappingFile + "> not found.");
     }
 
 
@@ -1469,7 +1460,7 @@ public static string[] DiscoverMetasysUsingFile(string discoverytype, string age
         }
         else
         {
-            JALBERIOLogger.LogEntry(6000, filename, "DiscoverMetasysUsingFile", "metasysDeviceName[" + i + "]=<" + tmpReadTxt[i] + "> is malformed. The expected format is device_reference/reference. Ignoring this object.");
+            JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "DiscoverMetasysUsingFile", "metasysDeviceName[" + i + "]=<" + tmpReadTxt[i] + "> is malformed. The expected format is device_reference/reference. Ignoring this object.");
             continue;
         }
 
@@ -1484,20 +1475,20 @@ public static string[] DiscoverMetasysUsingFile(string discoverytype, string age
 
         if (null == retArr)
         {
-            JALBERIOLogger.LogEntry(6000, filename, "DiscoverMetasysUsingFile", "metasysDeviceName[" + i + "]=<" + tmpReadTxt[i] + "> does not exist. Ignoring this object.");
+            JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "DiscoverMetasysUsingFile", "metasysDeviceName[" + i + "]=<" + tmpReadTxt[i] + "> does not exist. Ignoring this object.");
         }
         else
         {
             for (int i2 = 0; i2 < retArr.Length; i2++)
             {
-                JALBERIOLogger.LogEntry(MAX_FOLDERS, filename, "DiscoverMetasysUsingFile", "retArr[" + i2 + "] = <" + retArr[i2] + ">");
+                JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "DiscoverMetasysUsingFile", "retArr[" + i2 + "] = <" + retArr[i2] + ">");
             }
-            JALBERIOLogger.LogEntry(MAX_FOLDERS, filename, "DiscoverMetasysUsingFile", "Validation of <" + metasysReference + ">  returned retArr.Length=<" + retArr.Length + ">");
+            JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "DiscoverMetasysUsingFile", "Validation of <" + metasysReference + ">  returned retArr.Length=<" + retArr.Length + ">");
             for (int i2 = 0; i2 < retArr.Length; i2++)
-                JALBERIOLogger.LogEntry(MAX_FOLDERS, filename, "DiscoverMetasysUsingFile", "Validation of <" + metasysReference + ">  returned <" + retArr[i2] + ">");
+                JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "DiscoverMetasysUsingFile", "Validation of <" + metasysReference + ">  returned <" + retArr[i2] + ">");
             if (retArr[0] == "Object does not exist")
             {
-                JALBERIOLogger.LogEntry(6000, filename, "DiscoverMetasysUsingFile", "The Metasys mapping file specifies the reference name of <"+metasysReference+"> however no Metasys object matches that name. Please confirm that the agent is configured to communicate with the same Metasys device as the mapping file is associated with.");
+                JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "DiscoverMetasysUsingFile", "The Metasys mapping file specifies the reference name of <"+metasysReference+"> however no Metasys object matches that name. Please confirm that the agent is configured to communicate with the same Metasys device as the mapping file is associated with.");
             }
             else
             {
@@ -1505,7 +1496,7 @@ public static string[] DiscoverMetasysUsingFile(string discoverytype, string age
                 metasysObjectUnits = retArr[1];
                 metasysObjectDesc  = retArr[2];
                 outList[outCount] = tmpReadMap[i] + JALBERIOUtils.GetoutputSeperatorChar() + metasysObjName + JALBERIOUtils.GetoutputSeperatorChar() + metasysObjectType + JALBERIOUtils.GetoutputSeperatorChar() + metasysObjectDesc + JALBERIOUtils.GetoutputSeperatorChar() + metasysObjectUnits;
-                JALBERIOLogger.LogEntry(MAX_FOLDERS, filename, "DiscoverMetasysUsingFile", "outList[" + outCount + "]=<" + outList[outCount] + ">");
+                JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "DiscoverMetasysUsingFile", "outList[" + outCount + "]=<" + outList[outCount] + ">");
                 outCount++;
             }
         }   //if [retArr == null]      
@@ -1524,7 +1515,7 @@ public static string[] DiscoverMetasysUsingFile(string discoverytype, string age
         outListCount++;
     }
     discoveryTxtFileWriter.Close();
-    JALBERIOLogger.LogEntry(3000, filename, "DiscoverMetasysUsingFile", "Exit. Found <" + outListCount + "> devices");
+    JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "DiscoverMetasysUsingFile", "Exit. Found <" + outListCount + "> devices");
     return outList;
 
 } //DiscoverMetasysUsingFile(string discoverytype, string agentBinDir, string siteDirector, string user, string pass)
@@ -1533,7 +1524,7 @@ public static string[] DiscoverMetasysUsingFile(string discoverytype, string age
 
 private static void ProcessMappingFile()
 {
-    JALBERIOLogger.LogEntry(3000, filename, "ProcessMappingFile", "Entry");
+    JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "ProcessMappingFile", "Entry");
 
     string metasysMappingFile = null;
     metasysMappingFile = JALBERIOUtils.GetmetasysMappingFileBase() + "_" + JALBERIOUtils.GetinstanceName() + "." + JALBERIOUtils.GetmetasysMappingFileExtension();
@@ -1542,11 +1533,11 @@ private static void ProcessMappingFile()
         metasysMappingFile = JALBERIOUtils.GetmetasysMappingFileBase() + "." + JALBERIOUtils.GetmetasysMappingFileExtension();
         if (false == System.IO.File.Exists(metasysMappingFile))
         {
-            JALBERIOLogger.LogEntry(3000, filename, "ProcessMappingFile", "Exit");
+            JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "ProcessMappingFile", "Exit");
             return;
         }
     }
-    JALBERIOLogger.LogEntry(MAX_FOLDERS, filename, "ProcessMappingFile", "Using Metasys mapping file <" + metasysMappingFile + ">");
+    JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "ProcessMappingFile", "Using Metasys mapping file <" + metasysMappingFile + ">");
 
     string metasysMappingFileLine = null;
     System.IO.StreamReader metasysMappingFileReader    = null;
@@ -1556,15 +1547,15 @@ private static void ProcessMappingFile()
     }
     catch (System.IO.FileNotFoundException e)
     {
-        JALBERIOLogger.LogEntry(6000, filename, "ProcessMappingFile", "Mapping file <" + metasysMappingFile + "> cannot be opened for reading.");
-        JALBERIOLogger.LogEntry(3000, filename, "ProcessMappingFile", "exception: " + e);
-        JALBERIOLogger.LogEntry(3000, filename, "ProcessMappingFile", "Exit");
+        JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "ProcessMappingFile", "Mapping file <" + metasysMappingFile + "> cannot be opened for reading.");
+        JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "ProcessMappingFile", "exception: " + e);
+        JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "ProcessMappingFile", "Exit");
         return;
     }
     catch (Exception e)
     {
-        JALBERIOLogger.LogEntry(6000, filename, "ProcessMappingFile", "StreamReader(" + metasysMappingFile + ") failed with " + e);
-        JALBERIOLogger.LogEntry(3000, filename, "ProcessMappingFile", "Exit");
+        JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "ProcessMappingFile", "StreamReader(" + metasysMappingFile + ") failed with " + e);
+        JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "ProcessMappingFile", "Exit");
         return;
     }
 
@@ -1574,17 +1565,17 @@ private static void ProcessMappingFile()
     {
     while ((metasysMappingFileLine = metasysMappingFileReader.ReadLine()) != null)
     {
-        JALBERIOLogger.LogEntry(MAX_FOLDERS, filename, "ProcessMappingFile", "file <"+metasysMappingFile+"> line = <"+metasysMappingFileLine+">");
+        JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "ProcessMappingFile", "file <"+metasysMappingFile+"> line = <"+metasysMappingFileLine+">");
         if(metasysMappingFileLine.Length == 0 || metasysMappingFileLine[0] == '*')
         {
-            JALBERIOLogger.LogEntry(MAX_FOLDERS, filename, "ProcessMappingFile", "skipping comment line");
+            JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "ProcessMappingFile", "skipping comment line");
             continue;
         }
 
         string[] arr = metasysMappingFileLine.Split(delim);
         if (arr.Length < 2)
         {
-            JALBERIOLogger.LogEntry(6000, filename, "ProcessMappingFile", "file <" + metasysMappingFile + "> line = <" + metasysMappingFileLine + "> is not formated correctly. No delimiter of <" + delim + "> was found. Ignoring this line.");
+            JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "ProcessMappingFile", "file <" + metasysMappingFile + "> line = <" + metasysMappingFileLine + "> is not formated correctly. No delimiter of <" + delim + "> was found. Ignoring this line.");
             continue;
         }
 
@@ -1614,13 +1605,13 @@ private static void ProcessMappingFile()
                     if (false == ObjectTypeCompatible(Device[iDev].metasysObjectType, objectType))
                     {
                         if (Device[iDev].device_type == "native") // no point to log this for derived attributes, the user can't act on it
-                            JALBERIOLogger.LogEntry(6000, filename, "ProcessMappingFile", "The Metasys mapping file specifies the Tivoli reference name of <" + tivName + "> be mapped to the real reference <" + metasysName + "> however the Tivoli object has a type of <" + Device[iDev].metasysObjectType + ">  and the real object has a type of <" + objectType + ">. This is an incompatible mapping, and will be ignored. Please map the Tivoli object to a compatible object type");
+                            JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "ProcessMappingFile", "The Metasys mapping file specifies the Tivoli reference name of <" + tivName + "> be mapped to the real reference <" + metasysName + "> however the Tivoli object has a type of <" + Device[iDev].metasysObjectType + ">  and the real object has a type of <" + objectType + ">. This is an incompatible mapping, and will be ignored. Please map the Tivoli object to a compatible object type");
                         validMapping = false;
                     }
                     if (false == UnitsCompatible(Device[iDev].metasysUnits, objectUnits))
                     {
                         if (Device[iDev].device_type == "native") // no point to log this for derived attributes, the user can't act on it
-                             JALBERIOLogger.LogEntry(6000, filename, "ProcessMappingFile", "The Metasys mapping file specifies the Tivoli reference name of <" + tivName + "> be mapped to the real reference <" + metasysName + "> however the Tivoli object has units of <" + Device[iDev].metasysUnits + ">  and the real object has units of <" + objectUnits + ">. This is an incompatible mapping, and will be ignored. Please map the Tivoli object to an object of like units");                          
+                             JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "ProcessMappingFile", "The Metasys mapping file specifies the Tivoli reference name of <" + tivName + "> be mapped to the real reference <" + metasysName + "> however the Tivoli object has units of <" + Device[iDev].metasysUnits + ">  and the real object has units of <" + objectUnits + ">. This is an incompatible mapping, and will be ignored. Please map the Tivoli object to an object of like units");                          
                         validMapping = false;
                     }
                 }
@@ -1630,13 +1621,13 @@ private static void ProcessMappingFile()
                     if (null == Device[iDev].mappedReference)
                         Device[iDev].mappedReference = metasysName;
                     else
-                        JALBERIOLogger.LogEntry(6000, filename, "ProcessMappingFile", "The Metasys mapping file specifies the Tivoli reference name of <" + tivName + "> be mapped to the real reference <" + metasysName + "> however the Tivoli object has already been mapped to <" + Device[iDev].mappedReference + ">, so this mapping entry will be ignored.");
+                        JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "ProcessMappingFile", "The Metasys mapping file specifies the Tivoli reference name of <" + tivName + "> be mapped to the real reference <" + metasysName + "> however the Tivoli object has already been mapped to <" + Device[iDev].mappedReference + ">, so this mapping entry will be ignored.");
                 }
 
             }
 
         if(false == workerBeeFound)
-            JALBERIOLogger.LogEntry(6000, filename, "ProcessMappingFile", "The Metasys mapping file specifies the Tivoli reference name of <" + tivName + "> however no object that was discovered matches that name. Please confirm that the agent is configured to communicate with the same Metasys device as the mapping file is associated with.");
+            JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "ProcessMappingFile", "The Metasys mapping file specifies the Tivoli reference name of <" + tivName + "> however no object that was discovered matches that name. Please confirm that the agent is configured to communicate with the same Metasys device as the mapping file is associated with.");
 
     }   //while ((metasysMappingFileLine = metasysMappingFileReader.ReadLine()) != null)
     }
@@ -1647,10 +1638,10 @@ private static void ProcessMappingFile()
 
     for (int i = 0; i < Device.Length && Device[i] != null; i++)
     {
-        JALBERIOLogger.LogEntry(MAX_FOLDERS, filename, "ProcessMappingFile", "Device[" + i + "] attrgrp=<" + Device[i].attrgrp + "> attrname=<" + Device[i].attrname + "> device_type=<" + Device[i].device_type + "> fqattrname=<" + Device[i].fqattrname + "> mappedReference=<" + Device[i].mappedReference + "> metasysDescription=<" + Device[i].metasysDescription + "> metasysName=<" + Device[i].metasysName + "> metasysObjectType=<" + Device[i].metasysObjectType + "> metasysObjectValid=<" + Device[i].metasysObjectValid + "> metasysShortname=<" + Device[i].metasysShortname + "> metasysUnits=<" + Device[i].metasysUnits + "> property=<" + Device[i].property + "> reference=<" + Device[i].reference + "> sequence=<" + Device[i].sequence + "> subnode=<" + Device[i].subnode + ">");
+        JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "ProcessMappingFile", "Device[" + i + "] attrgrp=<" + Device[i].attrgrp + "> attrname=<" + Device[i].attrname + "> device_type=<" + Device[i].device_type + "> fqattrname=<" + Device[i].fqattrname + "> mappedReference=<" + Device[i].mappedReference + "> metasysDescription=<" + Device[i].metasysDescription + "> metasysName=<" + Device[i].metasysName + "> metasysObjectType=<" + Device[i].metasysObjectType + "> metasysObjectValid=<" + Device[i].metasysObjectValid + "> metasysShortname=<" + Device[i].metasysShortname + "> metasysUnits=<" + Device[i].metasysUnits + "> property=<" + Device[i].property + "> reference=<" + Device[i].reference + "> sequence=<" + Device[i].sequence + "> subnode=<" + Device[i].subnode + ">");
     }
 
-    JALBERIOLogger.LogEntry(3000, filename, "ProcessMappingFile", "Exit");
+    JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "ProcessMappingFile", "Exit");
     return;
 
 }   //ProcessMappingFile();
@@ -1661,7 +1652,7 @@ private static void ProcessMappingFile()
 
 private static void ValidateReference(string reference, ref bool objectExists, ref string objectType, ref string objectUnits)
 {
-    JALBERIOLogger.LogEntry(3000, filename, "ValidateReference", "Entry w/ reference=<" + reference + ">");
+    JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "ValidateReference", "Entry w/ reference=<" + reference + ">");
     objectExists = false;
     objectType  = null;
     objectUnits = null;
@@ -1683,14 +1674,14 @@ private static void ValidateReference(string reference, ref bool objectExists, r
     {
         for (int i = 0; i < retArr.Length; i++)
         {
-            JALBERIOLogger.LogEntry(MAX_FOLDERS, filename, "ValidateReference", "retArr[" + i + "] = <" + retArr[i] + ">");
+            JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "ValidateReference", "retArr[" + i + "] = <" + retArr[i] + ">");
         }
-        JALBERIOLogger.LogEntry(MAX_FOLDERS, filename, "ValidateReference", "Validation of <" + reference + ">  returned retArr.Length=<" + retArr.Length + ">");
+        JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "ValidateReference", "Validation of <" + reference + ">  returned retArr.Length=<" + retArr.Length + ">");
         for (int i = 0; i < retArr.Length; i++)
-            JALBERIOLogger.LogEntry(MAX_FOLDERS, filename, "ValidateReference", "Validation of <" + reference + ">  returned <" + retArr[i] + ">");
+            JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "ValidateReference", "Validation of <" + reference + ">  returned <" + retArr[i] + ">");
         if (retArr[0] == "Object does not exist")
         {
-            JALBERIOLogger.LogEntry(6000, filename, "ValidateReference", "The Metasys mapping file specifies the reference name of <" + reference + "> however no Metasys object matches that name. Please confirm that the agent is configured to communicate with the same Metasys device as the mapping file is associated with.");
+            JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "ValidateReference", "The Metasys mapping file specifies the reference name of <" + reference + "> however no Metasys object matches that name. Please confirm that the agent is configured to communicate with the same Metasys device as the mapping file is associated with.");
         }
         else
         {
@@ -1700,7 +1691,7 @@ private static void ValidateReference(string reference, ref bool objectExists, r
         }
     }
 
-    JALBERIOLogger.LogEntry(3000, filename, "ValidateReference", "Exit  w/ reference=<" + reference + ">  objectExists=<"+objectExists+">  objectType=<"+objectType+">  objectUnits=<"+objectUnits+">");
+    JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "ValidateReference", "Exit  w/ reference=<" + reference + ">  objectExists=<"+objectExists+">  objectType=<"+objectType+">  objectUnits=<"+objectUnits+">");
 }   //ValidateReference
 
 
@@ -1709,16 +1700,16 @@ private static void ValidateReference(string reference, ref bool objectExists, r
 private static bool ObjectTypeCompatible(string objTypeTivoli, string objTypeReal)
 {
     bool compatible = false;
-    JALBERIOLogger.LogEntry(3000, filename, "ObjectTypeCompatible", "Entry");
-    JALBERIOLogger.LogEntry(3000, filename, "ObjectTypeCompatible", "Comparing <" + objTypeTivoli + "> to <" + objTypeReal + ">");
+    JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "ObjectTypeCompatible", "Entry");
+    JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "ObjectTypeCompatible", "Comparing <" + objTypeTivoli + "> to <" + objTypeReal + ">");
     if (objTypeTivoli == "AV" || objTypeTivoli == "AI" || objTypeTivoli == "AO")
         if (objTypeReal == "AV" || objTypeReal == "AI" || objTypeReal == "AO")
             compatible = true;
     if (objTypeTivoli == "BV" || objTypeTivoli == "BI" || objTypeTivoli == "BO" || objTypeTivoli == "MV" || objTypeTivoli == "MI" || objTypeTivoli == "MO" || objTypeTivoli == "Schedule")
         if (objTypeReal == "BV" || objTypeReal == "BI" || objTypeReal == "BO" || objTypeReal == "MV" || objTypeReal == "MI" || objTypeReal == "MO" || objTypeReal == "Schedule")
             compatible = true;
-    JALBERIOLogger.LogEntry(3000, filename, "ObjectTypeCompatible", "Returning <" + compatible + ">");
-    JALBERIOLogger.LogEntry(3000, filename, "ObjectTypeCompatible", "Exit");
+    JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "ObjectTypeCompatible", "Returning <" + compatible + ">");
+    JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "ObjectTypeCompatible", "Exit");
     return compatible;
 }
 
@@ -1726,12 +1717,12 @@ private static bool ObjectTypeCompatible(string objTypeTivoli, string objTypeRea
 private static bool UnitsCompatible(string unitsTivoli, string unitsReal)
 {
     bool compatible = false;
-    JALBERIOLogger.LogEntry(3000, filename, "UnitsCompatible", "Entry");
-    JALBERIOLogger.LogEntry(3000, filename, "UnitsCompatible", "Comparing <" + unitsTivoli + "> to <" + unitsReal + ">");
+    JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "UnitsCompatible", "Entry");
+    JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "UnitsCompatible", "Comparing <" + unitsTivoli + "> to <" + unitsReal + ">");
     if(unitsTivoli == unitsReal)
        compatible = true;
-    JALBERIOLogger.LogEntry(3000, filename, "UnitsCompatible", "Returning <" + compatible + ">");
-    JALBERIOLogger.LogEntry(3000, filename, "UnitsCompatible", "Exit");
+    JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "UnitsCompatible", "Returning <" + compatible + ">");
+    JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "UnitsCompatible", "Exit");
     return compatible;
 }
 
@@ -1743,14 +1734,14 @@ private static bool UnitsCompatible(string unitsTivoli, string unitsReal)
 
 static void CreateDeviceXML()
 {
-    JALBERIOLogger.LogEntry(3000, filename, "CreateDeviceXML", "Entry");
+    JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "CreateDeviceXML", "Entry");
 
     // create device.xml - delete first
     string deviceXMLFile = null;
     deviceXMLFile = JALBERIOUtils.GetagentBinDir() + "/" + JALBERIOUtils.GetdeviceXMLFileBase() + "_" + JALBERIOUtils.GetinstanceName() + ".xml";
     if (System.IO.File.Exists(deviceXMLFile))
     {
-        JALBERIOLogger.LogEntry(MAX_FOLDERS, filename, "CreateDeviceXML", "Deleting an existing deviceXML file =<" + deviceXMLFile + ">");
+        JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "CreateDeviceXML", "Deleting an existing deviceXML file =<" + deviceXMLFile + ">");
         int deleteAttempts = 0;
         bool deleteSuccess = false;
         while (false == deleteSuccess & deleteAttempts < maxFileDeleteRetries)
@@ -1758,13 +1749,13 @@ static void CreateDeviceXML()
             try
             {
                 System.IO.File.Delete(deviceXMLFile);
-                JALBERIOLogger.LogEntry(MAX_FOLDERS, filename, "CreateDeviceXML", "Deleted <" + deviceXMLFile + ">");
+                JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "CreateDeviceXML", "Deleted <" + deviceXMLFile + ">");
                 deleteSuccess = true;
             }
             catch (Exception e)
             {
-                JALBERIOLogger.LogEntry(6000, filename, "CreateDeviceXML", "Failed to delete file <" + deviceXMLFile + "> on retry <" + deleteAttempts + "> of <" + maxFileDeleteRetries + ">");
-                JALBERIOLogger.LogEntry(MAX_FOLDERS, filename, "CreateDeviceXML", "File.Delete(" + deviceXMLFile + ") returned exception: " + e);
+                JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "CreateDeviceXML", "Failed to delete file <" + deviceXMLFile + "> on retry <" + deleteAttempts + "> of <" + maxFileDeleteRetries + ">");
+                JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "CreateDeviceXML", "File.Delete(" + deviceXMLFile + ") returned exception: " + e);
                 deleteSuccess = false;
                 deleteAttempts++;
                 System.Threading.Thread.Sleep(1000);
@@ -1794,7 +1785,7 @@ static void CreateDeviceXML()
     }
     deviceXMLFileWriter.Close();
 
-    JALBERIOLogger.LogEntry(3000, filename, "CreateDeviceXML", "Exit");
+    JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "CreateDeviceXML", "Exit");
 
     return;
 }

@@ -107,10 +107,10 @@ namespace TaldeLio
             const String methodName = "DeleteOldLogFiles";
             TimeSpan logFileAge;
             DateTime lastWrite;
-            LogEntry(3000, filename, methodName, "Entry");
+            LogEntry(Global.XTREMELY_LOW_DEBUG, filename, methodName, "Entry");
 
             if (JALBERIOUtils.GetdeleteOldLogFilesMinutes() == 0)
-                LogEntry(3000, filename, methodName, "Exit. No files deleted. deleteOldLogFilesMinutes = 0 indicating not to delete log files");
+                LogEntry(Global.XTREMELY_LOW_DEBUG, filename, methodName, "Exit. No files deleted. deleteOldLogFilesMinutes = 0 indicating not to delete log files");
             else
             {
                 String[] fileNames = System.IO.Directory.GetFiles(agentBinDir + "/logs", "ke6_provider*");
@@ -129,7 +129,7 @@ namespace TaldeLio
                     }
                     catch (Exception exception)
                     {
-                        LogEntry(6000, filename, methodName, "File.GetLastWriteTime(" + fileNames[i] + ") failed with " + exception);
+                        LogEntry(Global.NORMAL_ERROR, filename, methodName, "File.GetLastWriteTime(" + fileNames[i] + ") failed with " + exception);
                         continue;
                     }
                     if (logFileAge.TotalMinutes > JALBERIOUtils.GetdeleteOldLogFilesMinutes())
@@ -140,21 +140,21 @@ namespace TaldeLio
                             if (fileNames[i].IndexOf(JALBERIOUtils.GetinstanceName()) != -1)
                             {
                                 System.IO.File.Delete(fileNames[i]);
-                                LogEntry(1000, filename, methodName, "Deleted LogFile[" + i + "]=<" + fileNames[i] + ">  lastWrite=<" + lastWrite + ">");
+                                LogEntry(Global.LOW_DEBUG, filename, methodName, "Deleted LogFile[" + i + "]=<" + fileNames[i] + ">  lastWrite=<" + lastWrite + ">");
                             }
                         }
                         catch (Exception exception)
                                 {
-                                    LogEntry(6000, filename, methodName, "File.Delete(" + fileNames[i] + ") failed with " + exception);
+                                    LogEntry(Global.NORMAL_ERROR, filename, methodName, "File.Delete(" + fileNames[i] + ") failed with " + exception);
                                 }
                     }
                     else
                     {
                         // Found log file is not older than max age, so save it
-                        LogEntry(1000, filename, methodName, "Saving LogFile[" + i + "]=<" + fileNames[i] + ">  lastWrite=<" + lastWrite + ">");
+                        LogEntry(Global.LOW_DEBUG, filename, methodName, "Saving LogFile[" + i + "]=<" + fileNames[i] + ">  lastWrite=<" + lastWrite + ">");
                     }
                 }
-                LogEntry(3000, filename, methodName, "Exit");
+                LogEntry(Global.XTREMELY_LOW_DEBUG, filename, methodName, "Exit");
             }
         }
 

@@ -41,7 +41,7 @@ namespace TaldeLio
 
 
 			DateTime currTime = System.DateTime.Now;
-			JALBERIOLogger.LogEntry(1000, filename, "getCurrentSiteTime", "Current time on this machine is " + currTime.ToString());
+			JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "getCurrentSiteTime", "Current time on this machine is " + currTime.ToString());
 
 			//
 			// invoke the RetrieveCurrentSiteTime call to get the "current" time from the site
@@ -56,7 +56,7 @@ namespace TaldeLio
 				if (TimeSoapClient == null)
 				{
 					// Create the SoapClient30 object for Time Service
-					JALBERIOLogger.LogEntry(1000, filename, "getCurrentSiteTime", "Creating a new TimeSoapClient");
+					JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "getCurrentSiteTime", "Creating a new TimeSoapClient");
 					for (int i = 0; i < JALBERIOUtils.GetwebServiceRetries(); i++)
 					{
 						try
@@ -64,7 +64,7 @@ namespace TaldeLio
 							if (i > 0)
 							{
 								Thread.Sleep(JALBERIOUtils.GetwebServiceRetryInterval() * 1000);
-								JALBERIOLogger.LogEntry(3000, filename, "getCurrentSiteTime", "Retry <" + i + "> of <" + JALBERIOUtils.GetwebServiceRetries() + "> for TimeSoapClient.GetType");
+								JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "getCurrentSiteTime", "Retry <" + i + "> of <" + JALBERIOUtils.GetwebServiceRetries() + "> for TimeSoapClient.GetType");
 							}
 
 							JALBERIOWebServices.TimeSoapClient = new MSSOAPLib30.SoapClient30Class();
@@ -79,7 +79,7 @@ namespace TaldeLio
 						}
 						catch (Exception e)
 						{
-							JALBERIOLogger.LogEntry(6000, filename, "getCurrentSiteTime", "TimeSoapClient.GetType failed with " + e);
+							JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "getCurrentSiteTime", "TimeSoapClient.GetType failed with " + e);
 							TimeSoapClient = null;
 							continue;
 						}
@@ -93,7 +93,7 @@ namespace TaldeLio
 						if (i > 0)
 						{
 							Thread.Sleep(JALBERIOUtils.GetwebServiceRetryInterval() * 1000);
-							JALBERIOLogger.LogEntry(3000, filename, "getCurrentSiteTime", "Retry <" + i + "> of <" + JALBERIOUtils.GetwebServiceRetries() + ">");
+							JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "getCurrentSiteTime", "Retry <" + i + "> of <" + JALBERIOUtils.GetwebServiceRetries() + ">");
 						}
 						// Invoke the webservice method with reflection
 						MSXML2.IXMLDOMNodeList xnodes = (MSXML2.IXMLDOMNodeList)type.InvokeMember("GetCurrentTime",
@@ -102,29 +102,29 @@ namespace TaldeLio
 							TimeSoapClient,
 							null);
 						currentSiteTime = xnodes[1].text;
-						JALBERIOLogger.LogEntry(1000, filename, "getCurrentSiteTime", "JALBERIO API: GetCurrentTime returned:<" + currentSiteTime + ">");
+						JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "getCurrentSiteTime", "JALBERIO API: GetCurrentTime returned:<" + currentSiteTime + ">");
 
 					}
 					catch (Exception e)
 					{
-						JALBERIOLogger.LogEntry(6000, filename, "getCurrentSiteTime", "InvokeMember failed with " + e);
+						JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "getCurrentSiteTime", "InvokeMember failed with " + e);
 						currentSiteTime = "";
 						continue;
 					}
 					break;
 				}
-				JALBERIOLogger.LogEntry(1000, filename, "getCurrentSiteTime", "Current time on server is : " + currentSiteTime);
+				JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "getCurrentSiteTime", "Current time on server is : " + currentSiteTime);
 				if (currentSiteTime != "")
 					timeToResync = currTime.AddMinutes(3);
 				cached = false;
 			}
 			else
 			{
-				JALBERIOLogger.LogEntry(1000, filename, "getCurrentSiteTime", "Using cached time on server of : " + currentSiteTime);
+				JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "getCurrentSiteTime", "Using cached time on server of : " + currentSiteTime);
 				cached = true;
 			}
 
-			JALBERIOLogger.LogEntry(1000, filename, "getCurrentSiteTime", "Exit (cached time used = " + cached + ")");
+			JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "getCurrentSiteTime", "Exit (cached time used = " + cached + ")");
 
 			return currentSiteTime;
 
@@ -139,7 +139,7 @@ namespace TaldeLio
 			bool recurse)
 
 		{
-			JALBERIOLogger.LogEntry(3000, filename, "PrintObjectList", "Entry");
+			JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "PrintObjectList", "Entry");
 			string[] pDeviceList;
 			string[] cDeviceList;
 			string dList;	// device list element from GetDeviceList()
@@ -147,7 +147,7 @@ namespace TaldeLio
 			if (deviceReferenceList[0] == null)
 			{
 
-				JALBERIOLogger.LogEntry(3000, filename, "PrintObjectList", "deviceReferenceList[0] = NULL");
+				JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "PrintObjectList", "deviceReferenceList[0] = NULL");
 				soapClient = SetupConnection(siteDirector, user, pass, null, "GetDeviceList", false);
 
 				pDeviceList = getDeviceList(soapClient, siteDirector, user, pass, null);
@@ -194,7 +194,7 @@ namespace TaldeLio
 				}
 			}
 
-			JALBERIOLogger.LogEntry(3000, filename, "PrintObjectList", "Exit");
+			JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "PrintObjectList", "Exit");
 		}
 
 
@@ -213,13 +213,13 @@ namespace TaldeLio
 			Type type;
 			bool connectionFailed = false;
 
-			JALBERIOLogger.LogEntry(3000, filename, "getObjectList", "Entry");
+			JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "getObjectList", "Entry");
 
 			if (reference == null) return null;
 
 			soapClient = SetupConnection(siteDirectorComputerName, username, password, reference, "GetObjectList", true);
 
-			JALBERIOLogger.LogEntry(1000, filename, "getObjectList", "reference = " + reference);
+			JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "getObjectList", "reference = " + reference);
 			object[] args = new object[2];
 			args[0] = reference;
 			args[1] = valueList;
@@ -237,7 +237,7 @@ namespace TaldeLio
 					if (i > 0)
 					{
 						Thread.Sleep(JALBERIOUtils.GetwebServiceRetryInterval() * 1000);
-						JALBERIOLogger.LogEntry(3000, filename, "getObjectList", "Retry <" + i + "> of <" + JALBERIOUtils.GetwebServiceRetries() + ">");
+						JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "getObjectList", "Retry <" + i + "> of <" + JALBERIOUtils.GetwebServiceRetries() + ">");
 					}
 					if (JALBERIOWebServices.soapClient == null)
 					{
@@ -265,21 +265,21 @@ namespace TaldeLio
 							else
 								valueListConcatenation = valueListConcatenation + "," + valueList[i1];
 
-					JALBERIOLogger.LogEntry(3000, filename, "getObjectList", "JALBERIO API: GetObjectList(ref=<" + reference + ">) returned:<" + valueListConcatenation + ">");
+					JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "getObjectList", "JALBERIO API: GetObjectList(ref=<" + reference + ">) returned:<" + valueListConcatenation + ">");
 				}
 
 				catch (TargetInvocationException tie)
 				{
 					if (ErrorRequiresConnectionReset(tie.ToString()))
 					{
-						JALBERIOLogger.LogEntry(6000, filename, "getObjectList",
+						JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "getObjectList",
 							"Login no longer exists, possibly due to a network problem, " +
 							"or the Metasys device that the agent is communicating with was reset. The agent will re-establish the login session.");
 						JALBERIOWebServices.soapClient = null;
 					}
 					else
-						JALBERIOLogger.LogEntry(6000, filename, "getObjectList", "InvokeMember authentication failed with TargetInvocationException");
-					JALBERIOLogger.LogEntry(3000, filename, "getObjectList", "exception: " + tie);
+						JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "getObjectList", "InvokeMember authentication failed with TargetInvocationException");
+					JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "getObjectList", "exception: " + tie);
 					valueList = null;
 					parsedObjectList = null;
 					connectionFailed = true;
@@ -288,8 +288,8 @@ namespace TaldeLio
 				catch (COMException coe)
 				{
 
-					JALBERIOLogger.LogEntry(6000, filename, "getObjectList", "InvokeMember authentication failed with COMException");
-					JALBERIOLogger.LogEntry(3000, filename, "getObjectList", "exception: " + coe);
+					JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "getObjectList", "InvokeMember authentication failed with COMException");
+					JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "getObjectList", "exception: " + coe);
 					valueList = null;
 					parsedObjectList = null;
 					connectionFailed = true;
@@ -298,7 +298,7 @@ namespace TaldeLio
 
 				catch (Exception e)
 				{
-					JALBERIOLogger.LogEntry(6000, filename, "getObjectList", "InvokeMember failed with " + e);
+					JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "getObjectList", "InvokeMember failed with " + e);
 					valueList = null;
 					parsedObjectList = null;
 					connectionFailed = true;
@@ -308,14 +308,14 @@ namespace TaldeLio
 			}
 			if (!connectionFailed)
 			{
-				JALBERIOLogger.LogEntry(1000, filename, "getObjectList", "result : <" + result + ">");
-				JALBERIOLogger.LogEntry(1000, filename, "getObjectList", "args[0] = <" + args[0] + ">");
+				JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "getObjectList", "result : <" + result + ">");
+				JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "getObjectList", "args[0] = <" + args[0] + ">");
 
 				valueList = (string[]) args[1];
 
 				if (valueList == null || valueList[0] == "" || valueList.Length == 100)
 				{
-					JALBERIOLogger.LogEntry(3000, filename, "getObjectList", "ValueList is NULL");
+					JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "getObjectList", "ValueList is NULL");
 					parsedObjectList = null;
 				}
 				else
@@ -327,7 +327,7 @@ namespace TaldeLio
 						string rootFolder = rootReferenceParts[rootReferenceParts.Length - 1];
 						if (rootFolder == JALBERIOUtils.GetrootFolder())
 						{
-							JALBERIOLogger.LogEntry(5000, filename, "getObjectList",
+							JALBERIOLogger.LogEntry(Global.LOW_ERROR, filename, "getObjectList",
 								"The agent is configured to discover Metasys folders and objects beneath <" + rootFolder + ">, " +
 								"but that folder does not exist on the device <" + rootReferenceParts[0] + ">. " +
 								"If the agent is communicating with a site director, then this may not be a problem. " +
@@ -336,16 +336,16 @@ namespace TaldeLio
 						}
 						else
 						{
-							JALBERIOLogger.LogEntry(6000, filename, "getObjectList", "The object <" + rootFolder + "> does not exist.");
+							JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "getObjectList", "The object <" + rootFolder + "> does not exist.");
 						}
 					}
 
-					JALBERIOLogger.LogEntry(1000, filename, "getObjectList", "ValueList length = " + valueList.Length);
+					JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "getObjectList", "ValueList length = " + valueList.Length);
 
 					for (int i = 0; i < valueList.Length; i++)
 					{
 
-						JALBERIOLogger.LogEntry(1000, filename, "getObjectList", "ValueList[" + i + "] : <" + valueList[i] + ">");
+						JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "getObjectList", "ValueList[" + i + "] : <" + valueList[i] + ">");
 					}
 					parsedObjectList = new String[valueList.Length];
 					for (int i = 0; i < valueList.Length; i++)
@@ -358,20 +358,20 @@ namespace TaldeLio
 				}
 
 				if (parsedObjectList == null)
-					JALBERIOLogger.LogEntry(3000, filename, "getObjectList", "parsedObjectList is NULL");
+					JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "getObjectList", "parsedObjectList is NULL");
 				else
 				{
-					JALBERIOLogger.LogEntry(1000, filename, "getObjectList", "parsedObjectList length is " + parsedObjectList.Length);
+					JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "getObjectList", "parsedObjectList length is " + parsedObjectList.Length);
 					for (int i = 0; i < parsedObjectList.Length; i++)
 					{
-						JALBERIOLogger.LogEntry(3000, filename, "getObjectList", "parsedObjectList[" + i + "] = " + parsedObjectList[i]);
+						JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "getObjectList", "parsedObjectList[" + i + "] = " + parsedObjectList[i]);
 					}
 				}
 
 			}
 
 
-			JALBERIOLogger.LogEntry(3000, filename, "getObjectList", "Exit");
+			JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "getObjectList", "Exit");
 			return parsedObjectList;
 		}
 
@@ -384,10 +384,10 @@ namespace TaldeLio
 		{
 			if (reference == null)
 			{
-				JALBERIOLogger.LogEntry(3000, filename, "getObjectListRecurse", "Entry for reference = NULL");
+				JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "getObjectListRecurse", "Entry for reference = NULL");
 				return;
 			}
-			JALBERIOLogger.LogEntry(3000, filename, "getObjectListRecurse", "Entry for reference = " + reference);
+			JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "getObjectListRecurse", "Entry for reference = " + reference);
 			Console.WriteLine(reference);
 
 			if (recurse)
@@ -403,7 +403,7 @@ namespace TaldeLio
 					getObjectListRecurse(soapClient, siteDirectorComputerName, username, password, parsedObjectList[i], recurse);
 				}
 			}
-			JALBERIOLogger.LogEntry(3000, filename, "getObjectListRecurse", "Exit");
+			JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "getObjectListRecurse", "Exit");
 		}
 
 		// Print a list of Device references starting at a particular reference (or most likely default root "/"
@@ -413,22 +413,22 @@ namespace TaldeLio
 			string password,
 			string[] referenceList)
 		{
-			JALBERIOLogger.LogEntry(3000, filename, "PrintDeviceList", "Entry");
+			JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "PrintDeviceList", "Entry");
 			if (referenceList == null)
-				JALBERIOLogger.LogEntry(3000, filename, "PrintDeviceList", "referenceList = NULL");
+				JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "PrintDeviceList", "referenceList = NULL");
 			else
 			{
 				for (int i = 0; i < referenceList.Length; i++)
 				{
 					if (referenceList[i] == null)
 						break;
-					JALBERIOLogger.LogEntry(1000, filename, "PrintDeviceList", "referenceList[" + i + "] = " + referenceList[i]);
+					JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "PrintDeviceList", "referenceList[" + i + "] = " + referenceList[i]);
 				}
 			}
 			string[] deviceList = getDeviceList(soapClient, siteDirectorComputerName, username, password, referenceList[0]);
 
 			if (deviceList == null)
-				JALBERIOLogger.LogEntry(3000, filename, "PrintDeviceList", "getDeviceList returned no devices. No output to print.");
+				JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "PrintDeviceList", "getDeviceList returned no devices. No output to print.");
 			else
 				for (int i = 0; i < deviceList.Length; i++)
 				{
@@ -442,9 +442,9 @@ namespace TaldeLio
 							reference = reference + JALBERIOUtils.GetoutputSeperatorChar();
 					}
 					Console.WriteLine(reference);
-					JALBERIOLogger.LogEntry(3000, filename, "PrintDeviceList", "output=<" + reference + ">");
+					JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "PrintDeviceList", "output=<" + reference + ">");
 				}
-			JALBERIOLogger.LogEntry(3000, filename, "PrintDeviceList", "Exit");
+			JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "PrintDeviceList", "Exit");
 		}
 
 
@@ -462,7 +462,7 @@ namespace TaldeLio
 			Type type;
 			bool connectionFailed = false;
 
-			JALBERIOLogger.LogEntry(3000, filename, "getDeviceList", "Entry");
+			JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "getDeviceList", "Entry");
 
 			//
 			// Invoke the GetDeviceList method with reflection.
@@ -482,7 +482,7 @@ namespace TaldeLio
 					if (i > 0)
 					{
 						Thread.Sleep(JALBERIOUtils.GetwebServiceRetryInterval() * 1000);
-						JALBERIOLogger.LogEntry(3000, filename, "getDeviceList", "Retry <" + i + "> of <" + JALBERIOUtils.GetwebServiceRetries() + ">");
+						JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "getDeviceList", "Retry <" + i + "> of <" + JALBERIOUtils.GetwebServiceRetries() + ">");
 					}
 					if (JALBERIOWebServices.soapClient == null)
 					{
@@ -509,10 +509,10 @@ namespace TaldeLio
 								valueListConcatenation = valueList[i1];
 							else
 								valueListConcatenation = valueListConcatenation + "," + valueList[i1];
-					JALBERIOLogger.LogEntry(3000, filename, "getDeviceList", "JALBERIO API: GetDeviceList(ref=<" + reference + ">) returned:<" + valueListConcatenation + ">");
+					JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "getDeviceList", "JALBERIO API: GetDeviceList(ref=<" + reference + ">) returned:<" + valueListConcatenation + ">");
 					if (valueListConcatenation == null)
 					{
-						JALBERIOLogger.LogEntry(3000, filename, "getDeviceList", "Exit w/ null");
+						JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "getDeviceList", "Exit w/ null");
 						return null;
 					}
 					else
@@ -521,7 +521,7 @@ namespace TaldeLio
 						{
 							string[] parsedCommandList = valueListConcatenation.Split(',');
 							metasysDevice = parsedCommandList[0];
-							JALBERIOLogger.LogEntry(1000, filename, "getDeviceList", "metasysDevice set to <" + metasysDevice + ">");
+							JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "getDeviceList", "metasysDevice set to <" + metasysDevice + ">");
 						}
 					}
 				}
@@ -529,30 +529,30 @@ namespace TaldeLio
 				{
 					if (ErrorRequiresConnectionReset(tie.ToString()))
 					{
-						JALBERIOLogger.LogEntry(6000, filename, "getDeviceList",
+						JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "getDeviceList",
 							"Login no longer exists, possibly due to a network problem, " +
 							"or the Metasys device that the agent is communicating with was reset. The agent will re-establish the login session.");
 						JALBERIOWebServices.soapClient = null;
 					}
 					else
-						JALBERIOLogger.LogEntry(6000, filename, "getDeviceList", "InvokeMember authentication failed with TargetInvocationException");
+						JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "getDeviceList", "InvokeMember authentication failed with TargetInvocationException");
 
-					JALBERIOLogger.LogEntry(3000, filename, "getDeviceList", "InvokeMember exception: " + tie);
+					JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "getDeviceList", "InvokeMember exception: " + tie);
 					valueList = null;
 					connectionFailed = true;
 					continue;
 				}
 				catch (COMException coe)
 				{
-					JALBERIOLogger.LogEntry(6000, filename, "getDeviceList", "InvokeMember authentication failed with COMException");
-					JALBERIOLogger.LogEntry(3000, filename, "getDeviceList", "InvokeMember exception: " + coe);
+					JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "getDeviceList", "InvokeMember authentication failed with COMException");
+					JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "getDeviceList", "InvokeMember exception: " + coe);
 					valueList = null;
 					connectionFailed = true;
 					continue;
 				}
 				catch (Exception e)
 				{
-					JALBERIOLogger.LogEntry(6000, filename, "getDeviceList", "InvokeMember failed with exception: " + e);
+					JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "getDeviceList", "InvokeMember failed with exception: " + e);
 					valueList = null;
 					connectionFailed = true;
 					continue;
@@ -561,27 +561,27 @@ namespace TaldeLio
 			}
 			if (!connectionFailed)
 			{
-				JALBERIOLogger.LogEntry(1000, filename, "getDeviceList", "result : <" + result + ">");
-				JALBERIOLogger.LogEntry(1000, filename, "getDeviceList", "arg[0] = <" + args[0] + ">");
+				JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "getDeviceList", "result : <" + result + ">");
+				JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "getDeviceList", "arg[0] = <" + args[0] + ">");
 
 				valueList = (string[]) args[1];
 
 				if (valueList == null)
 				{
-					JALBERIOLogger.LogEntry(3000, filename, "getDeviceList", "ValueList is NULL");
+					JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "getDeviceList", "ValueList is NULL");
 				}
 				else
 				{
 					for (int i = 0; i < valueList.Length; i++)
 					{
 
-						JALBERIOLogger.LogEntry(2000, filename, "getDeviceList", "ValueList[" + i + "] : <" + valueList[i] + ">");
+						JALBERIOLogger.LogEntry(Global.LOW_LOW_DEBUG, filename, "getDeviceList", "ValueList[" + i + "] : <" + valueList[i] + ">");
 					}
 
 				}
 			}
 
-			JALBERIOLogger.LogEntry(3000, filename, "getDeviceList", "Exit");
+			JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "getDeviceList", "Exit");
 			return valueList;
 
 		}
@@ -594,9 +594,9 @@ namespace TaldeLio
 			string[] referenceList)
 		{
 			if (referenceList[0] == null)
-				JALBERIOLogger.LogEntry(3000, filename, "PrintCommandList", "Entry w/ reference = NULL");
+				JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "PrintCommandList", "Entry w/ reference = NULL");
 			else
-				JALBERIOLogger.LogEntry(3000, filename, "PrintCommandList", "Entry w/ reference = " + referenceList[0]);
+				JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "PrintCommandList", "Entry w/ reference = " + referenceList[0]);
 			string[] commandList = getCommandList(soapClient, siteDirectorComputerName, username, password, referenceList[0]);
 			if (commandList == null)
 				Console.WriteLine("PrintCommandList: call to getCommandList returned NULL");
@@ -604,7 +604,7 @@ namespace TaldeLio
 			{
 				for (int i = 0; i < commandList.Length; i++)
 					Console.WriteLine("" + referenceList[0] + JALBERIOUtils.GetoutputSeperatorChar() + commandList[i]);
-				JALBERIOLogger.LogEntry(3000, filename, "PrintCommandList", "Exit");
+				JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "PrintCommandList", "Exit");
 			}
 		}
 
@@ -623,9 +623,9 @@ namespace TaldeLio
 			bool connectionFailed = false;
 
 			if (reference == null)
-				JALBERIOLogger.LogEntry(3000, filename, "getCommandList", "Entry w/ reference = NULL");
+				JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "getCommandList", "Entry w/ reference = NULL");
 			else
-				JALBERIOLogger.LogEntry(3000, filename, "getCommandList", "Entry w/ reference = " + reference);
+				JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "getCommandList", "Entry w/ reference = " + reference);
 
 			//
 			// Invoke the GetCommandList method with reflection.
@@ -645,7 +645,7 @@ namespace TaldeLio
 					if (i > 0)
 					{
 						Thread.Sleep(JALBERIOUtils.GetwebServiceRetryInterval() * 1000);
-						JALBERIOLogger.LogEntry(3000, filename, "getCommandList", "Retry <" + i + "> of <" + JALBERIOUtils.GetwebServiceRetries() + ">");
+						JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "getCommandList", "Retry <" + i + "> of <" + JALBERIOUtils.GetwebServiceRetries() + ">");
 					}
 					if (JALBERIOWebServices.soapClient == null)
 					{
@@ -672,35 +672,35 @@ namespace TaldeLio
 								valueListConcatenation = valueList[i1];
 							else
 								valueListConcatenation = valueListConcatenation + "," + valueList[i1];
-					JALBERIOLogger.LogEntry(3000, filename, "getCommandList", "JALBERIO API: GetDeviceList(ref=<" + reference + ">) returned:<" + valueListConcatenation + ">");
+					JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "getCommandList", "JALBERIO API: GetDeviceList(ref=<" + reference + ">) returned:<" + valueListConcatenation + ">");
 				}
 				catch (TargetInvocationException tie)
 				{
 					if (ErrorRequiresConnectionReset(tie.ToString()))
 					{
-						JALBERIOLogger.LogEntry(6000, filename, "getCommandList",
+						JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "getCommandList",
 							"Login no longer exists, possibly due to a network problem, " +
 							"or the Metasys device that the agent is communicating with was reset. The agent will re-establish the login session.");
 						JALBERIOWebServices.soapClient = null;
 					}
 					else
-						JALBERIOLogger.LogEntry(6000, filename, "getCommandList", "InvokeMember authentication failed with TargetInvocationException");
-					JALBERIOLogger.LogEntry(3000, filename, "getCommandList", "exception: " + tie);
+						JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "getCommandList", "InvokeMember authentication failed with TargetInvocationException");
+					JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "getCommandList", "exception: " + tie);
 					valueList = null;
 					connectionFailed = true;
 					continue;
 				}
 				catch (COMException coe)
 				{
-					JALBERIOLogger.LogEntry(6000, filename, "getCommandList", "InvokeMember authentication failed with COMException");
-					JALBERIOLogger.LogEntry(3000, filename, "getCommandList", "exception: " + coe);
+					JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "getCommandList", "InvokeMember authentication failed with COMException");
+					JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "getCommandList", "exception: " + coe);
 					valueList = null;
 					connectionFailed = true;
 					continue;
 				}
 				catch (Exception e)
 				{
-					JALBERIOLogger.LogEntry(6000, filename, "getCommandList", "InvokeMember failed with " + e);
+					JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "getCommandList", "InvokeMember failed with " + e);
 					valueList = null;
 					connectionFailed = true;
 					continue;
@@ -709,27 +709,27 @@ namespace TaldeLio
 			}
 			if (!connectionFailed)
 			{
-				JALBERIOLogger.LogEntry(3000, filename, "getCommandList", "result : <" + result + ">");
-				JALBERIOLogger.LogEntry(3000, filename, "getCommandList", "arg[0] = <" + args[0] + ">");
+				JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "getCommandList", "result : <" + result + ">");
+				JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "getCommandList", "arg[0] = <" + args[0] + ">");
 
 				valueList = (string[]) args[1];
 
 				if (valueList == null)
 				{
-					JALBERIOLogger.LogEntry(3000, filename, "getCommandList", "ValueList is NULL");
+					JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "getCommandList", "ValueList is NULL");
 				}
 				else
 				{
 					for (int i = 0; i < valueList.Length; i++)
 					{
 
-						JALBERIOLogger.LogEntry(3000, filename, "getCommandList", "ValueList[" + i + "] : <" + valueList[i] + ">");
+						JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "getCommandList", "ValueList[" + i + "] : <" + valueList[i] + ">");
 					}
 
 				}
 			}
 
-			JALBERIOLogger.LogEntry(3000, filename, "getCommandList", "Exit");
+			JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "getCommandList", "Exit");
 			return valueList;
 		}
 
@@ -746,7 +746,7 @@ namespace TaldeLio
 			Type type;
 			string priority, status;
 
-			JALBERIOLogger.LogEntry(3000, filename, "writeProperty", "Entry w/ reference = <" + referenceList[0] + ">  property = <" + propList[0] + "> + new value = <" + propertyValue + ">");
+			JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "writeProperty", "Entry w/ reference = <" + referenceList[0] + ">  property = <" + propList[0] + "> + new value = <" + propertyValue + ">");
 
 			object[] args = new object[5];
 
@@ -771,7 +771,7 @@ namespace TaldeLio
 					if (i > 0)
 					{
 						Thread.Sleep(JALBERIOUtils.GetwebServiceRetryInterval() * 1000);
-						JALBERIOLogger.LogEntry(3000, filename, "writeProperty", "Retry <" + i + "> of <" + JALBERIOUtils.GetwebServiceRetries() + ">");
+						JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "writeProperty", "Retry <" + i + "> of <" + JALBERIOUtils.GetwebServiceRetries() + ">");
 					}
 					if (JALBERIOWebServices.soapClient == null)
 					{
@@ -792,36 +792,36 @@ namespace TaldeLio
 										null,
 										null);
 
-					JALBERIOLogger.LogEntry(3000, filename, "writeProperty", "JALBERIO API: WriteProperty(ref=<" + referenceList[0] + "> prop=<" + propList[0] + ">)  returned:<" + result + ">");
+					JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "writeProperty", "JALBERIO API: WriteProperty(ref=<" + referenceList[0] + "> prop=<" + propList[0] + ">)  returned:<" + result + ">");
 				}
 
 				catch (TargetInvocationException tie)
 				{
 					if (ErrorRequiresConnectionReset(tie.ToString()))
 					{
-						JALBERIOLogger.LogEntry(6000, filename, "writeProperty",
+						JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "writeProperty",
 							"Login no longer exists, possibly due to a network problem, " +
 							"or the Metasys device that the agent is communicating with was reset. The agent will re-establish the login session.");
 						JALBERIOWebServices.soapClient = null;
 					}
 					else
-						JALBERIOLogger.LogEntry(6000, filename, "writeProperty", "InvokeMember authentication failed with TargetInvocationException");
-					JALBERIOLogger.LogEntry(3000, filename, "writeProperty", "exception: " + tie);
+						JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "writeProperty", "InvokeMember authentication failed with TargetInvocationException");
+					JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "writeProperty", "exception: " + tie);
 					result = -9;
 					connectionFailed = true;
 					continue;
 				}
 				catch (COMException coe)
 				{
-					JALBERIOLogger.LogEntry(6000, filename, "writeProperty", "InvokeMember authentication failed with COMException");
-					JALBERIOLogger.LogEntry(3000, filename, "writeProperty", "exception: " + coe);
+					JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "writeProperty", "InvokeMember authentication failed with COMException");
+					JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "writeProperty", "exception: " + coe);
 					result = -9;
 					connectionFailed = true;
 					continue;
 				}
 				catch (Exception e)
 				{
-					JALBERIOLogger.LogEntry(6000, filename, "writeProperty", "InvokeMember failed with " + e);
+					JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "writeProperty", "InvokeMember failed with " + e);
 					result = -9;
 					connectionFailed = true;
 					continue;
@@ -833,14 +833,14 @@ namespace TaldeLio
 				priority = (string)args[3];
 				status = (string)args[4];
 
-				JALBERIOLogger.LogEntry(3000, filename, "writeProperty", "priority : <" + priority + ">");
-				JALBERIOLogger.LogEntry(3000, filename, "writeProperty", "status : <" + status + ">");
+				JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "writeProperty", "priority : <" + priority + ">");
+				JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "writeProperty", "status : <" + status + ">");
 
 				if (result == (int)0)
 					Console.WriteLine("True");
 			}
 
-			JALBERIOLogger.LogEntry(3000, filename, "writeProperty", "result : <" + result + ">");
+			JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "writeProperty", "result : <" + result + ">");
 
 			return result;
 
@@ -863,12 +863,12 @@ namespace TaldeLio
 			bool connectionFailed = false;
 
 			if (reference == null)
-				JALBERIOLogger.LogEntry(3000, filename, "sendCommand", "Entry w/ reference = NULL");
+				JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "sendCommand", "Entry w/ reference = NULL");
 			if (cmd == null)
-				JALBERIOLogger.LogEntry(3000, filename, "sendCommand", "Entry w/ cmd = NULL");
+				JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "sendCommand", "Entry w/ cmd = NULL");
 
 			if (cmd != null && reference != null)
-				JALBERIOLogger.LogEntry(3000, filename, "sendCommand", "Entry w/ reference = " + reference +
+				JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "sendCommand", "Entry w/ reference = " + reference +
 					"  cmd = " + cmd);
 
 			object[] args = new object[6];
@@ -895,7 +895,7 @@ namespace TaldeLio
 					if (i > 0)
 					{
 						Thread.Sleep(JALBERIOUtils.GetwebServiceRetryInterval() * 1000);
-						JALBERIOLogger.LogEntry(3000, filename, "sendCommand", "Retry <" + i + "> of <" + JALBERIOUtils.GetwebServiceRetries() + ">");
+						JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "sendCommand", "Retry <" + i + "> of <" + JALBERIOUtils.GetwebServiceRetries() + ">");
 					}
 					if (JALBERIOWebServices.soapClient == null)
 					{
@@ -914,36 +914,36 @@ namespace TaldeLio
 									args_mod4,
 									null,
 									null);
-					JALBERIOLogger.LogEntry(3000, filename, "sendCommand", "JALBERIO API: SendCommand(ref=<" + reference + "> cmd=<" + cmd + ">)  returned:<" + result + ">");
+					JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "sendCommand", "JALBERIO API: SendCommand(ref=<" + reference + "> cmd=<" + cmd + ">)  returned:<" + result + ">");
 				}
 
 				catch (TargetInvocationException tie)
 				{
 					if (ErrorRequiresConnectionReset(tie.ToString()))
 					{
-						JALBERIOLogger.LogEntry(6000, filename, "sendCommand",
+						JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "sendCommand",
 							"Login no longer exists, possibly due to a network problem, " +
 							"or the Metasys device that the agent is communicating with was reset. The agent will re-establish the login session.");
 						JALBERIOWebServices.soapClient = null;
 					}
 					else
-						JALBERIOLogger.LogEntry(6000, filename, "sendCommand", "InvokeMember authentication failed with TargetInvocationException");
-					JALBERIOLogger.LogEntry(3000, filename, "sendCommand", "exception:" + tie);
+						JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "sendCommand", "InvokeMember authentication failed with TargetInvocationException");
+					JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "sendCommand", "exception:" + tie);
 					connectionFailed = true;
 					result = -9;
 					continue;
 				}
 				catch (COMException coe)
 				{
-					JALBERIOLogger.LogEntry(6000, filename, "sendCommand", "InvokeMember authentication failed with COMException");
-					JALBERIOLogger.LogEntry(3000, filename, "sendCommand", "exception:" + coe);
+					JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "sendCommand", "InvokeMember authentication failed with COMException");
+					JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "sendCommand", "exception:" + coe);
 					connectionFailed = true;
 					result = -9;
 					continue;
 				}
 				catch (Exception e)
 				{
-					JALBERIOLogger.LogEntry(6000, filename, "sendCommand", "InvokeMember failed with " + e);
+					JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "sendCommand", "InvokeMember failed with " + e);
 					connectionFailed = true;
 					result = -9;
 					continue;
@@ -956,25 +956,25 @@ namespace TaldeLio
 				status = (string)args[4];
 				returnParams = (string[])args[5];
 
-				JALBERIOLogger.LogEntry(3000, filename, "sendCommand", "priority : <" + priority + ">");
-				JALBERIOLogger.LogEntry(3000, filename, "sendCommand", "status : <" + status + ">");
+				JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "sendCommand", "priority : <" + priority + ">");
+				JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "sendCommand", "status : <" + status + ">");
 
 				if (returnParams == null)
 				{
-					JALBERIOLogger.LogEntry(3000, filename, "sendCommand", "returnParams is NULL");
+					JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "sendCommand", "returnParams is NULL");
 				}
 				else
 				{
 					for (int i = 0; i < returnParams.Length; i++)
 					{
 
-						JALBERIOLogger.LogEntry(3000, filename, "sendCommand", "returnParams[" + i + "] : <" + returnParams[i] + ">");
+						JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "sendCommand", "returnParams[" + i + "] : <" + returnParams[i] + ">");
 					}
 
 				}
 			}
 
-			JALBERIOLogger.LogEntry(3000, filename, "sendCommand", "Exit: result = <" + result + ">");
+			JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "sendCommand", "Exit: result = <" + result + ">");
 			return result;
 		}
 
@@ -1002,11 +1002,11 @@ namespace TaldeLio
 
 			if (reference == null)
 			{
-				JALBERIOLogger.LogEntry(3000, filename, "displayPropertyRecurse", "Entry for reference = NULL");
-				JALBERIOLogger.LogEntry(3000, filename, "displayPropertyRecurse", "Exit");
+				JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "displayPropertyRecurse", "Entry for reference = NULL");
+				JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "displayPropertyRecurse", "Exit");
 				return;
 			}
-			JALBERIOLogger.LogEntry(3000, filename, "displayPropertyRecurse", "Entry for reference = " + reference);
+			JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "displayPropertyRecurse", "Entry for reference = " + reference);
 
 			//
 			// Invoke the ReadProperty method with reflection.
@@ -1030,8 +1030,8 @@ namespace TaldeLio
 			pMod[5] = true;
 			ParameterModifier[] args_mod = { pMod };
 
-			JALBERIOLogger.LogEntry(3000, filename, "displayPropertyRecurse", "ReadProperty call: reference = <" + reference + ">");
-			JALBERIOLogger.LogEntry(3000, filename, "displayPropertyRecurse", "ReadProperty call: prop      = <" + prop + ">");
+			JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "displayPropertyRecurse", "ReadProperty call: reference = <" + reference + ">");
+			JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "displayPropertyRecurse", "ReadProperty call: prop      = <" + prop + ">");
 
 			for (int i = 0; i < JALBERIOUtils.GetwebServiceRetries(); i++)
 			{
@@ -1060,45 +1060,45 @@ namespace TaldeLio
 					rawValue = (float)args[3];
 					reliability = (string)args[4];
 					priority = (string)args[5];
-					JALBERIOLogger.LogEntry(3000, filename, "displayPropertyRecurse", "JALBERIO API: ReadProperty(ref=<" + reference + "> prop=<" + prop + "> ) result=<" + result + ">  reliability=<" + reliability + ">  priority=<" + priority + ">  stringValue=<" + stringValue + ">  rawValue=<" + rawValue + ">");
+					JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "displayPropertyRecurse", "JALBERIO API: ReadProperty(ref=<" + reference + "> prop=<" + prop + "> ) result=<" + result + ">  reliability=<" + reliability + ">  priority=<" + priority + ">  stringValue=<" + stringValue + ">  rawValue=<" + rawValue + ">");
 				}
 
 				catch (TargetInvocationException tie)
 				{
 					if (tie.ToString().IndexOf("received a web request that was meant for the device") != -1)
 					{
-						JALBERIOLogger.LogEntry(6000, filename, "displayPropertyRecurse",
+						JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "displayPropertyRecurse",
 							"The reference item <" + reference + "> " +
 							"does not exist on <" + JALBERIOUtils.GetsiteDirector() + ">. " +
 							"Please correct the agent configuration and restart the agent.");
 						connectionFailed = true;
-						JALBERIOLogger.LogEntry(6000, filename, "displayPropertyRecurse", "Terminating provider.");
+						JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "displayPropertyRecurse", "Terminating provider.");
 						System.Environment.Exit(0);
 					}
 					else
 						if (ErrorRequiresConnectionReset(tie.ToString()))
 					{
-						JALBERIOLogger.LogEntry(6000, filename, "displayPropertyRecurse",
+						JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "displayPropertyRecurse",
 							"Login no longer exists, possibly due to a network problem, " +
 							"or the Metasys device that the agent is communicating with was reset. The agent will re-establish the login session.");
 						JALBERIOWebServices.soapClient = null;
 					}
 					else
-						JALBERIOLogger.LogEntry(6000, filename, "displayPropertyRecurse", "InvokeMember authentication failed with TargetInvocationException");
-					JALBERIOLogger.LogEntry(3000, filename, "displayPropertyRecurse", "exception: " + tie);
+						JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "displayPropertyRecurse", "InvokeMember authentication failed with TargetInvocationException");
+					JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "displayPropertyRecurse", "exception: " + tie);
 					connectionFailed = true;
 					continue;
 				}
 				catch (COMException coe)
 				{
-					JALBERIOLogger.LogEntry(6000, filename, "displayPropertyRecurse", "InvokeMember authentication failed with COMException");
-					JALBERIOLogger.LogEntry(3000, filename, "displayPropertyRecurse", "exception: " + coe);
+					JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "displayPropertyRecurse", "InvokeMember authentication failed with COMException");
+					JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "displayPropertyRecurse", "exception: " + coe);
 					connectionFailed = true;
 					continue;
 				}
 				catch (Exception e)
 				{
-					JALBERIOLogger.LogEntry(6000, filename, "displayPropertyRecurse", "InvokeMember failed with " + e);
+					JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "displayPropertyRecurse", "InvokeMember failed with " + e);
 					connectionFailed = true;
 					continue;
 				}
@@ -1111,7 +1111,7 @@ namespace TaldeLio
 				reliability = (string)args[4];
 				priority = (string)args[5];
 
-				JALBERIOLogger.LogEntry(3000, filename, "displayPropertyRecurse", "ReadProperty returned: result=<" + result + ">  reliability=<" + reliability + ">  priority=<" + priority + ">  stringValue=<" + stringValue + ">  rawValue=<" + rawValue + ">");
+				JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "displayPropertyRecurse", "ReadProperty returned: result=<" + result + ">  reliability=<" + reliability + ">  priority=<" + priority + ">  stringValue=<" + stringValue + ">  rawValue=<" + rawValue + ">");
 
 				if (outList == null)
 					Console.WriteLine(reference + JALBERIOUtils.GetoutputSeperatorChar() + prop + JALBERIOUtils.GetoutputSeperatorChar() + stringValue +
@@ -1134,7 +1134,7 @@ namespace TaldeLio
 					}
 				}
 			}
-			JALBERIOLogger.LogEntry(3000, filename, "displayPropertyRecurse", "Exit");
+			JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "displayPropertyRecurse", "Exit");
 			return;
 		}
 
@@ -1160,12 +1160,12 @@ namespace TaldeLio
 
 			if (reference == null)
 			{
-				JALBERIOLogger.LogEntry(3000, filename, "getProperty", "Entry for reference = NULL");
-				JALBERIOLogger.LogEntry(3000, filename, "getProperty", "Exit");
+				JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "getProperty", "Entry for reference = NULL");
+				JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "getProperty", "Exit");
 				return null;
 			}
 
-			JALBERIOLogger.LogEntry(3000, filename, "getProperty", "Entry for reference = " + reference);
+			JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "getProperty", "Entry for reference = " + reference);
 
 			//
 			// Invoke the ReadProperty method with reflection.
@@ -1189,7 +1189,7 @@ namespace TaldeLio
 			pMod[5] = true;
 			ParameterModifier[] args_mod = { pMod };
 
-			JALBERIOLogger.LogEntry(3000, filename, "getProperty", "ReadProperty call: reference=<" + reference + ">  prop=<" + prop + ">");
+			JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "getProperty", "ReadProperty call: reference=<" + reference + ">  prop=<" + prop + ">");
 
 
 			for (int i = 0; i < JALBERIOUtils.GetwebServiceRetries(); i++)
@@ -1200,7 +1200,7 @@ namespace TaldeLio
 					if (i > 0)
 					{
 						Thread.Sleep(JALBERIOUtils.GetwebServiceRetryInterval() * 1000);
-						JALBERIOLogger.LogEntry(3000, filename, "getProperty", "Retry <" + i + "> of <" + JALBERIOUtils.GetwebServiceRetries() + ">");
+						JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "getProperty", "Retry <" + i + "> of <" + JALBERIOUtils.GetwebServiceRetries() + ">");
 					}
 					if (JALBERIOWebServices.soapClient == null)
 					{
@@ -1224,34 +1224,34 @@ namespace TaldeLio
 					ReadPropertyReturnValueAsFloat = (float)args[3];
 					reliability = (string)args[4];
 					priority = (string)args[5];
-					JALBERIOLogger.LogEntry(3000, filename, "getProperty", "JALBERIO API: ReadProperty(ref=<" + reference + "> prop=<" + prop + "> ) result=<" + result + ">  reliability=<" + reliability + ">  priority=<" + priority + ">  stringValue=<" + ReadPropertyReturnValueAsString + ">  rawValue=<" + ReadPropertyReturnValueAsFloat + ">");
+					JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "getProperty", "JALBERIO API: ReadProperty(ref=<" + reference + "> prop=<" + prop + "> ) result=<" + result + ">  reliability=<" + reliability + ">  priority=<" + priority + ">  stringValue=<" + ReadPropertyReturnValueAsString + ">  rawValue=<" + ReadPropertyReturnValueAsFloat + ">");
 				}
 
 				catch (TargetInvocationException tie)
 				{
 					if (ErrorRequiresConnectionReset(tie.ToString()))
 					{
-						JALBERIOLogger.LogEntry(6000, filename, "getProperty",
+						JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "getProperty",
 							"Login no longer exists, possibly due to a network problem, " +
 							"or the Metasys device that the agent is communicating with was reset. The agent will re-establish the login session.");
 						JALBERIOWebServices.soapClient = null;
 					}
 					else
-						JALBERIOLogger.LogEntry(6000, filename, "getProperty", "InvokeMember authentication failed with TargetInvocationException");
-					JALBERIOLogger.LogEntry(3000, filename, "getProperty", "exception: " + tie);
+						JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "getProperty", "InvokeMember authentication failed with TargetInvocationException");
+					JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "getProperty", "exception: " + tie);
 					connectionFailed = true;
 					continue;
 				}
 				catch (COMException coe)
 				{
-					JALBERIOLogger.LogEntry(6000, filename, "getProperty", "InvokeMember authentication failed with COMException");
-					JALBERIOLogger.LogEntry(3000, filename, "getProperty", "exception: " + coe);
+					JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "getProperty", "InvokeMember authentication failed with COMException");
+					JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "getProperty", "exception: " + coe);
 					connectionFailed = true;
 					continue;
 				}
 				catch (Exception e)
 				{
-					JALBERIOLogger.LogEntry(6000, filename, "getProperty", "InvokeMember failed with " + e);
+					JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "getProperty", "InvokeMember failed with " + e);
 					connectionFailed = true;
 					continue;
 				}
@@ -1264,15 +1264,15 @@ namespace TaldeLio
 				reliability = (string)args[4];
 				priority = (string)args[5];
 
-				JALBERIOLogger.LogEntry(3000, filename, "getProperty", "ReadProperty returned: result      : <" + result + ">");
-				JALBERIOLogger.LogEntry(3000, filename, "getProperty", "ReadProperty returned: reliability : <" + reliability + ">");
-				JALBERIOLogger.LogEntry(3000, filename, "getProperty", "ReadProperty returned: priority    : <" + priority + ">");
-				JALBERIOLogger.LogEntry(3000, filename, "getProperty", "ReadProperty returned: stringValue : <" + ReadPropertyReturnValueAsString + ">");
-				JALBERIOLogger.LogEntry(3000, filename, "getProperty", "ReadProperty returned: rawValue    : <" + ReadPropertyReturnValueAsFloat + ">");
+				JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "getProperty", "ReadProperty returned: result      : <" + result + ">");
+				JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "getProperty", "ReadProperty returned: reliability : <" + reliability + ">");
+				JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "getProperty", "ReadProperty returned: priority    : <" + priority + ">");
+				JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "getProperty", "ReadProperty returned: stringValue : <" + ReadPropertyReturnValueAsString + ">");
+				JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "getProperty", "ReadProperty returned: rawValue    : <" + ReadPropertyReturnValueAsFloat + ">");
 
 				returnValue = ReadPropertyReturnValueAsString;
 			}
-			JALBERIOLogger.LogEntry(3000, filename, "getProperty", "Exit : return value=" + returnValue);
+			JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "getProperty", "Exit : return value=" + returnValue);
 			return returnValue;
 
 		}
@@ -1298,7 +1298,7 @@ namespace TaldeLio
 			string concatenatedValueLine = null;
 			bool concatenatedValueLineRowMode = false;
 
-			JALBERIOLogger.LogEntry(3000, filename, loc, "Entry");
+			JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, loc, "Entry");
 
 			singleLineOutput = false;
 
@@ -1344,7 +1344,7 @@ namespace TaldeLio
 			if (concatenatedValueLineRowMode)
 				Console.WriteLine(concatenatedValueLine);
 
-			JALBERIOLogger.LogEntry(3000, filename, loc, "Exit");
+			JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, loc, "Exit");
 
 		}
 
@@ -1369,7 +1369,7 @@ namespace TaldeLio
 
 			ParameterModifier[] args_mod4 = { pMod2 };
 
-			JALBERIOLogger.LogEntry(3000, filename, "getPropertyList", "Calling InvokeMember GetPropertyList with arg[0] = <" + args[0] + ">");
+			JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "getPropertyList", "Calling InvokeMember GetPropertyList with arg[0] = <" + args[0] + ">");
 			result = "None";
 			for (int i = 0; i < JALBERIOUtils.GetwebServiceRetries(); i++)
 			{
@@ -1379,7 +1379,7 @@ namespace TaldeLio
 					if (i > 0)
 					{
 						Thread.Sleep(JALBERIOUtils.GetwebServiceRetryInterval() * 1000);
-						JALBERIOLogger.LogEntry(3000, filename, "getPropertyList", "Retry <" + i + "> of <" + JALBERIOUtils.GetwebServiceRetries() + ">");
+						JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "getPropertyList", "Retry <" + i + "> of <" + JALBERIOUtils.GetwebServiceRetries() + ">");
 					}
 					if (JALBERIOWebServices.soapClient == null)
 					{
@@ -1406,36 +1406,36 @@ namespace TaldeLio
 								valueListConcatenation = valueList[i1];
 							else
 								valueListConcatenation = valueListConcatenation + "," + valueList[i1];
-					JALBERIOLogger.LogEntry(3000, filename, "getPropertyList", "JALBERIO API: GetPropertyList(ref=<" + reference + ">) statusResults=<" + result + ">  returned:<" + valueListConcatenation + ">");
+					JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "getPropertyList", "JALBERIO API: GetPropertyList(ref=<" + reference + ">) statusResults=<" + result + ">  returned:<" + valueListConcatenation + ">");
 				}
 
 				catch (TargetInvocationException tie)
 				{
 					if (ErrorRequiresConnectionReset(tie.ToString()))
 					{
-						JALBERIOLogger.LogEntry(6000, filename, "getPropertyList",
+						JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "getPropertyList",
 							"Login no longer exists, possibly due to a network problem, " +
 							"or the Metasys device that the agent is communicating with was reset. The agent will re-establish the login session.");
 						JALBERIOWebServices.soapClient = null;
 					}
 					else
-						JALBERIOLogger.LogEntry(6000, filename, "getPropertyList", "InvokeMember authentication failed with TargetInvocationException");
-					JALBERIOLogger.LogEntry(3000, filename, "getPropertyList", "exception: " + tie);
+						JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "getPropertyList", "InvokeMember authentication failed with TargetInvocationException");
+					JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "getPropertyList", "exception: " + tie);
 					valueList = null;
 					connectionFailed = true;
 					continue;
 				}
 				catch (COMException coe)
 				{
-					JALBERIOLogger.LogEntry(6000, filename, "getPropertyList", "InvokeMember authentication failed with COMException");
-					JALBERIOLogger.LogEntry(3000, filename, "getPropertyList", "exception: " + coe);
+					JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "getPropertyList", "InvokeMember authentication failed with COMException");
+					JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "getPropertyList", "exception: " + coe);
 					valueList = null;
 					connectionFailed = true;
 					continue;
 				}
 				catch (Exception e)
 				{
-					JALBERIOLogger.LogEntry(6000, filename, "getPropertyList", "InvokeMember failed with " + e);
+					JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "getPropertyList", "InvokeMember failed with " + e);
 					valueList = null;
 					connectionFailed = true;
 					continue;
@@ -1444,23 +1444,23 @@ namespace TaldeLio
 			}
 			if (!connectionFailed)
 			{
-				JALBERIOLogger.LogEntry(3000, filename, "getPropertyList", "statusResults : <" + result + ">");
-				JALBERIOLogger.LogEntry(3000, filename, "getPropertyList", "arg[0] = <" + args[0] + ">");
+				JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "getPropertyList", "statusResults : <" + result + ">");
+				JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "getPropertyList", "arg[0] = <" + args[0] + ">");
 
 				valueList = (string[]) args[1];
 
 				if (valueList == null)
-					JALBERIOLogger.LogEntry(3000, filename, "getPropertyList", "ValueList is NULL");
+					JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "getPropertyList", "ValueList is NULL");
 				else
 				{
 					for (int i = 0; i < valueList.Length; i++)
 					{
 
-						JALBERIOLogger.LogEntry(3000, filename, "getPropertyList", "ValueList[" + i + "] : <" + valueList[i] + ">");
+						JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "getPropertyList", "ValueList[" + i + "] : <" + valueList[i] + ">");
 					}
 				}
 			}
-			JALBERIOLogger.LogEntry(3000, filename, "getPropertyList", "Exit");
+			JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "getPropertyList", "Exit");
 			return valueList;
 		}
 
@@ -1487,7 +1487,7 @@ namespace TaldeLio
 			bool concatenatedValueLineOneLiner = false;
 			bool concatenatedValueLineRowMode = false;
 
-			JALBERIOLogger.LogEntry(3000, filename, loc, "Entry w/ outputFormat=<" + outputFormat + ">");
+			JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, loc, "Entry w/ outputFormat=<" + outputFormat + ">");
 
 			if (outputFormat != null)
 			{
@@ -1522,7 +1522,7 @@ namespace TaldeLio
 				string[] probeList = new string[3];
 
 				int j;
-				JALBERIOLogger.LogEntry(3000, filename, loc, "Searching Device[].reference for <" + referenceList[i] + ">");
+				JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, loc, "Searching Device[].reference for <" + referenceList[i] + ">");
 
 
 
@@ -1531,7 +1531,7 @@ namespace TaldeLio
 
 					if (referenceList[i] == JALBERIODiscovery.Device[j].reference)
 					{
-						JALBERIOLogger.LogEntry(3000, filename, loc, "Match found JALBERIODiscovery.Device[" + j + "]=<" + JALBERIODiscovery.Device[j].reference + ">  metasysObjectType=<" + JALBERIODiscovery.Device[j].metasysObjectType + ">");
+						JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, loc, "Match found JALBERIODiscovery.Device[" + j + "]=<" + JALBERIODiscovery.Device[j].reference + ">  metasysObjectType=<" + JALBERIODiscovery.Device[j].metasysObjectType + ">");
 						metasysObjectType = JALBERIODiscovery.Device[j].metasysObjectType;
 						break;
 					}
@@ -1539,7 +1539,7 @@ namespace TaldeLio
 					{
 						if (referenceList[i] == JALBERIODiscovery.Device[j].mappedReference)
 						{
-							JALBERIOLogger.LogEntry(3000, filename, loc, "Match found JALBERIODiscovery.Device[" + j + "]=<" + JALBERIODiscovery.Device[j].reference + ">  metasysObjectType=<" + JALBERIODiscovery.Device[j].metasysObjectType + ">");
+							JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, loc, "Match found JALBERIODiscovery.Device[" + j + "]=<" + JALBERIODiscovery.Device[j].reference + ">  metasysObjectType=<" + JALBERIODiscovery.Device[j].metasysObjectType + ">");
 							metasysObjectType = JALBERIODiscovery.Device[j].metasysObjectType;
 							break;
 						}
@@ -1555,7 +1555,7 @@ namespace TaldeLio
 					probeList[2] = "Name";
 				}
 
-				JALBERIOLogger.LogEntry(1000, filename, loc, "referenceList[" + i + "]=<" + referenceList[i] + ">  objtype=<" + metasysObjectType + ">");
+				JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, loc, "referenceList[" + i + "]=<" + referenceList[i] + ">  objtype=<" + metasysObjectType + ">");
 
 				soapClient = SetupConnection(siteDirectorComputerName, username, password, metasysDevice, "ReadPropertyMultiple", false);
 
@@ -1566,7 +1566,7 @@ namespace TaldeLio
 
 				if (valueList == null)
 				{
-					JALBERIOLogger.LogEntry(3000, filename, loc, "Exit. ValueList = null");
+					JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, loc, "Exit. ValueList = null");
 					return null;
 				}
 
@@ -1586,7 +1586,7 @@ namespace TaldeLio
 						if (!silentMode)
 						{
 							Console.WriteLine(v);
-							JALBERIOLogger.LogEntry(3000, filename, loc, "output = <" + v + ">");
+							JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, loc, "output = <" + v + ">");
 						}
 					}
 					else
@@ -1601,12 +1601,12 @@ namespace TaldeLio
 					if (concatenatedValueLine.Length > 1)
 					{
 						outputValues[outputValueIdx] = concatenatedValueLine;
-						JALBERIOLogger.LogEntry(1000, filename, loc, "outputValue[" + outputValueIdx + "]=<" + outputValues[outputValueIdx] + ">");
+						JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, loc, "outputValue[" + outputValueIdx + "]=<" + outputValues[outputValueIdx] + ">");
 						outputValueIdx++;
 						if (!silentMode)
 						{
 							Console.WriteLine(concatenatedValueLine);
-							JALBERIOLogger.LogEntry(3000, filename, loc, "output = <" + concatenatedValueLine + ">");
+							JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, loc, "output = <" + concatenatedValueLine + ">");
 						}
 						concatenatedValueLine = null;
 					}
@@ -1620,18 +1620,18 @@ namespace TaldeLio
 			if (concatenatedValueLineRowMode == true && concatenatedValueLine.Length > 1)
 			{
 				outputValues[outputValueIdx] = concatenatedValueLine;
-				JALBERIOLogger.LogEntry(1000, filename, loc, "outputValue[" + outputValueIdx + "]=<" + outputValues[outputValueIdx] + ">");
+				JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, loc, "outputValue[" + outputValueIdx + "]=<" + outputValues[outputValueIdx] + ">");
 				outputValueIdx++;
 				if (!silentMode)
 				{
 					Console.WriteLine(concatenatedValueLine);
-					JALBERIOLogger.LogEntry(3000, filename, loc, "output = <" + concatenatedValueLine + ">");
+					JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, loc, "output = <" + concatenatedValueLine + ">");
 				}
 				concatenatedValueLine = null;
 			}
 			for (int j = 0; j < outputValues.Length && (outputValues[j] != null) && (outputValues[j] != ""); j++)
-				JALBERIOLogger.LogEntry(1000, filename, loc, "outputValue[" + j + "]=<" + outputValues[j] + ">");
-			JALBERIOLogger.LogEntry(3000, filename, loc, "Exit");
+				JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, loc, "outputValue[" + j + "]=<" + outputValues[j] + ">");
+			JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, loc, "Exit");
 			return outputValues;
 		}
 		//
@@ -1652,14 +1652,14 @@ namespace TaldeLio
 			Type type;
 			bool connectionFailed = false;
 
-			JALBERIOLogger.LogEntry(3000, filename, "ReadPropertyMultiple", "Entry");
+			JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "ReadPropertyMultiple", "Entry");
 
-			JALBERIOLogger.LogEntry(2000, filename, "ReadPropertyMultiple", "input parm siteDirectorComputerName=<" + siteDirectorComputerName +
+			JALBERIOLogger.LogEntry(Global.LOW_LOW_DEBUG, filename, "ReadPropertyMultiple", "input parm siteDirectorComputerName=<" + siteDirectorComputerName +
 				">  username=<" + username + ">  password=<****>  devReference=<" + devReference + ">  reference=<" + reference + ">");
 			for (int i = 0; i < propertyList.Length; i++)
 			{
 
-				JALBERIOLogger.LogEntry(2000, filename, "ReadPropertyMultiple", "input parm propertyList[" + i + "] = <" + propertyList[i] + ">");
+				JALBERIOLogger.LogEntry(Global.LOW_LOW_DEBUG, filename, "ReadPropertyMultiple", "input parm propertyList[" + i + "] = <" + propertyList[i] + ">");
 			}
 
 			string[] parsedCommandList = reference.Split('/');
@@ -1681,16 +1681,16 @@ namespace TaldeLio
 			pMod[3] = true;
 			ParameterModifier[] args_mod = { pMod };
 
-			JALBERIOLogger.LogEntry(1000, filename, "ReadPropertyMultiple", "Calling InvokeMember ReadPropertyMultiple with args[0]    = <" + args[0] + ">");
+			JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "ReadPropertyMultiple", "Calling InvokeMember ReadPropertyMultiple with args[0]    = <" + args[0] + ">");
 			for (int i = 0; i < referenceList.Length; i++)
 			{
 
-				JALBERIOLogger.LogEntry(1000, filename, "ReadPropertyMultiple", "Calling InvokeMember ReadPropertyMultiple with args[1][" + i + "] = <" + referenceList[i] + ">");
+				JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "ReadPropertyMultiple", "Calling InvokeMember ReadPropertyMultiple with args[1][" + i + "] = <" + referenceList[i] + ">");
 			}
 			for (int i = 0; i < propertyList.Length; i++)
 			{
 
-				JALBERIOLogger.LogEntry(1000, filename, "ReadPropertyMultiple", "Calling InvokeMember ReadPropertyMultiple with args[2][" + i + "] = <" + propertyList[i] + ">");
+				JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "ReadPropertyMultiple", "Calling InvokeMember ReadPropertyMultiple with args[2][" + i + "] = <" + propertyList[i] + ">");
 			}
 
 			for (int i = 0; i < JALBERIOUtils.GetwebServiceRetries(); i++)
@@ -1701,7 +1701,7 @@ namespace TaldeLio
 					if (i > 0)
 					{
 						Thread.Sleep(JALBERIOUtils.GetwebServiceRetryInterval() * 1000);
-						JALBERIOLogger.LogEntry(3000, filename, "ReadPropertyMultiple", "Retry <" + i + "> of <" + JALBERIOUtils.GetwebServiceRetries() + ">");
+						JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "ReadPropertyMultiple", "Retry <" + i + "> of <" + JALBERIOUtils.GetwebServiceRetries() + ">");
 					}
 					if (JALBERIOWebServices.soapClient == null)
 					{
@@ -1740,35 +1740,35 @@ namespace TaldeLio
 							propertyListConcatenation = propertyList[i1];
 						else
 							propertyListConcatenation = propertyListConcatenation + "," + propertyList[i1];
-					JALBERIOLogger.LogEntry(3000, filename, "ReadPropertyMultiple", "JALBERIO API: ReadPropertyMultiple(devRef=<" + devReference + "> objs=<" + referenceListConcatenation + "> props=<" + propertyListConcatenation + ">) result=<" + result + ">  returned:<" + valueListConcatenation + ">");
+					JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "ReadPropertyMultiple", "JALBERIO API: ReadPropertyMultiple(devRef=<" + devReference + "> objs=<" + referenceListConcatenation + "> props=<" + propertyListConcatenation + ">) result=<" + result + ">  returned:<" + valueListConcatenation + ">");
 				}
 				catch (TargetInvocationException tie)
 				{
 					if (ErrorRequiresConnectionReset(tie.ToString()))
 					{
-						JALBERIOLogger.LogEntry(6000, filename, "ReadPropertyMultiple",
+						JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "ReadPropertyMultiple",
 							"Login no longer exists, possibly due to a network problem, " +
 							"or the Metasys device that the agent is communicating with was reset. The agent will re-establish the login session.");
 						JALBERIOWebServices.soapClient = null;
 					}
 					else
-						JALBERIOLogger.LogEntry(6000, filename, "ReadPropertyMultiple", "InvokeMember authentication failed with TargetInvocationException");
-					JALBERIOLogger.LogEntry(3000, filename, "ReadPropertyMultiple", "exception: " + tie);
+						JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "ReadPropertyMultiple", "InvokeMember authentication failed with TargetInvocationException");
+					JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "ReadPropertyMultiple", "exception: " + tie);
 					valueList = null;
 					connectionFailed = true;
 					continue;
 				}
 				catch (COMException coe)
 				{
-					JALBERIOLogger.LogEntry(6000, filename, "ReadPropertyMultiple", "InvokeMember authentication failed with COMException");
-					JALBERIOLogger.LogEntry(3000, filename, "ReadPropertyMultiple", "exception: " + coe);
+					JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "ReadPropertyMultiple", "InvokeMember authentication failed with COMException");
+					JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "ReadPropertyMultiple", "exception: " + coe);
 					valueList = null;
 					connectionFailed = true;
 					continue;
 				}
 				catch (Exception e)
 				{
-					JALBERIOLogger.LogEntry(6000, filename, "ReadPropertyMultiple", "InvokeMember failed with " + e);
+					JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "ReadPropertyMultiple", "InvokeMember failed with " + e);
 					valueList = null;
 					connectionFailed = true;
 					continue;
@@ -1777,16 +1777,16 @@ namespace TaldeLio
 			}
 			if (!connectionFailed)
 			{
-				JALBERIOLogger.LogEntry(2000, filename, "ReadPropertyMultiple", "result : <" + result + ">");
+				JALBERIOLogger.LogEntry(Global.LOW_LOW_DEBUG, filename, "ReadPropertyMultiple", "result : <" + result + ">");
 				if (result != 0)
 				{
-					JALBERIOLogger.LogEntry(6000, filename, "ReadPropertyMultiple", "API call for object <" + reference + "> failed. Confirm that the object exists and the mapping file specifies a valid object reference, then restart the agent.");
+					JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "ReadPropertyMultiple", "API call for object <" + reference + "> failed. Confirm that the object exists and the mapping file specifies a valid object reference, then restart the agent.");
 					for (int i = 0; (i < JALBERIODiscovery.Device.Length) && (JALBERIODiscovery.Device != null) && (JALBERIODiscovery.Device[i] != null) && (JALBERIODiscovery.Device[i].reference != null) && (JALBERIODiscovery.Device[i].reference != ""); i++)
 					{
 						if (JALBERIODiscovery.Device[i].reference == reference)
 						{
 							JALBERIODiscovery.Device[i].metasysObjectValid = false;
-							JALBERIOLogger.LogEntry(1000, filename, "ReadPropertyMultiple", "JALBERIODiscovery.Device[" + i + "].metasysObjectValid=<" + JALBERIODiscovery.Device[i].metasysObjectValid + ">");
+							JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "ReadPropertyMultiple", "JALBERIODiscovery.Device[" + i + "].metasysObjectValid=<" + JALBERIODiscovery.Device[i].metasysObjectValid + ">");
 						}
 					}
 				}
@@ -1796,10 +1796,10 @@ namespace TaldeLio
 						if (JALBERIODiscovery.Device[i].reference == reference)
 							JALBERIODiscovery.Device[i].metasysObjectValid = true;
 					}
-				JALBERIOLogger.LogEntry(2000, filename, "ReadPropertyMultiple", "arg[0] = <" + args[0] + ">");
+				JALBERIOLogger.LogEntry(Global.LOW_LOW_DEBUG, filename, "ReadPropertyMultiple", "arg[0] = <" + args[0] + ">");
 
 				if (args[3] == null)
-					JALBERIOLogger.LogEntry(3000, filename, "ReadPropertyMultiple", "API returned a NULL value list");
+					JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "ReadPropertyMultiple", "API returned a NULL value list");
 				else
 				{
 					valueList = (string[])args[3];
@@ -1817,22 +1817,22 @@ namespace TaldeLio
 
 						if (valueList == null)
 						{
-							JALBERIOLogger.LogEntry(2000, filename, "ReadPropertyMultiple", "ValueList is NULL");
+							JALBERIOLogger.LogEntry(Global.LOW_LOW_DEBUG, filename, "ReadPropertyMultiple", "ValueList is NULL");
 							break;
 						}
 
 						if (propertyList[i] == "Name")
 							if (valueList[i] == null || valueList[i] == "")
 							{
-								JALBERIOLogger.LogEntry(2000, filename, "ReadPropertyMultiple", "Name returned by API is blank, so get it from the Device[] where reference=<" + reference + ">");
+								JALBERIOLogger.LogEntry(Global.LOW_LOW_DEBUG, filename, "ReadPropertyMultiple", "Name returned by API is blank, so get it from the Device[] where reference=<" + reference + ">");
 								valueList[i] = JALBERIODiscovery.Device[k].metasysName;
-								JALBERIOLogger.LogEntry(2000, filename, "ReadPropertyMultiple", "Name set to JALBERIODiscovery.Device[" + k + "].metasysName=<" + JALBERIODiscovery.Device[k].metasysName + ">");
+								JALBERIOLogger.LogEntry(Global.LOW_LOW_DEBUG, filename, "ReadPropertyMultiple", "Name set to JALBERIODiscovery.Device[" + k + "].metasysName=<" + JALBERIODiscovery.Device[k].metasysName + ">");
 							}
-						JALBERIOLogger.LogEntry(2000, filename, "ReadPropertyMultiple", "returning propertyList[" + i + "] : <" + propertyList[i] + ">  ValueList[" + i + "] : <" + valueList[i] + ">");
+						JALBERIOLogger.LogEntry(Global.LOW_LOW_DEBUG, filename, "ReadPropertyMultiple", "returning propertyList[" + i + "] : <" + propertyList[i] + ">  ValueList[" + i + "] : <" + valueList[i] + ">");
 					}
 				}
 			}
-			JALBERIOLogger.LogEntry(3000, filename, "ReadPropertyMultiple", "Exit");
+			JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "ReadPropertyMultiple", "Exit");
 			return valueList;
 
 		}
@@ -1848,11 +1848,11 @@ namespace TaldeLio
 			double PV;
 			double newPV;
 
-			JALBERIOLogger.LogEntry(3000, filename, "ConvertUnits", "Entry");
+			JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "ConvertUnits", "Entry");
 
 			if (ValueList == null || ValueList[0] == null)
 			{
-				JALBERIOLogger.LogEntry(3000, filename, "ConvertUnits", "Exit w/o conversion. ValueList upon entry is null.");
+				JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "ConvertUnits", "Exit w/o conversion. ValueList upon entry is null.");
 				return ValueList;
 			}
 			// Units supplied?
@@ -1868,7 +1868,7 @@ namespace TaldeLio
 
 			if (!unitsCollected)
 			{
-				JALBERIOLogger.LogEntry(3000, filename, "ConvertUnits", "Exit w/o conversion. Units property not collected.");
+				JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "ConvertUnits", "Exit w/o conversion. Units property not collected.");
 				return ValueList;
 			}
 
@@ -1885,7 +1885,7 @@ namespace TaldeLio
 
 			if (!presentValueCollected)
 			{
-				JALBERIOLogger.LogEntry(3000, filename, "ConvertUnits", "Exit w/o conversion. Present Value property not collected.");
+				JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "ConvertUnits", "Exit w/o conversion. Present Value property not collected.");
 				return ValueList;
 			}
 
@@ -1902,20 +1902,20 @@ namespace TaldeLio
 
 			if (!nameCollected)
 			{
-				JALBERIOLogger.LogEntry(3000, filename, "ConvertUnits", "Exit w/o conversion. Name property not collected.");
+				JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "ConvertUnits", "Exit w/o conversion. Name property not collected.");
 				return ValueList;
 			}
 
-			JALBERIOLogger.LogEntry(1000, filename, "ConvertUnits", "Collected Name=<" + ValueList[y] + ">");
-			JALBERIOLogger.LogEntry(1000, filename, "ConvertUnits", "Collected Units=<" + ValueList[i] + ">");
-			JALBERIOLogger.LogEntry(1000, filename, "ConvertUnits", "Collected Present Value=<" + ValueList[x] + ">");
+			JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "ConvertUnits", "Collected Name=<" + ValueList[y] + ">");
+			JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "ConvertUnits", "Collected Units=<" + ValueList[i] + ">");
+			JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "ConvertUnits", "Collected Present Value=<" + ValueList[x] + ">");
 
 			//Convert f to c
 			if (ValueList[i] == JALBERIOUtils.GetMetasysFahrenheitUnit() && ValueList[x] != "")
 			{
 				PV = (double)Convert.ToDouble(ValueList[x]);
 				PV = (PV - 32) / 1.8;
-				JALBERIOLogger.LogEntry(1000, filename, "ConvertUnits", "Converted <" + ValueList[x] + "> deg F to <" + PV + "> deg C");
+				JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "ConvertUnits", "Converted <" + ValueList[x] + "> deg F to <" + PV + "> deg C");
 				ValueList[x] = Convert.ToString(PV);
 				ValueList[i] = JALBERIOUtils.GetMetasysCelsiusUnit();
 			}
@@ -1925,12 +1925,12 @@ namespace TaldeLio
 			{
 				newPV = (double)Convert.ToDouble(ValueList[x]);
 				newPV = newPV * 100;
-				JALBERIOLogger.LogEntry(1000, filename, "ConvertUnits", "Converted <" + ValueList[x] + "> % to <" + newPV + "> %");
+				JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "ConvertUnits", "Converted <" + ValueList[x] + "> % to <" + newPV + "> %");
 				ValueList[x] = Convert.ToString(newPV);
 				ValueList[i] = "%";
 			}
 
-			JALBERIOLogger.LogEntry(3000, filename, "ConvertUnits", "Exit");
+			JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "ConvertUnits", "Exit");
 
 			return ValueList;
 
@@ -1940,18 +1940,18 @@ namespace TaldeLio
 			int j;
 			bool pvCollected = false;
 
-			JALBERIOLogger.LogEntry(3000, filename, "ConvertScale", "Entry");
+			JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "ConvertScale", "Entry");
 
 			if (ValueList == null || ValueList[0] == null)
 			{
-				JALBERIOLogger.LogEntry(3000, filename, "ConvertScale", "Exit w/o conversion. ValueList upon entry is null.");
+				JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "ConvertScale", "Exit w/o conversion. ValueList upon entry is null.");
 				return ValueList;
 			}
 
-			JALBERIOLogger.LogEntry(1000, filename, "ConvertScale", "JALBERIODiscovery.Device[" + deviceIndex + "].metasysObjectType=<" + JALBERIODiscovery.Device[deviceIndex].metasysObjectType + ">");
+			JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "ConvertScale", "JALBERIODiscovery.Device[" + deviceIndex + "].metasysObjectType=<" + JALBERIODiscovery.Device[deviceIndex].metasysObjectType + ">");
 			if (JALBERIODiscovery.Device[deviceIndex] == null)
 			{
-				JALBERIOLogger.LogEntry(3000, filename, "ConvertScale", "Exit w/o conversion. JALBERIODiscovery.Device[" + deviceIndex + "] = NULL");
+				JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "ConvertScale", "Exit w/o conversion. JALBERIODiscovery.Device[" + deviceIndex + "] = NULL");
 				return ValueList;
 			}
 			else
@@ -1959,7 +1959,7 @@ namespace TaldeLio
 					(JALBERIODiscovery.Device[deviceIndex].metasysObjectType != "AI") &&
 					(JALBERIODiscovery.Device[deviceIndex].metasysObjectType != "AO"))
 			{
-				JALBERIOLogger.LogEntry(3000, filename, "ConvertScale", "Exit w/o conversion. Object Type not Analog.");
+				JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "ConvertScale", "Exit w/o conversion. Object Type not Analog.");
 				return ValueList;
 			}
 
@@ -1976,10 +1976,10 @@ namespace TaldeLio
 
 			if (!pvCollected)
 			{
-				JALBERIOLogger.LogEntry(3000, filename, "ConvertScale", "Exit w/o conversion. Present Value property not collected.");
+				JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "ConvertScale", "Exit w/o conversion. Present Value property not collected.");
 				return ValueList;
 			}
-			JALBERIOLogger.LogEntry(1000, filename, "ConvertScale", "Collected Present Value=<" + ValueList[j] + ">");
+			JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "ConvertScale", "Collected Present Value=<" + ValueList[j] + ">");
 
 			// convert any PV value and return results.
 
@@ -1999,14 +1999,14 @@ namespace TaldeLio
 					ValueList[j] = Convert.ToString(convPV);
 				}
 
-				JALBERIOLogger.LogEntry(1000, filename, "ConvertScale", "Conversion successful: ValueList[" + j + "]=<" + ValueList[j] + ">");
+				JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "ConvertScale", "Conversion successful: ValueList[" + j + "]=<" + ValueList[j] + ">");
 			}
 			catch (Exception e)
 			{
-				JALBERIOLogger.LogEntry(6000, filename, "ConvertScale", "Convert.ToDecimal(ValueList[" + j + "]=<" + ValueList[j] + ">) returned exception:" + e);
+				JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "ConvertScale", "Convert.ToDecimal(ValueList[" + j + "]=<" + ValueList[j] + ">) returned exception:" + e);
 			}
 
-			JALBERIOLogger.LogEntry(3000, filename, "ConvertScale", "Exit");
+			JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "ConvertScale", "Exit");
 
 			return ValueList;
 		}
@@ -2024,13 +2024,13 @@ namespace TaldeLio
 			int result;
 			bool existingConnectionUsable = false;
 
-			JALBERIOLogger.LogEntry(3000, filename, "SetupConnection", "Entry w/ reference = <" + reference + ">  JALBERIOCallType = <" + JALBERIOCallType + "> initialization only = " + initialization_only);
-			JALBERIOLogger.LogEntry(3000, filename, "SetupConnection", "Entry w/ siteDirectorComputerName = <" + siteDirectorComputerName + ">  username = <" + username + ">  password = ****");
+			JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "SetupConnection", "Entry w/ reference = <" + reference + ">  JALBERIOCallType = <" + JALBERIOCallType + "> initialization only = " + initialization_only);
+			JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "SetupConnection", "Entry w/ siteDirectorComputerName = <" + siteDirectorComputerName + ">  username = <" + username + ">  password = ****");
 
 			if (soapClient != null)
 				if (initialization_only)
 				{
-					JALBERIOLogger.LogEntry(3000, filename, "SetupConnection", "doing InitMethodAuthentication only");
+					JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "SetupConnection", "doing InitMethodAuthentication only");
 
 					siteTime = getCurrentSiteTime(siteDirectorComputerName);
 					result = jalberioSecurity.InitMethodAuthentication(siteTime, JALBERIOCallType, reference, ref retStatus);
@@ -2038,7 +2038,7 @@ namespace TaldeLio
 				}
 				else
 				{
-					JALBERIOLogger.LogEntry(1000, filename, "SetupConnection", "found a pre-existing connection. Will use listdev to determine if it's alive");
+					JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "SetupConnection", "found a pre-existing connection. Will use listdev to determine if it's alive");
 					siteTime = getCurrentSiteTime(siteDirectorComputerName);
 					//
 					// try a getDeviceList and see what happens. If it returns null, we've lost the connection
@@ -2051,40 +2051,40 @@ namespace TaldeLio
 					}
 					if (probeConnection)
 					{
-						JALBERIOLogger.LogEntry(3000, filename, "SetupConnection", "JALBERIO API: Calling jalberioSecurity.InitMethodAuthentication siteTime=<" + siteTime + "> , method=GetDeviceList ,  ref=<" + probedRef + ">");
+						JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "SetupConnection", "JALBERIO API: Calling jalberioSecurity.InitMethodAuthentication siteTime=<" + siteTime + "> , method=GetDeviceList ,  ref=<" + probedRef + ">");
 
 						result = jalberioSecurity.InitMethodAuthentication(siteTime, "GetDeviceList", probedRef, ref retStatus);
 
-						JALBERIOLogger.LogEntry(3000, filename, "SetupConnection", "JALBERIO API: jalberioSecurity.InitMethodAuthentication returned rc=<" + result + ">  retStatus=<" + retStatus + ">");
+						JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "SetupConnection", "JALBERIO API: jalberioSecurity.InitMethodAuthentication returned rc=<" + result + ">  retStatus=<" + retStatus + ">");
 
 						string[] deviceList = getDeviceList(soapClient, siteDirectorComputerName, username, password, probedRef);
 						if (deviceList != null)
 						{
-							JALBERIOLogger.LogEntry(1000, filename, "SetupConnection", "prior connection is valid, so using existing connection");
+							JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "SetupConnection", "prior connection is valid, so using existing connection");
 							siteTime = getCurrentSiteTime(siteDirectorComputerName);
-							JALBERIOLogger.LogEntry(3000, filename, "SetupConnection", "JALBERIO API: Calling jalberioSecurity.InitMethodAuthentication siteTime=<" + siteTime + "> , method=<" + JALBERIOCallType + "> ,  ref=<" + reference + ">");
+							JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "SetupConnection", "JALBERIO API: Calling jalberioSecurity.InitMethodAuthentication siteTime=<" + siteTime + "> , method=<" + JALBERIOCallType + "> ,  ref=<" + reference + ">");
 							result = jalberioSecurity.InitMethodAuthentication(siteTime, JALBERIOCallType, reference, ref retStatus);
-							JALBERIOLogger.LogEntry(3000, filename, "SetupConnection", "JALBERIO API: jalberioSecurity.InitMethodAuthentication returned rc=<" + result + ">  retStatus=<" + retStatus + ">");
+							JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "SetupConnection", "JALBERIO API: jalberioSecurity.InitMethodAuthentication returned rc=<" + result + ">  retStatus=<" + retStatus + ">");
 							existingConnectionUsable = true;
 						}
 						else
 						{
-							JALBERIOLogger.LogEntry(1000, filename, "SetupConnection", "prior connection is no longer valid. Will start a new connection");
+							JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "SetupConnection", "prior connection is no longer valid. Will start a new connection");
 							existingConnectionUsable = false;
 						}
 						probeConnection = false;
 					}
 					else
 					{
-						JALBERIOLogger.LogEntry(3000, filename, "SetupConnection", "JALBERIO API: Calling jalberioSecurity.InitMethodAuthentication siteTime=<" + siteTime + "> , method=<" + JALBERIOCallType + "> ,  ref=<" + reference + ">");
+						JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "SetupConnection", "JALBERIO API: Calling jalberioSecurity.InitMethodAuthentication siteTime=<" + siteTime + "> , method=<" + JALBERIOCallType + "> ,  ref=<" + reference + ">");
 						result = jalberioSecurity.InitMethodAuthentication(siteTime, JALBERIOCallType, reference, ref retStatus);
-						JALBERIOLogger.LogEntry(3000, filename, "SetupConnection", "JALBERIO API: jalberioSecurity.InitMethodAuthentication returned rc=<" + result + ">  retStatus=<" + retStatus + ">");
+						JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "SetupConnection", "JALBERIO API: jalberioSecurity.InitMethodAuthentication returned rc=<" + result + ">  retStatus=<" + retStatus + ">");
 						existingConnectionUsable = true;
 					}
 				}
 			else
 			{
-				JALBERIOLogger.LogEntry(1000, filename, "SetupConnection", "did not find any pre-existing connection for reference (" + reference + "). Will start a new connection");
+				JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "SetupConnection", "did not find any pre-existing connection for reference (" + reference + "). Will start a new connection");
 				existingConnectionUsable = false;
 			}
 
@@ -2101,31 +2101,31 @@ namespace TaldeLio
 				}
 				catch (COMException ce)
 				{
-					JALBERIOLogger.LogEntry(6000, filename, "SetupConnection", "Cannot access one or more DLLs. Confirm that the Metasys DLLs are located in the directory specified during agent configuration.");
-					JALBERIOLogger.LogEntry(3000, filename, "SetupConnection", "new  MSSDAAPI() failed with " + ce);
-					JALBERIOLogger.LogEntry(6000, filename, "SetupConnection", "Terminating provider.");
+					JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "SetupConnection", "Cannot access one or more DLLs. Confirm that the Metasys DLLs are located in the directory specified during agent configuration.");
+					JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "SetupConnection", "new  MSSDAAPI() failed with " + ce);
+					JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "SetupConnection", "Terminating provider.");
 					Environment.Exit(0);
 				}
 				catch (Exception e)
 				{
-					JALBERIOLogger.LogEntry(6000, filename, "SetupConnection", "new  MSSDAAPI() failed with " + e);
-					JALBERIOLogger.LogEntry(6000, filename, "SetupConnection", "Terminating provider.");
+					JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "SetupConnection", "new  MSSDAAPI() failed with " + e);
+					JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "SetupConnection", "Terminating provider.");
 					Environment.Exit(0);
 				}
 
 				try
 				{
-					JALBERIOLogger.LogEntry(3000, filename, "SetupConnection", "JALBERIO API: Calling jalberioSecurity.LoginUser siteDirectorComputerName=<" + siteDirectorComputerName + "> , username=<" + username + "> ,  password=<****>");
+					JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "SetupConnection", "JALBERIO API: Calling jalberioSecurity.LoginUser siteDirectorComputerName=<" + siteDirectorComputerName + "> , username=<" + username + "> ,  password=<****>");
 					rc = jalberioSecurity.LoginUser(siteDirectorComputerName, username, password, ref retStatus);
-					JALBERIOLogger.LogEntry(3000, filename, "SetupConnection", "JALBERIO API: jalberioSecurity.LoginUser returned result=<" + rc + ">  retStatus=<" + retStatus + ">");
+					JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "SetupConnection", "JALBERIO API: jalberioSecurity.LoginUser returned result=<" + rc + ">  retStatus=<" + retStatus + ">");
 				}
 				catch (Exception e)
 				{
-					JALBERIOLogger.LogEntry(6000, filename, "SetupConnection", "Metasys login failed. Possible causes are network issues or invalid credentials. " +
+					JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "SetupConnection", "Metasys login failed. Possible causes are network issues or invalid credentials. " +
 					"Please check the network connection between the Agent machine and Metasys Server. Also verify the agent configuration " +
 					"contains the correct Metasys IP Address/hostname, Metasys User Name, and Metasys Password. " +
 					"After correcting the problem, restart the agent.");
-					JALBERIOLogger.LogEntry(1000, filename, "SetupConnection", "jalberioSecurity.LoginUser failed with " + e);
+					JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "SetupConnection", "jalberioSecurity.LoginUser failed with " + e);
 					rc = -1;
 					retStatus = e.Message;
 				}
@@ -2135,17 +2135,17 @@ namespace TaldeLio
 				// wrong, then fumble around with retries and timeouts.
 				if (rc != 0)
 				{
-					JALBERIOLogger.LogEntry(6000, filename, "SetupConnection", "Metasys login failed. Possible causes are network issues or invalid credentials. " +
+					JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "SetupConnection", "Metasys login failed. Possible causes are network issues or invalid credentials. " +
 						"Please check the network connection between the Agent machine and Metasys Server. Also verify the agent configuration " +
 						"contains the correct Metasys IP Address/hostname, Metasys User Name, and Metasys Password. " +
 						"After correcting the problem, restart the agent.");
-					JALBERIOLogger.LogEntry(1000, filename, "SetupConnection", "jalberioSecurity.LoginUser: Unexpected error: " + retStatus);
+					JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "SetupConnection", "jalberioSecurity.LoginUser: Unexpected error: " + retStatus);
 					if (ErrorRequiresConnectionReset(retStatus.ToString()))
 					{
-						JALBERIOLogger.LogEntry(3000, filename, "SetupConnection", "Exit w/ null");
+						JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "SetupConnection", "Exit w/ null");
 						return null;
 					}
-					JALBERIOLogger.LogEntry(6000, filename, "SetupConnection", "Terminating provider.");
+					JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "SetupConnection", "Terminating provider.");
 					Environment.Exit(0);
 				}
 
@@ -2155,28 +2155,28 @@ namespace TaldeLio
 				}
 				catch (COMException ce)
 				{
-					JALBERIOLogger.LogEntry(6000, filename, "SetupConnection", "Cannot access one or more DLLs. Confirm that the Metasys DLLs are located in the directory specified during agent configuration.");
-					JALBERIOLogger.LogEntry(3000, filename, "SetupConnection", "new  SoapClient30() failed with " + ce);
-					JALBERIOLogger.LogEntry(6000, filename, "SetupConnection", "Terminating provider.");
+					JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "SetupConnection", "Cannot access one or more DLLs. Confirm that the Metasys DLLs are located in the directory specified during agent configuration.");
+					JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "SetupConnection", "new  SoapClient30() failed with " + ce);
+					JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "SetupConnection", "Terminating provider.");
 					Environment.Exit(0);
 
 				}
 				catch (Exception e)
 				{
-					JALBERIOLogger.LogEntry(6000, filename, "SetupConnection", "new  SoapClient30() failed with " + e);
-					JALBERIOLogger.LogEntry(6000, filename, "SetupConnection", "Terminating provider.");
+					JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "SetupConnection", "new  SoapClient30() failed with " + e);
+					JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "SetupConnection", "Terminating provider.");
 					Environment.Exit(0);
 				}
 
 				string wsdlUrl = "http://" + siteDirectorComputerName + "/MetasysIII/WS/BasicServices.asmx?WSDL";
 				try
 				{
-					JALBERIOLogger.LogEntry(3000, filename, "SetupConnection", "JALBERIO API: Calling soapClient.MSSoapInit wsdlURL=<" + wsdlUrl + ">");
+					JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "SetupConnection", "JALBERIO API: Calling soapClient.MSSoapInit wsdlURL=<" + wsdlUrl + ">");
 					soapClient.MSSoapInit(wsdlUrl, // Name of the file containing the WSDL or the URL to the WSDL listing.
 						"BasicServices", // The ServiceName from the WSDL
 						"BasicServicesSoap", // The ProtocolName
 						"");
-					JALBERIOLogger.LogEntry(3000, filename, "SetupConnection", "JALBERIO API: Calling soapClient.MSSoapInit completed");
+					JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "SetupConnection", "JALBERIO API: Calling soapClient.MSSoapInit completed");
 
 					// Assigns the header handler to the created SoapClient.
 					// (In the MS SOAP Toolkit soap messages have to have a header.)
@@ -2184,35 +2184,35 @@ namespace TaldeLio
 				}
 				catch (Exception e)
 				{
-					JALBERIOLogger.LogEntry(6000, filename, "SetupConnection", "soapClient.MSSoapInit failed with " + e);
-					JALBERIOLogger.LogEntry(6000, filename, "SetupConnection", "Terminating provider.");
+					JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "SetupConnection", "soapClient.MSSoapInit failed with " + e);
+					JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "SetupConnection", "Terminating provider.");
 					Environment.Exit(0);
 				}
 
 				siteTime = getCurrentSiteTime(siteDirectorComputerName);
 				if (siteTime.Equals(""))
 				{
-					JALBERIOLogger.LogEntry(1000, filename, "SetupConnection", "siteTime is blank");
+					JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "SetupConnection", "siteTime is blank");
 					siteTime = "2008-11-18T18:51:00Z";
 				}
 
 				try
 				{
-					JALBERIOLogger.LogEntry(3000, filename, "SetupConnection", "JALBERIO API: Calling jalberioSecurity.InitMethodAuthentication siteTime=<" + siteTime + "> , method=<" + JALBERIOCallType + "> ,  ref=<" + reference + ">");
+					JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "SetupConnection", "JALBERIO API: Calling jalberioSecurity.InitMethodAuthentication siteTime=<" + siteTime + "> , method=<" + JALBERIOCallType + "> ,  ref=<" + reference + ">");
 					result = JALBERIOWebServices.jalberioSecurity.InitMethodAuthentication(siteTime, JALBERIOCallType, reference, ref retStatus);
-					JALBERIOLogger.LogEntry(3000, filename, "SetupConnection", "JALBERIO API: jalberioSecurity.InitMethodAuthentication returned rc=<" + result + ">  retStatus=<" + retStatus + ">");
+					JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "SetupConnection", "JALBERIO API: jalberioSecurity.InitMethodAuthentication returned rc=<" + result + ">  retStatus=<" + retStatus + ">");
 					string result1 = result.ToString();
 					string retStatus1 = retStatus.ToString();
-					JALBERIOLogger.LogEntry(1000, filename, "SetupConnection", "JALBERIO API: jalberioSecurity.InitMethodAuthentication(" + JALBERIOCallType + ") completed, siteTime = <" + siteTime + "> rc = <" + result1 + "> retStatus = <" + retStatus1 + ">");
+					JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "SetupConnection", "JALBERIO API: jalberioSecurity.InitMethodAuthentication(" + JALBERIOCallType + ") completed, siteTime = <" + siteTime + "> rc = <" + result1 + "> retStatus = <" + retStatus1 + ">");
 				}
 				catch (Exception e)
 				{
-					JALBERIOLogger.LogEntry(6000, filename, "SetupConnection", "jalberioSecurity.InitMethodAuthentication failed with " + e);
-					JALBERIOLogger.LogEntry(6000, filename, "SetupConnection", "Terminating provider.");
+					JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "SetupConnection", "jalberioSecurity.InitMethodAuthentication failed with " + e);
+					JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "SetupConnection", "Terminating provider.");
 					Environment.Exit(0);
 				}
 			}
-			JALBERIOLogger.LogEntry(3000, filename, "SetupConnection", "Exit w/ existingConnectionUsable = " + existingConnectionUsable);
+			JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "SetupConnection", "Exit w/ existingConnectionUsable = " + existingConnectionUsable);
 			return soapClient;
 		}
 
