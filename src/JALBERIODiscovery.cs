@@ -16,7 +16,7 @@ public class JALBERIODiscovery
     public static UnitMeta[] UnitMetadata = new UnitMeta[MAX_UNIT_DEFINITIONS];
     public static SubnodeMeta[] SubnodeMetadata = new SubnodeMeta[MAX_SUBNODE_DEFINITIONS];
     public static DeviceTypeMeta[] DeviceTypeMetadata = new DeviceTypeMeta[MAX_DEVICE_TYPES];
-    public static DeviceType[] Device                 = new DeviceType  [2500];
+    public static DeviceType[] Device                 = new DeviceType  [JALBERIOWebServices.MAX_METASYS_DEVICES];
     public static SubnodeType[] Subnode               = new SubnodeType [MAX_SUBNODES];
     private static SoapClient30 soapClient            = null;
 
@@ -713,7 +713,7 @@ public static String[] DiscoverMetasys(string discoverytype, string agentBinDir,
 
 
 
-    String[] metasysDevices = new String[2500];
+    String[] metasysDevices = new String[JALBERIOWebServices.MAX_METASYS_DEVICES];
 
     string[] metasysDevices_fromTxt = new string[metasysDevices.Length]; // intermediate read from file
 
@@ -771,7 +771,7 @@ public static String[] DiscoverMetasys(string discoverytype, string agentBinDir,
                 JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "DiscoverMetasys", "File.Delete(" + discoveryTxtFile + ") returned exception: " + e);
                 deleteSuccess = false;
                 deleteAttempts++;
-                System.Threading.Thread.Sleep(1000);
+                System.Threading.Thread.Sleep(JALBERIOUtils.Sleep_1sec);
             }
         }
     }
@@ -818,9 +818,9 @@ public static String[] DiscoverMetasys(string discoverytype, string agentBinDir,
 
     {
         // Walk through list of device names and read the properties of every object beneath the root folder
-        string[] devName  = new string[2500];
-        string[] devDesc  = new string[2500];
-        string[] devUnits = new string[2500];
+        string[] devName  = new string[JALBERIOWebServices.MAX_METASYS_DEVICES];
+        string[] devDesc  = new string[JALBERIOWebServices.MAX_METASYS_DEVICES];
+        string[] devUnits = new string[JALBERIOWebServices.MAX_METASYS_DEVICES];
         bool folderFound = false;
         for (int i = 0; i < devList.Length; i++)
         {
@@ -869,11 +869,11 @@ public static String[] DiscoverMetasys(string discoverytype, string agentBinDir,
         // set up array for file
         int f1 = 0;
 
-        for (int i = 0; i < 2500 && null != metasysDevices_fromTxt[i]; i++)
+        for (int i = 0; i < JALBERIOWebServices.MAX_METASYS_DEVICES && null != metasysDevices_fromTxt[i]; i++)
         {
             string[] arr = metasysDevices_fromTxt[i].Split(JALBERIOUtils.GetoutputSeperatorChar());
             string s2 = arr[0];
-            for (int j = 0; j < 2500 && null != devName[j]; j++)
+            for (int j = 0; j < JALBERIOWebServices.MAX_METASYS_DEVICES && null != devName[j]; j++)
             {
                 string[] arr2 = devName[j].Split(JALBERIOUtils.GetoutputSeperatorChar());
                 string s3 = arr2[0];
@@ -914,11 +914,11 @@ public static String[] DiscoverMetasys(string discoverytype, string agentBinDir,
 
                 }
 
-            }   //for (int j = 0; j < 2500 && null != devName[j]; j++)
+            }   //for (int j = 0; j < JALBERIOWebServices.MAX_METASYS_DEVICES && null != devName[j]; j++)
 
-        }   //for (int i = 0; i < 2500 && null != metasysDevices_fromTxt[i]; i++)
+        }   //for (int i = 0; i < JALBERIOWebServices.MAX_METASYS_DEVICES && null != metasysDevices_fromTxt[i]; i++)
 
-        for (int i = 0; i < 2500 && null != metasysDevices[i]; i++)
+        for (int i = 0; i < JALBERIOWebServices.MAX_METASYS_DEVICES && null != metasysDevices[i]; i++)
         {
             JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "DiscoverMetasys", "outList[" + i + "]=<" + metasysDevices[i] + ">");
         }
@@ -927,7 +927,7 @@ public static String[] DiscoverMetasys(string discoverytype, string agentBinDir,
 
 
 
-        string[] filteredList = new string[2500];
+        string[] filteredList = new string[JALBERIOWebServices.MAX_METASYS_DEVICES];
         int filteredIndex = 0;
         string[] filteredOut = new string[] { ".BACnet", "Programming" };
         string[] TxtOut =  new string[]
@@ -965,7 +965,7 @@ public static String[] DiscoverMetasys(string discoverytype, string agentBinDir,
         bool proceed = true;
         int folderIndex = 0;
         bool folderOut = true;
-        for (int i = 0; i < 2500 && null != metasysDevices[i]; i++)
+        for (int i = 0; i < JALBERIOWebServices.MAX_METASYS_DEVICES && null != metasysDevices[i]; i++)
         {
             proceed = true;
             for (int j = 0; j < filteredOut.Length; j++)
@@ -1026,7 +1026,7 @@ public static String[] DiscoverMetasys(string discoverytype, string agentBinDir,
 
         }
 
-        for (int i = 0; i < 2500 && null != filteredList[i]; i++)
+        for (int i = 0; i < JALBERIOWebServices.MAX_METASYS_DEVICES && null != filteredList[i]; i++)
         {
             JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "DiscoverMetasys", "outListFiltered[" + i + "]=<" + filteredList[i] + ">");
         }
@@ -1039,7 +1039,7 @@ public static String[] DiscoverMetasys(string discoverytype, string agentBinDir,
 
         System.IO.StreamWriter discoveryTxtFileWriter = new System.IO.StreamWriter(discoveryTxtFile, false);
         int f2 = 0;
-        for (int i = 0; i < 2500 && null != filteredList[i]; i++)
+        for (int i = 0; i < JALBERIOWebServices.MAX_METASYS_DEVICES && null != filteredList[i]; i++)
         {
             discoveryTxtFileWriter.WriteLine(filteredList[i]);
             f2++;
@@ -1293,10 +1293,10 @@ public static string[] DiscoverMetasysUsingFile(string discoverytype, string age
 
 
 
-    String[] tmpReadTxt = new String[2500];
-    String[] tmpReadMap = new String[2500];
+    String[] tmpReadTxt = new String[JALBERIOWebServices.MAX_METASYS_DEVICES];
+    String[] tmpReadMap = new String[JALBERIOWebServices.MAX_METASYS_DEVICES];
 
-    String[] metasysDevices = new String[2500];
+    String[] metasysDevices = new String[JALBERIOWebServices.MAX_METASYS_DEVICES];
 
 
 
@@ -1350,7 +1350,7 @@ public static string[] DiscoverMetasysUsingFile(string discoverytype, string age
                 JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "DiscoverMetasysUsingFile", "File.Delete(" + discoveryTxtFile + ") returned exception: " + e);
                 deleteSuccess = false;
                 deleteAttempts++;
-                System.Threading.Thread.Sleep(1000);
+                System.Threading.Thread.Sleep(JALBERIOUtils.Sleep_1sec);
             }
         }
     }
@@ -1441,7 +1441,7 @@ public static string[] DiscoverMetasysUsingFile(string discoverytype, string age
 
 
     // Validate the existence of the Metasys object described in the mapping file
-    String[] outList = new String[2500];
+    String[] outList = new String[JALBERIOWebServices.MAX_METASYS_DEVICES];
     int outCount = 0;
     for (int i = 0; i < tmpReadMap.Length && tmpReadMap[i] != null; i++)
     {
@@ -1758,7 +1758,7 @@ static void CreateDeviceXML()
                 JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "CreateDeviceXML", "File.Delete(" + deviceXMLFile + ") returned exception: " + e);
                 deleteSuccess = false;
                 deleteAttempts++;
-                System.Threading.Thread.Sleep(1000);
+                System.Threading.Thread.Sleep(JALBERIOUtils.Sleep_1sec);
             }
         }
     }

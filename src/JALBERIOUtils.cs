@@ -48,7 +48,7 @@ namespace TaldeLio
 
 		private static String[] deviceReferenceList     = new String[Global.MAX_STRING_PROPS];
 		public  static String[] metasysDevices          = null;
-		public  static String[] metasysFolders          = new String[1000];
+		public  static String[] metasysFolders          = new String[JALBERIODiscovery.MAX_FOLDERS];
 		public  static String[] propList                = new String[Global.MAX_STRING_PROPS];
 		public  static String[] paramList               = new String[Global.MAX_ALPHA_ATTRIBUTES];
 
@@ -532,7 +532,7 @@ namespace TaldeLio
 			// the propList array, and call PrintPropertyList
 
 			foundRef = false;
-			for(i=0;JALBERIODiscovery.DeviceMetadata[i]!=null && i<500;i++)
+			for(i=0;JALBERIODiscovery.DeviceMetadata[i]!=null && i<JALBERIODiscovery.MAX_DEVICE_DEFINITIONS;i++)
 				if (attrgrp == JALBERIODiscovery.DeviceMetadata[i].deviceName)
 				{
 					foundRef = true;

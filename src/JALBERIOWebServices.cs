@@ -63,7 +63,7 @@ namespace TaldeLio
 						{
 							if (i > 0)
 							{
-								Thread.Sleep(JALBERIOUtils.GetwebServiceRetryInterval() * 1000);
+								Thread.Sleep(JALBERIOUtils.GetwebServiceRetryInterval() * JALBERIOUtils.Sleep_1sec);
 								JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "getCurrentSiteTime", "Retry <" + i + "> of <" + JALBERIOUtils.GetwebServiceRetries() + "> for TimeSoapClient.GetType");
 							}
 
@@ -92,7 +92,7 @@ namespace TaldeLio
 					{
 						if (i > 0)
 						{
-							Thread.Sleep(JALBERIOUtils.GetwebServiceRetryInterval() * 1000);
+							Thread.Sleep(JALBERIOUtils.GetwebServiceRetryInterval() * JALBERIOUtils.Sleep_1sec);
 							JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "getCurrentSiteTime", "Retry <" + i + "> of <" + JALBERIOUtils.GetwebServiceRetries() + ">");
 						}
 						// Invoke the webservice method with reflection
@@ -236,7 +236,7 @@ namespace TaldeLio
 					connectionFailed = false;
 					if (i > 0)
 					{
-						Thread.Sleep(JALBERIOUtils.GetwebServiceRetryInterval() * 1000);
+						Thread.Sleep(JALBERIOUtils.GetwebServiceRetryInterval() * JALBERIOUtils.Sleep_1sec);
 						JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "getObjectList", "Retry <" + i + "> of <" + JALBERIOUtils.GetwebServiceRetries() + ">");
 					}
 					if (JALBERIOWebServices.soapClient == null)
@@ -481,7 +481,7 @@ namespace TaldeLio
 					connectionFailed = false;
 					if (i > 0)
 					{
-						Thread.Sleep(JALBERIOUtils.GetwebServiceRetryInterval() * 1000);
+						Thread.Sleep(JALBERIOUtils.GetwebServiceRetryInterval() * JALBERIOUtils.Sleep_1sec);
 						JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "getDeviceList", "Retry <" + i + "> of <" + JALBERIOUtils.GetwebServiceRetries() + ">");
 					}
 					if (JALBERIOWebServices.soapClient == null)
@@ -644,7 +644,7 @@ namespace TaldeLio
 					connectionFailed = false;
 					if (i > 0)
 					{
-						Thread.Sleep(JALBERIOUtils.GetwebServiceRetryInterval() * 1000);
+						Thread.Sleep(JALBERIOUtils.GetwebServiceRetryInterval() * JALBERIOUtils.Sleep_1sec);
 						JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "getCommandList", "Retry <" + i + "> of <" + JALBERIOUtils.GetwebServiceRetries() + ">");
 					}
 					if (JALBERIOWebServices.soapClient == null)
@@ -770,7 +770,7 @@ namespace TaldeLio
 					connectionFailed = false;
 					if (i > 0)
 					{
-						Thread.Sleep(JALBERIOUtils.GetwebServiceRetryInterval() * 1000);
+						Thread.Sleep(JALBERIOUtils.GetwebServiceRetryInterval() * JALBERIOUtils.Sleep_1sec);
 						JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "writeProperty", "Retry <" + i + "> of <" + JALBERIOUtils.GetwebServiceRetries() + ">");
 					}
 					if (JALBERIOWebServices.soapClient == null)
@@ -894,7 +894,7 @@ namespace TaldeLio
 					connectionFailed = false;
 					if (i > 0)
 					{
-						Thread.Sleep(JALBERIOUtils.GetwebServiceRetryInterval() * 1000);
+						Thread.Sleep(JALBERIOUtils.GetwebServiceRetryInterval() * JALBERIOUtils.Sleep_1sec);
 						JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "sendCommand", "Retry <" + i + "> of <" + JALBERIOUtils.GetwebServiceRetries() + ">");
 					}
 					if (JALBERIOWebServices.soapClient == null)
@@ -1199,7 +1199,7 @@ namespace TaldeLio
 					connectionFailed = false;
 					if (i > 0)
 					{
-						Thread.Sleep(JALBERIOUtils.GetwebServiceRetryInterval() * 1000);
+						Thread.Sleep(JALBERIOUtils.GetwebServiceRetryInterval() * JALBERIOUtils.Sleep_1sec);
 						JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "getProperty", "Retry <" + i + "> of <" + JALBERIOUtils.GetwebServiceRetries() + ">");
 					}
 					if (JALBERIOWebServices.soapClient == null)
@@ -1378,7 +1378,7 @@ namespace TaldeLio
 					connectionFailed = false;
 					if (i > 0)
 					{
-						Thread.Sleep(JALBERIOUtils.GetwebServiceRetryInterval() * 1000);
+						Thread.Sleep(JALBERIOUtils.GetwebServiceRetryInterval() * JALBERIOUtils.Sleep_1sec);
 						JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "getPropertyList", "Retry <" + i + "> of <" + JALBERIOUtils.GetwebServiceRetries() + ">");
 					}
 					if (JALBERIOWebServices.soapClient == null)
@@ -1700,7 +1700,7 @@ namespace TaldeLio
 					connectionFailed = false;
 					if (i > 0)
 					{
-						Thread.Sleep(JALBERIOUtils.GetwebServiceRetryInterval() * 1000);
+						Thread.Sleep(JALBERIOUtils.GetwebServiceRetryInterval() * JALBERIOUtils.Sleep_1sec);
 						JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "ReadPropertyMultiple", "Retry <" + i + "> of <" + JALBERIOUtils.GetwebServiceRetries() + ">");
 					}
 					if (JALBERIOWebServices.soapClient == null)

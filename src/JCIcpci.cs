@@ -184,7 +184,7 @@ namespace TaldeLio
 
             while( !bStop )
             {
-                Thread.Sleep(60000);
+                Thread.Sleep(JALBERIOUtils.Sleep_60sec);
                 JALBERIOLogger.LogEntry(LOG_STATE.FULLDEBUG, filename, "collectAsynch", "collectAsynch sending event data");
             }
             JALBERIOLogger.LogEntry(LOG_STATE.EXIT, filename, "collectAsynch", "Exit");
