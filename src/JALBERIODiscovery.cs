@@ -412,7 +412,6 @@ public static void CreateMasterDeviceReference(String[] metasysDevices)
 
     int devCount = 0;
     int fsubcount = 0;
-    int fqCount = 0;
     string compareField = "reference";
     if(JALBERIOUtils.GetuseFileBasedDiscovery())
         compareField = "reference_first_part";
@@ -526,8 +525,6 @@ public static void CreateMasterDeviceReference(String[] metasysDevices)
             devCount++;
             continue;
         }
-
-        string type = comp[1];
 
 
         // create an entry in the Subnode array for each subnode name that is found within the device name
@@ -720,10 +717,7 @@ public static String[] DiscoverMetasys(string discoverytype, string agentBinDir,
 
     // open discovery file if exists and get metasysDevices from that ... "use existing"
     String discoveryTxtFile = null;
-    String agtbin = agentBinDir;
-    string discoveryTxtFileBase = JALBERIOUtils.GetdiscoveryTxtFileBase();
-    string instanceName = JALBERIOUtils.GetinstanceName();
-    discoveryTxtFile = agtbin + "/" + discoveryTxtFileBase + "_" + instanceName + ".txt";
+    discoveryTxtFile = agentBinDir + "/" + JALBERIOUtils.GetdiscoveryTxtFileBase() + "_" + JALBERIOUtils.GetinstanceName() + ".txt";
     JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "DiscoverMetasys", "fqdiscoveryFile=<"+discoveryTxtFile+">");
     if (discoverytype == "use existing")
     {
@@ -1456,7 +1450,6 @@ public static string[] DiscoverMetasysUsingFile(string discoverytype, string age
         {
             metasysDeviceReference = arr2[0];
             metasysReference = tmpReadTxt[i];
-            string[] arr0 = metasysReference.Split('.');
         }
         else
         {

@@ -85,8 +85,7 @@ namespace TaldeLio
             messageLogger.SetFileHandler(messageFileHandler);
 
             /* get the PID of this provider process, so we can use it in logfile name */
-            System.Diagnostics.Process currentProcess = System.Diagnostics.Process.GetCurrentProcess();
-            Int32 pid = currentProcess.Id;
+            Int32 pid = System.Diagnostics.Process.GetCurrentProcess().Id;
             String actualMessageLogFile = agentBinDir + "/logs/" + LogFileBase + "_" + ke6_instanceName + "_" + context + "_" + pid + ".log";
 
             /* Actually change the name of the Message log file to something more suiable */
@@ -121,11 +120,7 @@ namespace TaldeLio
                     try
                     {
                         lastWrite = System.IO.File.GetLastWriteTime(fileNames[i]);
-
-                        Int64 fileTicks = lastWrite.Ticks;
-                        Int64 currentTicks = System.DateTime.Now.Ticks;
-
-                        logFileAge = new System.TimeSpan(currentTicks - fileTicks);
+                        logFileAge = System.DateTime.Now - lastWrite;
                     }
                     catch (Exception exception)
                     {

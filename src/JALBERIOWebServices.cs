@@ -142,7 +142,6 @@ namespace TaldeLio
 			JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "PrintObjectList", "Entry");
 			string[] pDeviceList;
 			string[] cDeviceList;
-			string dList;	// device list element from GetDeviceList()
 
 			if (deviceReferenceList[0] == null)
 			{
@@ -156,9 +155,7 @@ namespace TaldeLio
 					cDeviceList = new string[pDeviceList.Length];
 					for (int i = 0; i < pDeviceList.Length; i++)
 					{
-						dList = pDeviceList[i];
-						string[] parsedCommandList = dList.Split(',');
-						cDeviceList[i] = parsedCommandList[0];
+						cDeviceList[i] = pDeviceList[i].Split(',')[0];
 
 						if (cDeviceList[i] != null)
 						{
@@ -350,10 +347,7 @@ namespace TaldeLio
 					parsedObjectList = new String[valueList.Length];
 					for (int i = 0; i < valueList.Length; i++)
 					{
-						string parsedObject = valueList[i];
-						string[] parsedCommandList = parsedObject.Split(',');
-						string reference1 = parsedCommandList[0];
-						parsedObjectList[i] = reference1;
+						parsedObjectList[i] = valueList[i].Split(',')[0];
 					}
 				}
 
@@ -432,8 +426,7 @@ namespace TaldeLio
 			else
 				for (int i = 0; i < deviceList.Length; i++)
 				{
-					string dList = deviceList[i];
-					string[] parsedCommandList = dList.Split(',');
+					string[] parsedCommandList = deviceList[i].Split(',');
 					string reference = null;
 					for (int j = 0; j < parsedCommandList.Length; j++)
 					{
@@ -519,8 +512,7 @@ namespace TaldeLio
 					{
 						if (metasysDevice == null)
 						{
-							string[] parsedCommandList = valueListConcatenation.Split(',');
-							metasysDevice = parsedCommandList[0];
+							metasysDevice = valueListConcatenation.Split(',')[0];
 							JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "getDeviceList", "metasysDevice set to <" + metasysDevice + ">");
 						}
 					}
@@ -836,7 +828,7 @@ namespace TaldeLio
 				JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "writeProperty", "priority : <" + priority + ">");
 				JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "writeProperty", "status : <" + status + ">");
 
-				if (result == (int)0)
+				if (result == 0)
 					Console.WriteLine("True");
 			}
 
@@ -994,7 +986,7 @@ namespace TaldeLio
 			Type type;
 
 			string stringValue = null;
-			float rawValue = (float)0.0;
+			float rawValue = 0.0f;
 			string reliability = null;
 			string priority = null;
 
@@ -1151,7 +1143,7 @@ namespace TaldeLio
 			int result = 0;
 
 			string ReadPropertyReturnValueAsString = null;
-			float ReadPropertyReturnValueAsFloat = (float)0.0;
+			float ReadPropertyReturnValueAsFloat = 0.0f;
 			string reliability = null;
 			string priority = null;
 			bool connectionFailed = false;
@@ -1514,8 +1506,7 @@ namespace TaldeLio
 					break; // from for-i loop
 				}
 
-				string[] parsedCommandList = referenceList[i].Split('/');
-				string metasysDevice = parsedCommandList[0];
+				string metasysDevice = referenceList[i].Split('/')[0];
 
 				string metasysObjectType = null;
 				bool probeOnly = false;
@@ -1662,8 +1653,7 @@ namespace TaldeLio
 				JALBERIOLogger.LogEntry(Global.LOW_LOW_DEBUG, filename, "ReadPropertyMultiple", "input parm propertyList[" + i + "] = <" + propertyList[i] + ">");
 			}
 
-			string[] parsedCommandList = reference.Split('/');
-			devReference = parsedCommandList[0];
+			devReference = reference.Split('/')[0];
 			referenceList[0] = reference;
 			//
 			// Invoke the ReadPropertyMultiple method with reflection.
@@ -1913,7 +1903,7 @@ namespace TaldeLio
 			//Convert f to c
 			if (ValueList[i] == JALBERIOUtils.GetMetasysFahrenheitUnit() && ValueList[x] != "")
 			{
-				PV = (double)Convert.ToDouble(ValueList[x]);
+				PV = Convert.ToDouble(ValueList[x]);
 				PV = (PV - 32) / 1.8;
 				JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "ConvertUnits", "Converted <" + ValueList[x] + "> deg F to <" + PV + "> deg C");
 				ValueList[x] = Convert.ToString(PV);
@@ -1923,7 +1913,7 @@ namespace TaldeLio
 			//Convert PF to percent
 			if (ValueList[y].IndexOf("PF_") == 0 && ValueList[i] == "" && ValueList[x] != "")
 			{
-				newPV = (double)Convert.ToDouble(ValueList[x]);
+				newPV = Convert.ToDouble(ValueList[x]);
 				newPV = newPV * 100;
 				JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "ConvertUnits", "Converted <" + ValueList[x] + "> % to <" + newPV + "> %");
 				ValueList[x] = Convert.ToString(newPV);
@@ -1994,7 +1984,7 @@ namespace TaldeLio
 				}
 				else
 				{
-					presentValue = (Convert.ToDecimal(ValueList[j]));
+					presentValue = Convert.ToDecimal(ValueList[j]);
 					convPV = (int)Math.Round(presentValue * 10, 0);
 					ValueList[j] = Convert.ToString(convPV);
 				}
@@ -2046,8 +2036,7 @@ namespace TaldeLio
 					string probedRef = null;
 					if (reference != null)
 					{
-						string[] parsedCommandList = reference.Split('/');
-						probedRef = parsedCommandList[0];
+						probedRef = reference.Split('/')[0];
 					}
 					if (probeConnection)
 					{
@@ -2201,9 +2190,7 @@ namespace TaldeLio
 					JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "SetupConnection", "JALBERIO API: Calling jalberioSecurity.InitMethodAuthentication siteTime=<" + siteTime + "> , method=<" + JALBERIOCallType + "> ,  ref=<" + reference + ">");
 					result = JALBERIOWebServices.jalberioSecurity.InitMethodAuthentication(siteTime, JALBERIOCallType, reference, ref retStatus);
 					JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "SetupConnection", "JALBERIO API: jalberioSecurity.InitMethodAuthentication returned rc=<" + result + ">  retStatus=<" + retStatus + ">");
-					string result1 = result.ToString();
-					string retStatus1 = retStatus.ToString();
-					JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "SetupConnection", "JALBERIO API: jalberioSecurity.InitMethodAuthentication(" + JALBERIOCallType + ") completed, siteTime = <" + siteTime + "> rc = <" + result1 + "> retStatus = <" + retStatus1 + ">");
+					JALBERIOLogger.LogEntry(Global.LOW_DEBUG, filename, "SetupConnection", "JALBERIO API: jalberioSecurity.InitMethodAuthentication(" + JALBERIOCallType + ") completed, siteTime = <" + siteTime + "> rc = <" + result + "> retStatus = <" + retStatus.ToString() + ">");
 				}
 				catch (Exception e)
 				{

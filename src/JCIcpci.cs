@@ -177,10 +177,6 @@ namespace TaldeLio
         private unsafe static void* collectAsynch(void* nothing)
         {
             JALBERIOLogger.LogEntry(LOG_STATE.ENTRY, filename, "collectAsynch", "Entry");
-            
-            string[] event1 = new string[] {"Some Async String", "1", "3", "80"};
-            string[] event2 = new string[] {"Another Async String", "2", "4", "30"};
-            string[] event3 = new string[] { "a 3rd String", "4", "5", "9" };
 
             while( !bStop )
             {
@@ -222,7 +218,6 @@ namespace TaldeLio
             string[] retValues;
             int rowsReturned = 0;
             int retVal = 0;
-            byte*[] pArrayPointers = null;
             JALBERIOLogger.LogEntry(LOG_STATE.ENTRY, filename, "CollectAndSendData", "Entry w/ attrgrp=<" + attrgrp + ">  subnode=<" + subnode + ">  reqid=<" + reqid + ">");
             DateTime collectStart = DateTime.Now;
             TimeSpan collectInterval = TimeSpan.Zero;
@@ -358,8 +353,7 @@ namespace TaldeLio
             JALBERIOLogger.LogEntry(LOG_STATE.ENTRY, filename, "currentDomain_AssemblyResolve", "Event was raised by <" + args.Name + ">");
             // it looks as if we have to assume that all three files are
             // located in the same folder
-            string[] temp = args.Name.Split(new Char[] { ',' });
-            string assemblyName = temp[0];
+            string assemblyName = args.Name.Split(',')[0];
             string MetasysRootDir = Environment.GetEnvironmentVariable("KE6_METASYS_DLL_LOCATION");
             fullPath = MetasysRootDir + "/.NET App/" + assemblyName + ".dll";            
             try
@@ -396,8 +390,7 @@ namespace TaldeLio
         {
             bool parentAlive = false;
             JALBERIOLogger.LogEntry(LOG_STATE.DEBUG, filename, "ParentProcessAlive", "Entry");
-            string ctxLessId = JALBERIOUtils.GetinstanceName();
-            string pname = "KE6AGENT_" + ctxLessId;
+            string pname = "KE6AGENT_" + JALBERIOUtils.GetinstanceName();
             JALBERIOLogger.LogEntry(LOG_STATE.DEBUG, filename, "ParentProcessAlive", "Parent process name = <" + pname + ">");
             Process[] procArr = Process.GetProcesses();
             for (int procCtr = 0; procCtr < procArr.Length && procArr[procCtr] != null; procCtr++)
