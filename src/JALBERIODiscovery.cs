@@ -924,7 +924,7 @@ public static String[] DiscoverMetasys(string discoverytype, string agentBinDir,
         string[] filteredList = new string[JALBERIOWebServices.MAX_METASYS_DEVICES];
         int filteredIndex = 0;
         string[] filteredOut = new string[] { ".BACnet", "Programming" };
-        string[] TxtOut =  new string[]
+        string[] filteredOutTypes =  new string[]
         {
             ";Analog Alarm",
             ";BACnet",
@@ -945,7 +945,7 @@ public static String[] DiscoverMetasys(string discoverytype, string agentBinDir,
             ";System",
         };
 
-        string[] CustCircleList = new string[]
+        string[] typeFolders = new string[]
         {
             "CRAC",
             "Chiller",
@@ -974,9 +974,9 @@ public static String[] DiscoverMetasys(string discoverytype, string agentBinDir,
             {
                 // filter out some folders we don't need to see in Tivoli
 
-                for (int j = 0; j < TxtOut.Length; j++)
+                for (int j = 0; j < filteredOutTypes.Length; j++)
                 {
-                    if (metasysDevices[i].IndexOf(TxtOut[j]) != -1)
+                    if (metasysDevices[i].IndexOf(filteredOutTypes[j]) != -1)
                     {
                         proceed = false;
                         break;
@@ -1000,10 +1000,10 @@ public static String[] DiscoverMetasys(string discoverytype, string agentBinDir,
             if (type == "Folder" && folder.EndsWith("/"+JALBERIOUtils.GetrootFolder()) == false) // this folder DOES need to be seen in Tivoli
             {
                 folderOut = true;
-                for (int j = 0; j < CustCircleList.Length; j++)
+                for (int j = 0; j < typeFolders.Length; j++)
                 {
-                    string mmFileExtPattern = "/" + JALBERIOUtils.GetrootFolder() + "." + CustCircleList[j] + JALBERIOUtils.GetoutputSeperatorChar();
-                    if (metasysDevices[i].IndexOf(mmFileExtPattern) != -1) // NEGATIVE !
+                    string typeFolderPattern = "/" + JALBERIOUtils.GetrootFolder() + "." + typeFolders[j] + JALBERIOUtils.GetoutputSeperatorChar();
+                    if (metasysDevices[i].IndexOf(typeFolderPattern) != -1) // NEGATIVE !
                     {
                         folderOut = false;
                         break;
@@ -1049,7 +1049,7 @@ public static String[] DiscoverMetasys(string discoverytype, string agentBinDir,
 
 
 
-#region object type definitions based on jalberio_device_def.xml
+#region object type definitions based on ke6_devices.xml
 //                                                            object type definitions from file
 public class DeviceMeta
 {
@@ -1210,12 +1210,12 @@ public static string[] CollectDiscoveryAttributeGroup(string attrgrp)
 
     int newCount = 0;
     for (newCount = 0; reservedArr[newCount] != null; newCount++) { }
-    string[] reservedReserved = new string[newCount];
+    string[] reservedRows = new string[newCount];
     for (int i = 0; i < newCount; i++)
-        reservedReserved[i] = reservedArr[i];
+        reservedRows[i] = reservedArr[i];
 
     JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "CollectDiscoveryAttributeGroup", "Exit w/ attrgrp=<" + attrgrp + ">");
-    return reservedReserved;
+    return reservedRows;
 
 }
 
@@ -1580,7 +1580,7 @@ private static void ProcessMappingFile()
         if (metasysName.IndexOf("/") == -1)
             metasysName = JALBERIOWebServices.metasysDevice + "/" + metasysName;
 
-        bool workerBeeFound = false;
+        bool deviceFound = false;
         bool objectExists = false;
         string objectType = null;
         string objectUnits = null;
@@ -1590,7 +1590,7 @@ private static void ProcessMappingFile()
         for (int iDev = 0; iDev < Device.Length && Device[iDev] != null; iDev++)
             if (Device[iDev].reference == tivName)
             {
-                workerBeeFound = true;
+                deviceFound = true;
 
                 bool validMapping = true;
                 if (JALBERIOUtils.GetmetasysMappingFileValidation())
@@ -1619,7 +1619,7 @@ private static void ProcessMappingFile()
 
             }
 
-        if(false == workerBeeFound)
+        if(false == deviceFound)
             JALBERIOLogger.LogEntry(Global.NORMAL_ERROR, filename, "ProcessMappingFile", "The Metasys mapping file specifies the Tivoli reference name of <" + tivName + "> however no object that was discovered matches that name. Please confirm that the agent is configured to communicate with the same Metasys device as the mapping file is associated with.");
 
     }   //while ((metasysMappingFileLine = metasysMappingFileReader.ReadLine()) != null)

@@ -221,11 +221,11 @@ namespace TaldeLio
 			args[0] = reference;
 			args[1] = valueList;
 
-			ParameterModifier pMod2 = new ParameterModifier(2);
-			pMod2[0] = true;
-			pMod2[1] = true;
+			ParameterModifier pMod = new ParameterModifier(2);
+			pMod[0] = true;
+			pMod[1] = true;
 
-			ParameterModifier[] args_mod4 = { pMod2 };
+			ParameterModifier[] args_mod = { pMod };
 			for (int i = 0; i < JALBERIOUtils.GetwebServiceRetries(); i++)
 			{
 				try
@@ -250,7 +250,7 @@ namespace TaldeLio
 											null,
 											soapClient,
 											args,
-											args_mod4,
+											args_mod,
 											null,
 											null);
 					string valueListConcatenation = null;
@@ -426,12 +426,12 @@ namespace TaldeLio
 			else
 				for (int i = 0; i < deviceList.Length; i++)
 				{
-					string[] parsedCommandList = deviceList[i].Split(',');
+					string[] parts = deviceList[i].Split(',');
 					string reference = null;
-					for (int j = 0; j < parsedCommandList.Length; j++)
+					for (int j = 0; j < parts.Length; j++)
 					{
-						reference += parsedCommandList[j];
-						if ((j + 1) < parsedCommandList.Length)
+						reference += parts[j];
+						if ((j + 1) < parts.Length)
 							reference = reference + JALBERIOUtils.GetoutputSeperatorChar();
 					}
 					Console.WriteLine(reference);
@@ -463,10 +463,10 @@ namespace TaldeLio
 			object[] args = new object[2];
 			args[0] = reference;
 			args[1] = valueList;
-			ParameterModifier pMod2 = new ParameterModifier(2);
-			pMod2[0] = true;
-			pMod2[1] = true;
-			ParameterModifier[] args_mod4 = { pMod2 };
+			ParameterModifier pMod = new ParameterModifier(2);
+			pMod[0] = true;
+			pMod[1] = true;
+			ParameterModifier[] args_mod = { pMod };
 			for (int i = 0; i < JALBERIOUtils.GetwebServiceRetries(); i++)
 			{
 				try
@@ -491,7 +491,7 @@ namespace TaldeLio
 									null,
 									soapClient,
 									args,
-									args_mod4,
+									args_mod,
 									null,
 									null);
 					string valueListConcatenation = null;
@@ -625,10 +625,10 @@ namespace TaldeLio
 			object[] args = new object[2];
 			args[0] = reference;
 			args[1] = valueList;
-			ParameterModifier pMod2 = new ParameterModifier(2);
-			pMod2[0] = true;
-			pMod2[1] = true;
-			ParameterModifier[] args_mod4 = { pMod2 };
+			ParameterModifier pMod = new ParameterModifier(2);
+			pMod[0] = true;
+			pMod[1] = true;
+			ParameterModifier[] args_mod = { pMod };
 			for (int i = 0; i < JALBERIOUtils.GetwebServiceRetries(); i++)
 			{
 				try
@@ -653,7 +653,7 @@ namespace TaldeLio
 									null,
 									soapClient,
 									args,
-									args_mod4,
+									args_mod,
 									null,
 									null);
 					string valueListConcatenation = null;
@@ -748,13 +748,13 @@ namespace TaldeLio
 			args[3] = null;
 			args[4] = null;
 			bool connectionFailed = false;
-			ParameterModifier pMod2 = new ParameterModifier(5);
-			pMod2[0] = true;
-			pMod2[1] = true;
-			pMod2[2] = true;
-			pMod2[3] = true;
-			pMod2[4] = true;
-			ParameterModifier[] args_mod4 = { pMod2 };
+			ParameterModifier pMod = new ParameterModifier(5);
+			pMod[0] = true;
+			pMod[1] = true;
+			pMod[2] = true;
+			pMod[3] = true;
+			pMod[4] = true;
+			ParameterModifier[] args_mod = { pMod };
 			for (int i = 0; i < JALBERIOUtils.GetwebServiceRetries(); i++)
 			{
 				try
@@ -780,7 +780,7 @@ namespace TaldeLio
 										null,
 										soapClient,
 										args,
-										args_mod4,
+										args_mod,
 										null,
 										null);
 
@@ -871,14 +871,14 @@ namespace TaldeLio
 			args[4] = null;
 			args[5] = returnParams;
 
-			ParameterModifier pMod2 = new ParameterModifier(6);
-			pMod2[0] = true;
-			pMod2[1] = true;
-			pMod2[2] = true;
-			pMod2[3] = true;
-			pMod2[4] = true;
-			pMod2[5] = true;
-			ParameterModifier[] args_mod4 = { pMod2 };
+			ParameterModifier pMod = new ParameterModifier(6);
+			pMod[0] = true;
+			pMod[1] = true;
+			pMod[2] = true;
+			pMod[3] = true;
+			pMod[4] = true;
+			pMod[5] = true;
+			ParameterModifier[] args_mod = { pMod };
 			for (int i = 0; i < JALBERIOUtils.GetwebServiceRetries(); i++)
 			{
 				try
@@ -903,7 +903,7 @@ namespace TaldeLio
 									null,
 									soapClient,
 									args,
-									args_mod4,
+									args_mod,
 									null,
 									null);
 					JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "sendCommand", "JALBERIO API: SendCommand(ref=<" + reference + "> cmd=<" + cmd + ">)  returned:<" + result + ">");
@@ -1355,11 +1355,11 @@ namespace TaldeLio
 			args[0] = reference;
 			args[1] = valueList;
 
-			ParameterModifier pMod2 = new ParameterModifier(2);
-			pMod2[0] = true;
-			pMod2[1] = true;
+			ParameterModifier pMod = new ParameterModifier(2);
+			pMod[0] = true;
+			pMod[1] = true;
 
-			ParameterModifier[] args_mod4 = { pMod2 };
+			ParameterModifier[] args_mod = { pMod };
 
 			JALBERIOLogger.LogEntry(Global.XTREMELY_LOW_DEBUG, filename, "getPropertyList", "Calling InvokeMember GetPropertyList with arg[0] = <" + args[0] + ">");
 			result = "None";
@@ -1387,7 +1387,7 @@ namespace TaldeLio
 									null,
 									soapClient,
 									args,
-									args_mod4,
+									args_mod,
 									null,
 									null);
 					string valueListConcatenation = null;
